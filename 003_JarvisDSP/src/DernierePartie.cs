@@ -21,7 +21,7 @@ namespace JarvisDSP
         {
             // Registers every Harmony-attributed method of this class under one id, so nothing is
             // redirected until this runs.
-            Harmony.CreateAndPatchAll(typeof(DernierePartie), "galmetor.dsp.jarvis.reprendre");
+            new Harmony("galmetor.dsp.jarvis.reprendre").CreateClassProcessor(typeof(DernierePartie)).Patch();
         }
 
         // %APPDATA%\Jarvis DSP\Derniere partie.txt — un fichier pour le poste, pas pour la partie :

@@ -53,7 +53,7 @@ namespace JarvisDSP
             return champObjets == null ? null : champObjets.GetValue(w) as List<UIWarningItemEntry>;
         }
 
-        internal static void Installer() { Harmony.CreateAndPatchAll(typeof(AlertesMasquees), "galmetor.dsp.jarvis.alertes"); }
+        internal static void Installer() { new Harmony("galmetor.dsp.jarvis.alertes").CreateClassProcessor(typeof(AlertesMasquees)).Patch(); }
 
         // Au dessin : les alertes des objets masqués sont éteintes le temps du dessin.
         [HarmonyPrefix]

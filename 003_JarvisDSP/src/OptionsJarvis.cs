@@ -124,9 +124,9 @@ namespace JarvisDSP
             // slider listener only runs once the tab is built.
             Annonces.Volume = volume.Value;
             Annonces.Filtre = Garder;
-            // CreateAndPatchAll on this class applies the HarmonyPatch attributes on OngletChoisi
+            // The class processor of this class applies the HarmonyPatch attributes on OngletChoisi
             // and Ouverte.
-            Harmony.CreateAndPatchAll(typeof(OptionsJarvis), "galmetor.dsp.jarvis.options");
+            new Harmony("galmetor.dsp.jarvis.options").CreateClassProcessor(typeof(OptionsJarvis)).Patch();
         }
 
         // Niveau d'une annonce : 0 = essentielle, 1 = importante, 2 = informative,

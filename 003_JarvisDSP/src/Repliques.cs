@@ -199,7 +199,7 @@ namespace JarvisDSP
         {
             // Patches this class's Harmony methods, then adds the keys at once in case the key
             // tokens were already built.
-            new Harmony("galmetor.dsp.jarvis").PatchAll(typeof(TouchesJarvis));
+            new Harmony("galmetor.dsp.jarvis").CreateClassProcessor(typeof(TouchesJarvis)).Patch();
             Ajouter();
         }
 
