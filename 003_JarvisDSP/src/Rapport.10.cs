@@ -274,17 +274,5 @@ namespace JarvisDSP
         /// A missing key reads as 0 through TryGetValue, so the first call for a key stores 1.
         /// </summary>
         private static void Plus(Dictionary<string, int> d, string k) { int v; d.TryGetValue(k, out v); d[k] = v + 1; }
-        private static string Pire(Dictionary<string, int> d)
-        {
-            // Returns the key with the highest count, or "" when nothing was counted.
-            return d.Count == 0 ? "" : d.OrderByDescending(k => k.Value).First().Key;
-        }
-        private static void Attendre(Objet x)
-        {
-            // Counts one more waiting case on the item and adds it to the current planeteLue entry
-            // in AttenduSur, so the worst planet can later be picked with Pire.
-            x.Attendu++;
-            Plus(x.AttenduSur, planeteLue);
-        }
     }
 }

@@ -244,6 +244,20 @@ namespace JarvisDSP
             int n; d.TryGetValue(k, out n); d[k] = n + 1;
         }
 
+        private static string Pire(Dictionary<string, int> d)
+        {
+            // Returns the key with the highest count, or "" when nothing was counted.
+            return d.Count == 0 ? "" : d.OrderByDescending(k => k.Value).First().Key;
+        }
+
+        private static void Attendre(Objet x)
+        {
+            // Counts one more waiting case on the item and adds it to the current planeteLue entry
+            // in AttenduSur, so the worst planet can later be picked with Pire.
+            x.Attendu++;
+            Plus(x.AttenduSur, planeteLue);
+        }
+
         private static string NomPlanete(PlanetFactory f) { return f.planet.displayName; }
 
         private static Dictionary<int, Objet> Analyser(string planete)

@@ -114,8 +114,13 @@ public static partial class DSPGame
     public static void RecordPlayVersion() { playedVersion = GameConfig.gameVersion.ToFullString(); }
     public static void PauseGameToMechaEditor() { inMechaEditor = true; }
 
+    // Les noms des raccourcis : un mot « KEY<nom> » par touche, que la langue peut traduire.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static void InitBuiltinKeyStringTokens() { }
+    public static void InitBuiltinKeyStringTokens()
+    {
+        foreach (BuiltinKey k in key.builtinKeys)
+            if (!Localization.textes.ContainsKey("KEY" + k.name)) Localization.textes["KEY" + k.name] = k.name;
+    }
 }
 
 // Sauvegardes : un fichier <nom>.dsv dans le dossier des sauvegardes, dont la première ligne est la description.

@@ -47,7 +47,7 @@ namespace UnityEngine
         }
 
         // Champs d'une copie : objets de l'original -> leur copie ; événements copiés sans les
-        // écouteurs ajoutés par code (seuls ceux de l'inspecteur suivent).
+        // écouteurs ajoutés par code (seuls ceux de l'inspecteur suivent), délégués vidés.
         private static void Relier(Component c, Dictionary<Object, Object> copies)
         {
             for (Type t = c.GetType(); t != typeof(Component); t = t.BaseType)
@@ -57,6 +57,7 @@ namespace UnityEngine
                     object v = f.GetValue(c);
                     if (v is Object o && copies.TryGetValue(o, out Object co)) f.SetValue(c, co);
                     else if (v is UnityEventBase e) f.SetValue(c, e.Copier(copies));
+                    else if (v is Delegate) f.SetValue(c, null);
                 }
         }
 
