@@ -75,10 +75,12 @@ public partial class EnemyDFGroundSystem
 
     public bool CanEraseBase(DFGBaseComponent b) { return b != null && b.id > 0 && builders.buffer[b.builderId].sp <= 0; }
 
-    public void RemoveBase(int id, bool keepRuin)
+    // La base part ; son trou aussi si withRuin.
+    public void RemoveBase(int id, bool withRuin)
     {
         if (id <= 0 || id >= bases.cursor || bases.buffer[id] == null) return;
-        if (!keepRuin) bases.buffer[id].ruinId = 0;
+        int r = bases.buffer[id].ruinId;
+        if (withRuin && factory != null && r > 0 && r < factory.ruinCursor) factory.ruinPool[r] = default(RuinData);
         bases.buffer[id] = null;
         bases.count--;
     }

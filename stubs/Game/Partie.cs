@@ -127,7 +127,6 @@ public static partial class DSPGame
 public static partial class GameSave
 {
     public const string LastExit = "_lastexit_";
-    public static Func<string, GameDesc> Decrire;
 
     public static string Chemin(string saveName) { return Path.Combine(GameConfig.gameSaveFolder, saveName + ".dsv"); }
     public static bool SaveExist(string saveName) { return File.Exists(Chemin(saveName)); }

@@ -37,11 +37,8 @@ public partial class ProtoSet<T> where T : Proto
     }
 }
 
-public enum EItemType { Unknown, Resource, Material, Component, Product, Logistics, Production, Decoration, Turret, Defense, DarkFog, Matrix }
-
 public partial class ItemProto : Proto
 {
-    public EItemType Type;
     public int index;
     public int GridIndex;
     public int StackSize = 100;
@@ -120,7 +117,7 @@ public partial class PrefabDesc
     public bool allowBuildInWater, multiLevel;
     public Vector3 lapJoint;
     public bool isBelt, isInserter, isAssembler, isLab, isPowerNode, isPowerConsumer, isPowerGen, isStation, isStorage, isTank;
-    public bool veinMiner, isVeinCollector, geothermal;
+    public bool veinMiner, isVeinCollector, geothermal, isStellarStation;
     public int beltSpeed, inserterSTT, inserterDelay, inserterStackSize;
     public int assemblerSpeed = 10000, labAssembleSpeed = 10000;
     public ERecipeType assemblerRecipeType;

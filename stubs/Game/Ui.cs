@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Events;
@@ -60,14 +59,15 @@ public partial class UIToggle : MonoBehaviour
     public bool isOn { get { return toggle.isOn; } set { toggle.isOn = value; } }
 }
 
-// Liste déroulante : le texte affiché est l'élément choisi ; changer itemIndex prévient onItemIndexChange.
+// Liste déroulante : le texte affiché est l'élément choisi (traduit si translated) ; changer itemIndex
+// prévient onItemIndexChange.
 public partial class UIComboBox : MonoBehaviour
 {
     public UnityEvent onItemIndexChange = new UnityEvent();
     public List<string> Items = new List<string>();
     public List<int> ItemsData = new List<int>();
     public Text m_Text;
-    private bool translated;
+    private bool translated = true;
     private int index;
 
     public int itemIndex
@@ -78,8 +78,8 @@ public partial class UIComboBox : MonoBehaviour
 
     public void UpdateItems()
     {
-        if (!translated) { Items = Items.Select(Localization.Translate).ToList(); translated = true; }
-        if (m_Text != null) m_Text.text = index >= 0 && index < Items.Count ? Items[index] : "";
+        string t = index >= 0 && index < Items.Count ? Items[index] : "";
+        if (m_Text != null) m_Text.text = translated ? Localization.Translate(t) : t;
     }
 }
 
@@ -182,7 +182,7 @@ public partial class UIMechaEditor : ManualBehaviour
 
 public enum ECombineKeyAction { OnceClick, LongPress, DoubleClick }
 
-// Raccourci : une touche (KeyCode), et des touches à tenir avec (1 Maj, 2 Ctrl, 4 Alt).
+// Raccourci : une touche (KeyCode) et ses réglages.
 public partial struct CombineKey
 {
     public int keyCode;
@@ -196,16 +196,9 @@ public partial struct CombineKey
     }
 
     public bool IsNull() { return keyCode == 0 && !noneKey; }
-    private bool Tenues()
-    {
-        return ((modifier & 1) == 0 || Input.GetKey((KeyCode)304)) && ((modifier & 2) == 0 || Input.GetKey((KeyCode)306)) && ((modifier & 4) == 0 || Input.GetKey((KeyCode)308));
-    }
-    public bool GetKey() { return !IsNull() && Input.GetKey((KeyCode)keyCode) && Tenues(); }
-    public bool GetKeyDown() { return !IsNull() && Input.GetKeyDown((KeyCode)keyCode) && Tenues(); }
-    public override string ToString()
-    {
-        return ((modifier & 1) != 0 ? "Shift + " : "") + ((modifier & 2) != 0 ? "Ctrl + " : "") + ((modifier & 4) != 0 ? "Alt + " : "") + ((KeyCode)keyCode).ToString();
-    }
+    public bool GetKey() { return !IsNull() && Input.GetKey((KeyCode)keyCode); }
+    public bool GetKeyDown() { return !IsNull() && Input.GetKeyDown((KeyCode)keyCode); }
+    public override string ToString() { return ((KeyCode)keyCode).ToString(); }
 }
 
 public partial struct BuiltinKey

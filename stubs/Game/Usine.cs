@@ -69,10 +69,12 @@ public partial class PlanetFactory
     public PlanetTransport transport = new PlanetTransport();
     public FactoryStorage factoryStorage = new FactoryStorage();
     public DefenseSystem defenseSystem = new DefenseSystem();
-    public EnemyDFGroundSystem enemySystem = new EnemyDFGroundSystem();
+    public EnemyDFGroundSystem enemySystem;
     public CombatGroundSystem combatGroundSystem = new CombatGroundSystem();
     public readonly Dictionary<int, string> extraInfos = new Dictionary<int, string>();
     public readonly Dictionary<long, int[]> liens = new Dictionary<long, int[]>();   // (objet, fente) -> autre objet, sa fente, sortie
+
+    public PlanetFactory() { enemySystem = new EnemyDFGroundSystem { factory = this }; }
 
     public int entityCount
     {
@@ -365,7 +367,7 @@ public partial class PlanetTransport
     internal int Ajouter(int entityId, PrefabDesc d)
     {
         int id = Pools.Place(ref stationPool, ref stationCursor);
-        stationPool[id] = new StationComponent { id = id, entityId = entityId, isVeinCollector = d.isVeinCollector, isStellar = d.stationMaxItemKinds > 4, storage = new StationStore[d.stationMaxItemKinds] };
+        stationPool[id] = new StationComponent { id = id, entityId = entityId, isVeinCollector = d.isVeinCollector, isStellar = d.isStellarStation, storage = new StationStore[d.stationMaxItemKinds] };
         return id;
     }
 

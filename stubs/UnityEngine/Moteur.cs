@@ -5,12 +5,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum KeyCode { None = 0, Escape = 27, Space = 32, Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6 }
+    public enum KeyCode { None = 0, Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6 }
 
     public static class Time
     {
         public static float realtimeSinceStartup;
-        public static float deltaTime;
         public static int frameCount;
     }
 

@@ -27,16 +27,13 @@ namespace UnityEngine.UI
         public Sprite sprite;
     }
 
-    public class Selectable : MonoBehaviour
-    {
-        public bool interactable = true;
-    }
+    public class Selectable : MonoBehaviour { }
 
     public class Button : Selectable
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick = new ButtonClickedEvent();
-        public void Press() { if (interactable) onClick.Invoke(); }
+        public void Press() { onClick.Invoke(); }
     }
 
     public class Toggle : Selectable
