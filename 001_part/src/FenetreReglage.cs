@@ -141,7 +141,9 @@ class FenetreReglage : Form
         // Show and DoEvents let the form lay out and paint before the whole window, border
         // included, is drawn into a bitmap of Width by Height.
         Show(); Application.DoEvents();
-        using (Bitmap b = new Bitmap(Width, Height)) { DrawToBitmap(b, new Rectangle(0, 0, Width, Height)); b.Save(fichier); }
+        // Mono's Form.DrawToBitmap paints only the form's own surface, so each control is drawn
+        // over it at its place.
+        using (Bitmap b = new Bitmap(Width, Height)) { DrawToBitmap(b, new Rectangle(0, 0, Width, Height)); foreach (Control c in Controls) c.DrawToBitmap(b, c.Bounds); b.Save(fichier); }
     }
 
     // Messages depuis le thread du micro.
