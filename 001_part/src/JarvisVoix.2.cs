@@ -254,6 +254,14 @@ static class JarvisVoix
         if (mode == "--test") return Test();
         if (mode == "--manuel") { Manuel.Ecrire(); return 0; }
         if (mode == "--rejouer") return Rejouer();
+        // Écouter du launcher : TEXTE dit avec VOIX, effet radio sur demande, puis fin.
+        if (mode == "--ecouter")
+        {
+            Reglages.Voix = args[1];
+            Reglages.Radio = args.Length > 3 && args[3] == "radio";
+            Parleur.DireEtAttendre(args[2]);
+            return 0;
+        }
         if (mode == "--image")
         {
             using (var f = new FenetreReglage())
@@ -494,9 +502,10 @@ static class JarvisVoix
     }
 
     /// <summary>
-    /// Listens on loopback UDP port 8771 for ASCII orders. Beeps, volume and casque are handled on
-    /// this thread; every other order is posted to the UI thread. A receive error skips one
-    /// datagram; any other failure, such as binding the port, ends the thread after logging.
+    /// Listens on loopback UDP port 8771 for ASCII orders. Beeps, volume, casque, muet and
+    /// parlerarret are handled on this thread; every other order is posted to the UI thread. A
+    /// receive error skips one datagram; any other failure, such as binding the port, ends the
+    /// thread after logging.
     /// </summary>
     static void LireTouches(object menuPause)
     {
@@ -512,7 +521,8 @@ static class JarvisVoix
                     catch (SocketException) { continue; }
 
                     // Short beep for "bip", long beep for "coupe"; "volume N" previews a volume,
-                    // and "casque 1" or "casque 0" sets and saves the headset flag.
+                    // and "casque 1" or "casque 0" sets and saves the headset flag, as "muet" and
+                    // "parlerarret" do for theirs.
                     if (ordre == "bip") Bip(900, 80, 1);
                     else if (ordre == "coupe")
                     {
@@ -523,6 +533,16 @@ static class JarvisVoix
                     else if (ordre == "casque 1" || ordre == "casque 0")
                     {
                         Reglages.Casque = ordre.EndsWith("1");
+                        Reglages.Sauver();
+                    }
+                    else if (ordre == "muet 1" || ordre == "muet 0")
+                    {
+                        Reglages.ArretMuet = ordre.EndsWith("1");
+                        Reglages.Sauver();
+                    }
+                    else if (ordre == "parlerarret 1" || ordre == "parlerarret 0")
+                    {
+                        Reglages.ParlerArret = ordre.EndsWith("1");
                         Reglages.Sauver();
                     }
                     else principal.Post(_ => Touche(ordre, (ToolStripMenuItem)menuPause), null);
@@ -1553,14 +1573,14 @@ static class JarvisVoix
         if (int.Parse(champs[1]) < 100 ||
             new[] { "150", "155", "156", "169", "172", "170", "180", "181" }.Contains(champs[1]))
             return texte.Replace("{nom}", champs[3] == "" ? T("annonce_minerai") : champs[3]);
-        // Other codes take "key=value" pairs: keys starting arrets, vaisseaux or nombre are
-        // inserted raw, the rest are read as seconds; "t=125" fills {t} with DureeDite(125).
+        // Other codes take "key=value" pairs: keys starting arrets, vaisseaux, nombre or distance
+        // are inserted raw, the rest are read as seconds; "t=125" fills {t} with DureeDite(125).
         foreach (var valeur in champs[3].Split(','))
         {
             int egal = valeur.IndexOf('=');
             if (egal > 0)
                 texte = texte.Replace("{" + valeur.Substring(0, egal) + "}",
-                    valeur.StartsWith("arrets") || valeur.StartsWith("vaisseaux") || valeur.StartsWith("nombre")
+                    valeur.StartsWith("arrets") || valeur.StartsWith("vaisseaux") || valeur.StartsWith("nombre") || valeur.StartsWith("distance")
                         ? valeur.Substring(egal + 1)
                         : DureeDite(double.Parse(valeur.Substring(egal + 1), CultureInfo.InvariantCulture)));
         }

@@ -290,9 +290,8 @@ namespace System.Speech.Recognition
 
         static void Lire()
         {
-            var entree = new StreamReader(Console.OpenStandardInput(), Encoding.UTF8);
             string ligne;
-            while ((ligne = entree.ReadLine()) != null)
+            while ((ligne = Console.In.ReadLine()) != null)
             {
                 SpeechRecognitionEngine[] l;
                 lock (branches) l = branches.ToArray();
