@@ -103,6 +103,10 @@ static class Style
             // Captures the whole window, border and title bar included, because Width and Height
             // are the outer size.
             f.DrawToBitmap(image, new Rectangle(0, 0, f.Width, f.Height));
+            // Mono ne dessine que la fenêtre elle-même : on ajoute ses contrôles, à leur place.
+            int bord = (f.Width - f.ClientSize.Width) / 2, haut = f.Height - f.ClientSize.Height - bord;
+            if (Type.GetType("Mono.Runtime") != null)
+                foreach (Control c in f.Controls) c.DrawToBitmap(image, new Rectangle(c.Left + bord, c.Top + haut, c.Width, c.Height));
             image.Save(fichier);
         }
     }
