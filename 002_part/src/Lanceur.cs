@@ -122,9 +122,9 @@ internal static class Lanceur {
         // not a string.
         string d = Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) as string;
         if (d == null) return null;
-        // The path is stored with forward slashes, which become backslashes here. The folder only
-        // counts if steam.exe is in it.
-        d = d.Replace('/', '\\');
+        // The path is stored with forward slashes, which become the system's separator here
+        // (backslashes on Windows). The folder only counts if steam.exe is in it.
+        d = d.Replace('/', Path.DirectorySeparatorChar);
         return File.Exists(Path.Combine(d, "steam.exe")) ? d : null;
     }
 

@@ -31,7 +31,7 @@ static class Steam {
             string jeu = Path.Combine(b, "steamapps", "common", dir.Groups[1].Value);
             string exe = Directory.Exists(jeu) ? Directory.GetFiles(jeu, "*.exe").OrderBy(x => x).FirstOrDefault() : null;
             if (!dir.Success || exe == null) continue;
-            string suite = string.Join(" ", args.Skip(i + 2).Select(a => a.Contains(" ") ? "\"" + a + "\"" : a));
+            string suite = string.Join(" ", args.Skip(i + 2).Select(a => "\"" + a + "\""));
             string lien = exe.Substring(0, exe.Length - 4);
             var psi = File.Exists(lien)
                 ? new ProcessStartInfo(lien, "\"" + Path.GetFileName(exe) + "\" " + suite)

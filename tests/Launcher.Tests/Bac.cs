@@ -1,6 +1,7 @@
 // Un ordinateur de joueur jetable : dossier ApplicationData (XDG_CONFIG_HOME), registre de Mono,
 // dossier des données, Steam et ses bibliothèques, profils R2modman.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -37,7 +38,7 @@ public abstract class Bac : IDisposable
     protected static string Ecrire(string chemin, string texte)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(chemin));
-        File.WriteAllText(chemin, texte, Encoding.UTF8);
+        File.WriteAllText(chemin, texte);
         return chemin;
     }
 
@@ -65,7 +66,9 @@ public abstract class Bac : IDisposable
         Ecrire(Path.Combine(steam, "steamapps", "libraryfolders.vdf"), "\"libraryfolders\" { \"0\" { \"path\" \"" + steam + "\" } \"1\" { \"path\"\t\t\"" + lib + "\" } }");
         Ecrire(Path.Combine(lib, "steamapps", "appmanifest_1366540.acf"), "\"AppState\" { \"appid\" \"1366540\" " + (installdir ? "\"installdir\"  \"DSP\"" : "") + " }");
         string jeu = Path.Combine(lib, "steamapps", "common", installdir ? "DSP" : "Dyson Sphere Program");
-        File.Copy(Path.Combine(Lanceur.Ici, "steam.exe"), Ecrire(Path.Combine(jeu, "DSPGAME.exe"), ""), true);
+        Ecrire(Path.Combine(jeu, "DSPGAME.exe"), "");
+        // Le lien « DSPGAME » que steam.exe lance : ici, il note ses arguments dans lance.txt.
+        Process.Start("chmod", "+x \"" + Ecrire(Path.Combine(jeu, "DSPGAME"), "#!/bin/sh\nprintf %s \"$*\" > lance.txt\n") + "\"").WaitForExit();
         return jeu;
     }
 

@@ -37,6 +37,9 @@ public class Travaux : Bac
         Assert.Equal("proxy", File.ReadAllText(Path.Combine(jeu, "winhttp.dll")));
         Assert.Equal("jeu", File.ReadAllText(Path.Combine(jeu, "doorstop_config.ini")));
         Assert.True(File.Exists(Path.Combine(Lanceur.Donnees, "Lancé par le launcher.txt")));
+        string lance = Path.Combine(jeu, "lance.txt");
+        for (int i = 0; i < 100 && !File.Exists(lance); i++) System.Threading.Thread.Sleep(100);
+        Assert.Equal("DSPGAME.exe --doorstop-enable true --doorstop-target " + profil + "/BepInEx/core/BepInEx.Preloader.dll", File.ReadAllText(lance).Replace('\\', '/'));
     }
 
     [Fact]
