@@ -63,9 +63,9 @@ internal class FenetreAide : Form {
 
         var modman = Style.Bouton(this, Style.E("aide_r2modman"), 25, 640, 300, 50, Style.Gris);
         modman.Click += (s, x) =>
-            Process.Start("https://thunderstore.io/c/dyson-sphere-program/p/ebkr/r2modman/");
+            Lanceur.Ouvrir("https://thunderstore.io/c/dyson-sphere-program/p/ebkr/r2modman/");
         var versions = Style.Bouton(this, Style.E("aide_versions"), 340, 640, 300, 50, Style.Gris);
-        versions.Click += (s, x) => Process.Start(Installation.PageVersions);
+        versions.Click += (s, x) => Lanceur.Ouvrir(Installation.PageVersions);
         var ok = Style.Bouton(this, Style.E("ok"), 715, 640, 160, 50, Style.Bleu);
         ok.Click += (s, x) => Close();
         Shown += (s, x) => {

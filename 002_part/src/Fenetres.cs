@@ -271,7 +271,7 @@ internal class FenetreCortex : Form
     {
         // Empty PATH entries are removed before two common per-user install folders are appended,
         // which are searched last.
-        string[] dossiers = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(';');
+        string[] dossiers = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator);
         var ou = dossiers.Where(delegate (string d) { return d.Trim() != ""; }).ToList();
         // PATH ne contient pas toujours tout : on ajoute les endroits habituels.
         ou.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "bin"));
@@ -342,7 +342,7 @@ internal class FenetreCortex : Form
         IA ia = Choisie;
         // When the command is not found, the assistant's page is opened with the default handler
         // instead of launching anything.
-        if (Trouver(ia.Commande) == null) { Process.Start(ia.Page); return; }
+        if (Trouver(ia.Commande) == null) { Lanceur.Ouvrir(ia.Page); return; }
         string dossier = DossierIA();
         // The launch is refused unless this instruction file is already in the folder.
         if (!File.Exists(Path.Combine(dossier, "CLAUDE.md")))

@@ -89,6 +89,12 @@ internal static class Lanceur {
         Environment.Exit(0);
     }
 
+    // Une page web dans le navigateur : Mono n'ouvre pas d'adresse par le shell, xdg-open le fait.
+    public static void Ouvrir(string adresse) {
+        if (Type.GetType("Mono.Runtime") != null) Process.Start("xdg-open", "\"" + adresse + "\"");
+        else Process.Start(adresse);
+    }
+
     public static void Ecouter(string voix, string texte, bool radio) {
         string dossier = DossierVoix();
         if (dossier == null) { MessageBox.Show(Style.E("voix_absente"), Style.E("titre")); return; }

@@ -13,7 +13,7 @@ public abstract class Bac : IDisposable
 {
     static readonly string Racine = Path.Combine(Path.GetTempPath(), "launcher-tests-" + Guid.NewGuid().ToString("N"));
     protected static readonly string Monde = Path.Combine(Racine, "monde");
-    readonly string avant = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    readonly string avant = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), chemin = Environment.GetEnvironmentVariable("PATH");
 
     static Bac()
     {
@@ -33,7 +33,20 @@ public abstract class Bac : IDisposable
         Textes.Choisir("fr");
     }
 
-    public void Dispose() { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", avant); }
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", avant);
+        Environment.SetEnvironmentVariable("PATH", chemin);
+    }
+
+    // Un programme (script shell) dans un dossier placé en tête du PATH.
+    protected static string Programme(string nom, string corps)
+    {
+        string f = Ecrire(Path.Combine(Monde, "bin", nom), "#!/bin/sh\n" + corps + "\n");
+        Process.Start("chmod", "+x \"" + f + "\"").WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(f) + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        return f;
+    }
 
     protected static string Ecrire(string chemin, string texte)
     {
@@ -68,7 +81,7 @@ public abstract class Bac : IDisposable
         string jeu = Path.Combine(lib, "steamapps", "common", installdir ? "DSP" : "Dyson Sphere Program");
         Ecrire(Path.Combine(jeu, "DSPGAME.exe"), "");
         // Le lien « DSPGAME » que steam.exe lance : ici, il note ses arguments dans lance.txt.
-        Process.Start("chmod", "+x \"" + Ecrire(Path.Combine(jeu, "DSPGAME"), "#!/bin/sh\nprintf %s \"$*\" > lance.txt\n") + "\"").WaitForExit();
+        File.Move(Programme("DSPGAME", "printf %s \"$*\" > lance.txt"), Path.Combine(jeu, "DSPGAME"));
         return jeu;
     }
 

@@ -80,6 +80,11 @@ public class Travaux : Bac
             f.Controls.OfType<Button>().First(b => b.Text == "Cortex").PerformClick();
             f.Controls.OfType<ComboBox>().Single().SelectedIndex = Textes.Guides.FindIndex(l => l.Code == "en");
             Assert.StartsWith("Cortex is a mentor", texte.Text);
+            string ouvert = Path.Combine(Monde, "ouvert.txt");
+            Programme("xdg-open", "printf %s \"$*\" > \"" + ouvert + "\"");
+            f.Controls.OfType<Button>().First(b => b.Text == Style.E("aide_versions")).PerformClick();
+            for (int i = 0; i < 50 && !File.Exists(ouvert); i++) System.Threading.Thread.Sleep(100);
+            Assert.Equal(Installation.PageVersions, File.ReadAllText(ouvert));
         }
     }
 
@@ -105,7 +110,7 @@ public class Travaux : Bac
     public void Cortex_montre_l_etat_copie_la_phrase_et_retient_l_IA()
     {
         Profil("Jarvis", "1.3.0", "1.1.0");
-        Ecrire(Path.Combine(Monde, "config", "npm", "codex.cmd"), "");
+        Programme("codex.cmd", "");
         using (var f = new FenetreCortex())
         {
             f.Show();
