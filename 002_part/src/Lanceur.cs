@@ -89,6 +89,12 @@ internal static class Lanceur {
         Environment.Exit(0);
     }
 
+    // Une page web dans le navigateur : Mono n'ouvre pas d'adresse par le shell, xdg-open le fait.
+    public static void Ouvrir(string adresse) {
+        if (Type.GetType("Mono.Runtime") != null) Process.Start("xdg-open", "\"" + adresse + "\"");
+        else Process.Start(adresse);
+    }
+
     public static void Ecouter(string voix, string texte, bool radio) {
         string dossier = DossierVoix();
         if (dossier == null) { MessageBox.Show(Style.E("voix_absente"), Style.E("titre")); return; }
@@ -122,9 +128,9 @@ internal static class Lanceur {
         // not a string.
         string d = Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) as string;
         if (d == null) return null;
-        // The path is stored with forward slashes, which become backslashes here. The folder only
-        // counts if steam.exe is in it.
-        d = d.Replace('/', '\\');
+        // The path is stored with forward slashes, which become the system's separator here
+        // (backslashes on Windows). The folder only counts if steam.exe is in it.
+        d = d.Replace('/', Path.DirectorySeparatorChar);
         return File.Exists(Path.Combine(d, "steam.exe")) ? d : null;
     }
 
