@@ -221,7 +221,7 @@ namespace JarvisDSP
             List<Graine> graines = Graines();
             // Holds the star indices of systems that contain one of our factories. Only seeds
             // heading there are announced.
-            HashSet<int> nosSystemes = new HashSet<int>(Usines("").Where(UsineAvecSysteme).Select(SystemeDeUsine));
+            HashSet<int> nosSystemes = new HashSet<int>(Usines("").Where(AEntites).Select(IndexEtoile));
             foreach (Graine g in graines)
             {
                 // A seed whose target is not alive yet is aiming at an empty spot, and that spot

@@ -411,9 +411,7 @@ namespace JarvisDSP
             if (quoi == "" || quoi == "recettes")
             {
                 r.Append("[recettes] numéro | nom | type de machine | entrées > sorties | secondes à vitesse 1 | options\n");
-                if (kd == null) kd = pz;
-                if (ke == null) ke = qa;
-                foreach (RecipeProto recette in LDB.recipes.dataArray.OrderBy(kd).ThenBy(ke))
+                foreach (RecipeProto recette in LDB.recipes.dataArray.OrderBy(TypeRecette).ThenBy(RangRecette))
                 {
                     // Null entries in the recipe table are skipped along with non-matching names.
                     if (recette == null || !Contient(recette.name, nom)) continue;
@@ -432,9 +430,7 @@ namespace JarvisDSP
             if (quoi != "recettes")
             {
                 r.Append("[").Append(quoi == "" ? "objets et bâtiments" : quoi).Append("] numéro | nom | lignes de la fiche du jeu | mesures pour les plans\n");
-                if (kf == null) kf = qb;
-                if (kg == null) kg = qc;
-                foreach (ItemProto objet in LDB.items.dataArray.OrderBy(kf).ThenBy(kg))
+                foreach (ItemProto objet in LDB.items.dataArray.OrderBy(Constructible).ThenBy(RangObjet))
                 {
                     // The same null check and name filter as for recipes, plus the building/object
                     // split.

@@ -75,7 +75,7 @@ namespace JarvisDSP
                     k++;
                 }
                 // Every slot was tried or occupied, so the item goes back to the inventory.
-                j.package.AddItem(ent.ID, 1, 0, ref n, false);
+                j.package.AddItem(ent.ID, 1, 0, out n, false);
                 return 0;
             }
         }
@@ -161,7 +161,7 @@ namespace JarvisDSP
                     k++;
                 }
                 // The tank goes back to whichever source it came from.
-                if (a != null) a[1]++; else { j.package.AddItem(Reservoir, 1, 0, ref n, false); }
+                if (a != null) a[1]++; else { j.package.AddItem(Reservoir, 1, 0, out n, false); }
                 return 0;
             }
         }
@@ -229,7 +229,7 @@ namespace JarvisDSP
                 }
                 if (c == null)
                 {
-                    if (a != null) a[1]++; else { j.package.AddItem(m, 1, 0, ref n, false); }
+                    if (a != null) a[1]++; else { j.package.AddItem(m, 1, 0, out n, false); }
                     return null;
                 }
                 Poses++;
