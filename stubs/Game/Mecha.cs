@@ -165,15 +165,6 @@ public partial class StorageComponent
         return pose;
     }
 
-    // La même, l'inc restant ajouté à une variable déjà posée (le paramètre en plus ne sert qu'à distinguer
-    // les deux appels du plug-in, ref et out).
-    public int AddItem(int itemId, int count, int inc, ref int remainInc, bool useBan, bool parRef = true)
-    {
-        int pose = AddItem(itemId, count, inc, out int reste, useBan);
-        remainInc += reste;
-        return pose;
-    }
-
     // Rend ce qui a été pris, et l'inc de ce qui a été pris.
     public int TakeItem(int itemId, int count, out int inc)
     {
