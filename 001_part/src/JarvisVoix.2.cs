@@ -1402,6 +1402,8 @@ static class JarvisVoix
                 int devant = 0;
                 foreach (var li in l.Skip(1).Where(x => x != ""))
                 {
+                    // Phrase d'une extension (code 186) : dite telle quelle, avec la voix de Cortex.
+                    if (li.Split('|')[1] == "186") { var dit = li.Split(new[] { '|' }, 4)[3]; ThreadPool.QueueUserWorkItem(_ => Parleur.DireEtAttendre(dit, true)); continue; }
                     var texte = PhraseAnnonce(li);
                     if (texte == null) continue;
                     var code = li.Split('|')[1];

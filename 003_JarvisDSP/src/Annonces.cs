@@ -31,6 +31,12 @@ namespace JarvisDSP {
 			Historique.Commande("annonce", code.ToString(), (lieu + " " + nom).Trim());
 		}
 
+		// Une phrase d'une extension (JarvisApi.Dire) : la voix la dit avec la voix de Cortex.
+		public const int Cortex = 186;
+		public static void DireCortex(string texte) {
+			Ajouter(Cortex, "", texte.Replace('|', '/').Replace('\n', ' '));
+		}
+
 		// entrées dont le numéro est strictement supérieur au curseur « depuis » ;
 		// curseur absent ou illisible : on part de la dernière annonce
 		public static string Depuis(Dictionary<string, string> a) {

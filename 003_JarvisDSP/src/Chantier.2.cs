@@ -854,7 +854,7 @@ namespace JarvisDSP
                 if (v != null && v.Length > 0 && v[0] > 0 && v[0] < f.veinCursor)
                 {
                     VeinData filon = f.veinPool[v[0]];
-                    return Exploiter.NomFilon(filon.type) + " " + filon.groupIndex;
+                    return Planete.NomFilon(filon.type) + " " + filon.groupIndex;
                 }
             }
             return NomObjet(e.protoId);

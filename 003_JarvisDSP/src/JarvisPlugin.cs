@@ -651,14 +651,33 @@ namespace JarvisDSP {
         }
 
         /// <summary>
-        /// Registers the two write routes with their help text. Both handlers are static methods on
-        /// Exploiter.
+        /// Registers the routes of the plug-in's own extensions with their help text: the two write
+        /// routes of Exploiter, then the ghosts of Chantier, the mecha, the interface tree, the
+        /// dismantling and the technical sheet.
         /// </summary>
         private static void RoutesDuChantier() {
             JarvisApi.AjouterRoute("exploiter", Exploiter.Faire,
                 "/exploiter : exploite la planète où est Icarus, en fantômes (géothermie, fondations=1 pour faire ressortir les filons, grandes foreuses, stations, courant). Seulement sur ordre du joueur ; voix=1 = version parlée avec ses « oui »");
             JarvisApi.AjouterRoute("betonner", a => Exploiter.Betonner(a, false),
                 "/betonner : bétonne toute la planète où l'on est, de la couleur choisie dans l'outil de fondations du mécha (une autre couleur repeint tout, sans coût), avec les fondations du mécha et du sable ; dit le coût puis attend le « oui » ; fin=1 arrête. ÉCRIT dans la partie : seulement sur ordre du joueur");
+            JarvisApi.AjouterRoute("fantome", Chantier.Poser,
+                "/fantome?objet=&lat=&lon=&angle= (foreuse : &gisement=n&rang=1) : pose le fantôme d'un bâtiment là où est Icarus ; drones retenus jusqu'au « oui » du joueur");
+            JarvisApi.AjouterRoute("fantomes", Chantier.Fantomes,
+                "/fantomes : les fantômes du chantier ; valider=1 (&immediat=1) au « oui », annuler=1 au « non » ; tous=1 : tous ceux de la planète");
+            JarvisApi.AjouterRoute("foreuse", Chantier.Foreuse,
+                "/foreuse?gisement=n&objet= : où poser une foreuse pour prendre le plus de filons du gisement");
+            JarvisApi.AjouterRoute("mecha", MechaCortex.Lire,
+                "/mecha : état du mécha, os, emplacements, matériaux ; guide=1, ouvrir=1, charger=, etapes=, creer=, peindre= (l'IA n'applique jamais)");
+            JarvisApi.AjouterRoute("ui", a => {
+                int profondeur;
+                if (!int.TryParse(Chantier.Arg(a, "profondeur"), out profondeur)) profondeur = 2;
+                return Rapport.ArbreUI(Chantier.Arg(a, "chemin"), profondeur, Chantier.Arg(a, "type"),
+                    Chantier.Arg(a, "fenetres") == "1", Chantier.Arg(a, "actifs") != "0", Chantier.Arg(a, "textes") == "1");
+            }, "/ui : l'arbre de l'interface (fenêtre d'options) ; chemin=, profondeur=2, type=, fenetres=1, actifs=0 (aussi les éléments cachés), textes=1");
+            JarvisApi.AjouterRoute("raser", a => Chantier.Arg(a, "bilan") == "1" ? Rapport.RaserBilan() : Rapport.Raser(Chantier.Arg(a, "evacuer") == "1"),
+                "/raser : démonte la colonie de la planète où l'on est, après deux « oui » (evacuer=1 : puis évacue ses ressources) ; bilan=1 : le dernier démontage et ce qui reste au sol. ÉCRIT dans la partie");
+            JarvisApi.AjouterRoute("fiche", a => Rapport.Fiche(Chantier.Arg(a, "quoi"), Chantier.Arg(a, "nom")),
+                "/fiche?quoi=recettes|objets|batiments&nom= : la fiche technique du jeu (aussi hors partie)");
         }
 
         /// <summary>

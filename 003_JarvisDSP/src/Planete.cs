@@ -21,7 +21,7 @@ namespace JarvisDSP
     static class Planete
     {
         // Ruine "base 100% raséee" du jeu : le trou rond laissé au sol
-        const int ModeleTrouDeBase = 406;
+        internal const int ModeleTrouDeBase = 406;
 
         /// <summary>
         /// Short wrappers so that every number and item name in the report goes through the same
@@ -321,7 +321,7 @@ namespace JarvisDSP
             return contient;
         }
 
-        static string NomFilon(EVeinType t)
+        internal static string NomFilon(EVeinType t)
         {
             var vp = LDB.veins.Select((int)t);
             // Falls back to the enum name when there is no vein proto or it has no mining item.
