@@ -1,0 +1,201 @@
+// Stand-in for the game's executable (the host program, not rebuilt): what DSPGAME.exe does around its plug-ins.
+// Started as "./DSPGAME DSPGAME.exe --doorstop-enable true --doorstop-target <profil>/BepInEx/core/BepInEx.Preloader.dll"
+// it does the loader's part and no more: the libraries of <profil>/BepInEx/core and plugins are found by name, each
+// BaseUnityPlugin of the DLLs under plugins/ is created on its GameObject and its Awake called. Then it shows its main
+// menu and runs 60 frames a second: Time advances, the game ticks and the world moves on (Monde.Avancer), the open
+// windows update, and each plug-in's Update runs. « Continuer » or DSPGame.StartGame starts a game with the world of
+// Monde. The player's hands are lines on standard input: continuer, nouvelle [NOM], options, clic CHEMIN,
+// valeur CHEMIN N, touche CODE, tenir CODE, lacher CODE, sauver [NOM], menu, quitter.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using UnityEngine.UI;
+
+public static partial class Hote
+{
+    public const string Processus = "DSPGAME.exe";
+    public static readonly List<BaseUnityPlugin> greffons = new List<BaseUnityPlugin>();
+    private static readonly Queue<string> ordres = new Queue<string>();
+    private static readonly Stopwatch horloge = Stopwatch.StartNew();
+    private static readonly HashSet<KeyCode> lachees = new HashSet<KeyCode>();
+    private static volatile bool fin;
+
+    public static int Main(string[] args)
+    {
+        int i = Array.IndexOf(args, "--doorstop-target"), e = Array.IndexOf(args, "--doorstop-enable");
+        bool chargeur = i >= 0 && i + 1 < args.Length && !(e >= 0 && e + 1 < args.Length && args[e + 1] == "false");
+        Demarrer(chargeur ? args[i + 1] : null);
+        new Thread(() => { string l; while ((l = Console.ReadLine()) != null) lock (ordres) ordres.Enqueue(l.Trim()); }) { IsBackground = true }.Start();
+        while (!fin)
+        {
+            long debut = horloge.ElapsedMilliseconds;
+            Image();
+            Thread.Sleep((int)Math.Max(1, 16 - (horloge.ElapsedMilliseconds - debut)));
+        }
+        Arreter();
+        return 0;
+    }
+
+    // Le jeu s'ouvre : ses tables, ses touches, sa scène d'interface, les plug-ins (cible du chargeur), le menu principal.
+    public static void Demarrer(string cible)
+    {
+        if (UIRoot.instance != null) { if (cible != null) Charger(cible); return; }
+        Monde.Tables();
+        DSPGame.key.builtinKeys = new[] {
+            new BuiltinKey("Avancer", 1, 'w', 0, ECombineKeyAction.OnceClick, false, true, 1), new BuiltinKey("Reculer", 2, 's', 0, ECombineKeyAction.OnceClick, false, true, 1),
+            new BuiltinKey("Construire", 10, 'b', 0, ECombineKeyAction.OnceClick, false, true, 2), new BuiltinKey("Carte stellaire", 20, 'v', 0, ECombineKeyAction.OnceClick, false, true, 2) };
+        DSPGame.Charger = Lancer;
+        GameMain.instance = new GameMain { isMenuDemo = true };
+        GameMain.isRunning = true;
+        Interface.Construire();
+        if (cible != null) Charger(cible);
+        DSPGame.InitBuiltinKeyStringTokens();
+        UIRoot.instance.uiMainMenu.Montrer();
+        Console.WriteLine("[Jeu] menu principal");
+    }
+
+    // La part du chargeur : la racine BepInEx du profil d'après la cible (<profil>/BepInEx/core/...), puis chaque
+    // plug-in de plugins/ (sous-dossiers compris) créé une fois et réveillé.
+    public static void Charger(string cible)
+    {
+        string core = Path.GetDirectoryName(Path.GetFullPath(cible.Replace('\\', Path.DirectorySeparatorChar)));
+        Paths.BepInExRootPath = Path.GetDirectoryName(core);
+        if (!Directory.Exists(Paths.PluginPath)) return;
+        AppDomain.CurrentDomain.AssemblyResolve += (s, a) =>
+        {
+            string nom = new AssemblyName(a.Name).Name + ".dll";
+            string f = new[] { core, Paths.PluginPath }.SelectMany(d => Directory.GetFiles(d, nom, SearchOption.AllDirectories)).FirstOrDefault();
+            return f == null ? null : Assembly.LoadFrom(f);
+        };
+        foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
+        {
+            Type[] types;
+            try { types = Assembly.LoadFrom(dll).GetTypes(); }
+            catch (Exception x) { Console.WriteLine("[Jeu] " + Path.GetFileName(dll) + " ignoré : " + x.Message); continue; }
+            foreach (Type t in types.Where(x => typeof(BaseUnityPlugin).IsAssignableFrom(x) && !x.IsAbstract))
+            {
+                var m = (BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin));
+                var p = (BepInProcess[])Attribute.GetCustomAttributes(t, typeof(BepInProcess));
+                if (m == null || Chainloader.PluginInfos.ContainsKey(m.GUID)
+                    || (p.Length > 0 && !p.Any(x => string.Equals(x.ProcessName, Processus, StringComparison.OrdinalIgnoreCase)))) continue;
+                var g = (BaseUnityPlugin)new GameObject(m.Name).AddComponent(t);
+                greffons.Add(g);
+                Appeler(g, "Awake");
+                Console.WriteLine("[Jeu] plug-in chargé : " + m.Name + " " + m.Version);
+            }
+        }
+    }
+
+    // Les méthodes de cycle de vie (privées chez le plug-in) ; une exception est notée, le jeu continue.
+    private static void Appeler(MonoBehaviour b, string methode)
+    {
+        MethodInfo mi = b.GetType().GetMethod(methode, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        try { mi?.Invoke(b, null); }
+        catch (TargetInvocationException x) { Console.WriteLine("[Jeu] " + b.name + "." + methode + " : " + x.InnerException); }
+    }
+
+    public static bool EnPartie { get { return GameMain.data != null && !GameMain.instance.isMenuDemo; } }
+
+    // Une image : les ordres du joueur, le temps, la partie, les fenêtres, puis l'Update de chaque plug-in.
+    public static void Image()
+    {
+        foreach (KeyCode k in lachees) Input.tenues.Remove(k);
+        lachees.Clear();
+        Input.enfoncees.Clear();
+        List<string> l;
+        lock (ordres) { l = ordres.ToList(); ordres.Clear(); }
+        foreach (string o in l)
+            try { Executer(o); }
+            catch (Exception x) { Console.WriteLine("[Jeu] " + o + " : " + x.Message); }
+        Time.realtimeSinceStartup = (float)horloge.Elapsed.TotalSeconds;
+        Time.frameCount++;
+        if (EnPartie)
+        {
+            GameMain.gameTick++;
+            Monde.Avancer(GameMain.data, GameMain.gameTick);
+            GameMain.data.warningSystem.DrawFocusDetail();
+            Interface.Alertes(GameMain.data.warningSystem);
+        }
+        UIRoot.instance.optionWindow._Update();
+        foreach (BaseUnityPlugin p in greffons.ToList()) if (p.enabled) Appeler(p, "Update");
+    }
+
+    public static void Ordre(string o) { lock (ordres) ordres.Enqueue(o); }
+
+    private static void Executer(string o)
+    {
+        string[] m = o.Split(new[] { ' ' }, 2);
+        string a = m.Length > 1 ? m[1].Trim() : "";
+        Transform t = a == "" ? null : UIRoot.instance.transform.Find(a.Split(' ')[0]);
+        switch (m[0])
+        {
+            case "continuer": UIRoot.instance.uiMainMenu.continueButton.Clic(); break;
+            case "nouvelle": DSPGame.StartGame(a == "" ? "Nouvelle partie" : a); break;
+            case "options": Interface.Options(); break;
+            case "clic":
+                if (t == null) throw new ArgumentException("introuvable");
+                if (t.GetComponent<UIButton>() != null) t.GetComponent<UIButton>().Clic();
+                else if (t.GetComponent<Button>() != null) t.GetComponent<Button>().Press();
+                else t.GetComponentInChildren<Toggle>(true).isOn = !t.GetComponentInChildren<Toggle>(true).isOn;
+                break;
+            case "valeur":
+                float v = float.Parse(a.Split(' ')[1], System.Globalization.CultureInfo.InvariantCulture);
+                if (t.GetComponentInChildren<UIComboBox>(true) != null) t.GetComponentInChildren<UIComboBox>(true).itemIndex = (int)v;
+                else t.GetComponentInChildren<Slider>(true).value = v;
+                break;
+            case "touche": case "tenir":
+                KeyCode k = (KeyCode)int.Parse(a);
+                Input.enfoncees.Add(k); Input.tenues.Add(k);
+                if (m[0] == "touche") lachees.Add(k);
+                break;
+            case "lacher": lachees.Add((KeyCode)int.Parse(a)); break;
+            case "sauver": GameSave.SaveCurrentGame(a == "" ? GameMain.gameName : a); break;
+            case "menu": Menu(); break;
+            case "quitter": Quitter(); break;
+            default: Console.WriteLine("[Jeu] ordre inconnu : " + o); break;
+        }
+    }
+
+    // Le chargement d'une sauvegarde (ou d'une partie neuve) : le monde, le temps de jeu enregistré, plus de menu.
+    private static void Lancer(string nom)
+    {
+        GameDesc desc = GameSave.LoadGameDesc(nom) ?? new GameDesc { galaxySeed = 18437, starCount = 4 };
+        string[] lignes = GameSave.SaveExist(nom) ? File.ReadAllLines(GameSave.Chemin(nom)) : new string[0];
+        GameMain.gameTick = lignes.Length > 1 && long.TryParse(lignes[1], out long t) ? t : Monde.Depart;
+        GameMain.gameName = nom;
+        Monde.Creer(desc);
+        GameMain.instance.isMenuDemo = false;
+        UIRoot.instance.uiMainMenu._Close();
+        Interface.fenetreAlertes._Open();
+        Console.WriteLine("[Jeu] partie « " + nom + " » chargée");
+    }
+
+    // Retour au menu principal : la partie quittée est sauvée sous « LastExit ».
+    public static void Menu()
+    {
+        if (!EnPartie) return;
+        GameSave.SaveAsLastExit();
+        GameMain.data = null;
+        GameMain.instance.isMenuDemo = true;
+        Interface.fenetreAlertes._Close();
+        UIRoot.instance.uiMainMenu.Montrer();
+        Console.WriteLine("[Jeu] menu principal");
+    }
+
+    public static void Quitter() { fin = true; }
+
+    // Fermeture : la partie en cours sauvée, puis OnDestroy de chaque plug-in.
+    public static void Arreter()
+    {
+        if (EnPartie) GameSave.SaveAsLastExit();
+        foreach (BaseUnityPlugin p in greffons) Appeler(p, "OnDestroy");
+        Console.WriteLine("[Jeu] fin");
+    }
+}
