@@ -133,7 +133,8 @@ public static partial class Hote
     {
         string[] m = o.Split(new[] { ' ' }, 2);
         string a = m.Length > 1 ? m[1].Trim() : "";
-        Transform t = a == "" ? null : UIRoot.instance.transform.Find(a.Split(' ')[0]);
+        string chemin = m[0] == "valeur" && a.Contains(" ") ? a.Substring(0, a.LastIndexOf(' ')) : a;
+        Transform t = chemin == "" ? null : UIRoot.instance.transform.Find(chemin);
         switch (m[0])
         {
             case "continuer": UIRoot.instance.uiMainMenu.continueButton.Clic(); break;
@@ -146,7 +147,7 @@ public static partial class Hote
                 else t.GetComponentInChildren<Toggle>(true).isOn = !t.GetComponentInChildren<Toggle>(true).isOn;
                 break;
             case "valeur":
-                float v = float.Parse(a.Split(' ')[1], System.Globalization.CultureInfo.InvariantCulture);
+                float v = float.Parse(a.Substring(chemin.Length), System.Globalization.CultureInfo.InvariantCulture);
                 if (t.GetComponentInChildren<UIComboBox>(true) != null) t.GetComponentInChildren<UIComboBox>(true).itemIndex = (int)v;
                 else t.GetComponentInChildren<Slider>(true).value = v;
                 break;
