@@ -22,6 +22,7 @@ internal static class Jeu
     {
         if (Dossier != null) return;
         Dossier = Path.Combine(Path.GetTempPath(), "jarvis-jeu-" + System.Diagnostics.Process.GetCurrentProcess().Id);
+        if (Directory.Exists(Dossier)) Directory.Delete(Dossier, true);
         Profil(Dossier);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dossier, "config"));
         GameConfig.gameDocumentFolder = Path.Combine(Dossier, "Jeu");
