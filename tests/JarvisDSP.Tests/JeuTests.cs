@@ -16,14 +16,14 @@ using Xunit;
 // Demander : le fil du test est celui du jeu.
 internal static class Jeu
 {
-    internal static string Dossier;
+    internal static string Dossier, Plugins;
 
     internal static void Lancer()
     {
         if (Dossier != null) return;
         Dossier = Path.Combine(Path.GetTempPath(), "jarvis-jeu-" + System.Diagnostics.Process.GetCurrentProcess().Id);
         if (Directory.Exists(Dossier)) Directory.Delete(Dossier, true);
-        Profil(Dossier);
+        Plugins = Profil(Dossier);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dossier, "config"));
         GameConfig.gameDocumentFolder = Path.Combine(Dossier, "Jeu");
         Hote.Demarrer(Path.Combine(Dossier, "BepInEx", "core", "BepInEx.Preloader.dll"));
@@ -85,13 +85,16 @@ public class JeuTests
 
     // P1 : au réveil, le plug-in lit et écrit son fichier de réglages (le port en vient), pose ses crochets, inscrit les
     // routes du chantier, lance la voix posée à côté de lui et ouvre son serveur ; OnDestroy le ferme. Un second jeu,
-    // dans un domaine à part, sur le port 8772.
+    // dans un domaine à part, sur le port 8772 (Mono peut y reprendre la copie du plug-in déjà chargée : le dossier de
+    // la voix est celui du plug-in créé).
     [Fact]
     public void ReveilEtArret()
     {
-        string d = Path.Combine(Jeu.Dossier, "p1"), plugins = Jeu.Profil(d), cfg = Path.Combine(d, "BepInEx", "config", "galmetor.dsp.jarvis.cfg");
+        string d = Path.Combine(Jeu.Dossier, "p1"), cfg = Path.Combine(d, "BepInEx", "config", "galmetor.dsp.jarvis.cfg");
         Directory.CreateDirectory(Path.GetDirectoryName(cfg));
         File.WriteAllText(cfg, "[Serveur]\nPort = 8772\n");
+        Jeu.Profil(d);
+        File.Delete(Path.Combine(Jeu.Plugins, "voix-lancee"));
         AppDomain a = AppDomain.CreateDomain("p1", null, AppDomain.CurrentDomain.SetupInformation);
         try
         {
@@ -104,7 +107,7 @@ public class JeuTests
             Assert.Contains("/exploiter :", (string)a.GetData("extensions"));
             Assert.Superset(new HashSet<string> { "UIMainMenu.OnContinueButtonClick", "WarningSystem.DrawFocusDetail", "UIOptionWindow._OnOpen", "DSPGame.InitBuiltinKeyStringTokens" },
                 new HashSet<string>((string[])a.GetData("crochets")));
-            Assert.True(Jeu.Attendre(() => File.Exists(Path.Combine(plugins, "voix-lancee"))));
+            Assert.True(Jeu.Attendre(() => File.Exists(Path.Combine((string)a.GetData("dossier"), "voix-lancee"))));
             a.DoCallBack(Hote.Arreter);
             Assert.Throws<WebException>(() => Jeu.Demander("/reglage", false, null, 8772));
         }
@@ -119,6 +122,7 @@ public class JeuTests
 
     private static void Noter()
     {
+        AppDomain.CurrentDomain.SetData("dossier", Path.GetDirectoryName(Hote.greffons[0].Info.Location));
         AppDomain.CurrentDomain.SetData("extensions", JarvisApi.AideExtensions());
         AppDomain.CurrentDomain.SetData("crochets", Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToArray());
     }
