@@ -164,7 +164,11 @@ public static partial class Monde
         Heliade(g, joueur, maison);
         Outpost(g, joueur, mine);
         Tyrsa(g, joueur, glace);
-        foreach (PlanetFactory f in g.factories.Take(g.factoryCount)) Statistiques(g, f, desc);
+        foreach (PlanetFactory f in g.factories.Take(g.factoryCount)) { Statistiques(g, f, desc); f.planet.RunScanThread(); }
+        // Les filons des planètes sans usine, qu'un relevé rend connus.
+        Gisements(g.galaxy.PlanetById(202), EVeinType.Titanium, 8, EVeinType.Iron, 10);
+        Gisements(g.galaxy.PlanetById(301), EVeinType.Copper, 6, EVeinType.Silicium, 5);
+        Gisements(g.galaxy.PlanetById(401), EVeinType.Fireice, 4, EVeinType.Coal, 7);
         Joueur(g, joueur, maison);
         Nuee(g);
         g.dysonSpheres[0] = new DysonSphere { starData = g.galaxy.stars[0], isEmpty = false, energyGenCurrentTick = 250000, energyReqCurrentTick = 180000,
@@ -173,6 +177,12 @@ public static partial class Monde
         GameMain.gameScenario.doodadManager.messages.Add(new DoodadData { protoId = 1, cosmicMsgProtoId = 7, uPosition = g.galaxy.stars[3].uPosition + new VectorLF3(3 * AU, 0, 0) });
         g.history.featureKeys.Add(3500000 + 7);
         return g;
+    }
+
+    private static void Gisements(PlanetData p, EVeinType a, int na, EVeinType b, int nb)
+    {
+        p.runtimeVeinGroups = new[] { new VeinGroup { type = a, count = na, amount = na * 80000L, pos = new Vector3(0.6f, 0.8f, 0) },
+                                      new VeinGroup { type = b, count = nb, amount = nb * 80000L, pos = new Vector3(0, -0.6f, 0.8f) } };
     }
 
     // Un bâtiment posé comme le joueur le fait : un fantôme, fini aussitôt, branché au réseau n.
