@@ -29,10 +29,9 @@ public static partial class Monde
         return new RecipeProto { ID = id, name = nom, Type = type, TimeSpend = secondes * 60, Items = entrees, ItemCounts = nbEntrees, Results = sorties, ResultCounts = nbSorties };
     }
 
-    // Les tables du jeu, remplies une fois.
+    // Les tables du jeu, remplies à l'ouverture et à chaque partie.
     public static void Tables()
     {
-        if (LDB.items.dataArray.Length > 0) return;
         LDB.items.Ajouter(
             Objet(1000, "Eau", 50), Objet(1001, "Minerai de fer"), Objet(1002, "Minerai de cuivre"), Objet(1003, "Minerai de silicium"),
             Objet(1004, "Minerai de titane"), Objet(1005, "Pierre"), Objet(1006, "Charbon", 50), Objet(1007, "Pétrole brut", 20),
@@ -202,15 +201,22 @@ public static partial class Monde
         return id;
     }
 
-    // Une machine à recette ; marche = elle tourne (débit compté), sinon elle attend.
-    private static int Machine(PlanetFactory f, Player j, int objet, int recette, bool marche, float lat, float lon, PowerNetwork reseau)
+    // Une machine à recette ; manque = l'ingrédient qui lui fait défaut (0 : elle tourne, son débit compte).
+    private static int Machine(PlanetFactory f, Player j, int objet, int recette, int manque, float lat, float lon, PowerNetwork reseau)
     {
+        bool marche = manque == 0;
         int id = Poser(f, j, objet, lat, lon, reseau);
         RecipeProto r = LDB.recipes.Select(recette);
         Debits d = debits[f];
         double fois = 3600.0 / r.TimeSpend * LDB.items.Select(objet).prefabDesc.assemblerSpeed / 10000.0;   // recettes par minute
         EntityData e = f.entityPool[id];
-        if (e.assemblerId > 0) f.factorySystem.assemblerPool[e.assemblerId].recipeId = recette;
+        if (e.assemblerId > 0)
+        {
+            AssemblerComponent[] a = f.factorySystem.assemblerPool;
+            a[e.assemblerId].recipeId = recette;
+            a[e.assemblerId].replicating = marche;
+            a[e.assemblerId].served = r.Items.Select((x, k) => x == manque ? 0 : r.ItemCounts[k]).ToArray();
+        }
         for (int k = 0; k < r.Results.Length; k++) { Plus(d.RefProd, r.Results[k], fois * r.ResultCounts[k]); if (marche) Plus(d.Prod, r.Results[k], fois * r.ResultCounts[k]); }
         for (int k = 0; k < r.Items.Length; k++) { Plus(d.RefCons, r.Items[k], fois * r.ItemCounts[k]); if (marche) Plus(d.Cons, r.Items[k], fois * r.ItemCounts[k]); }
         return id;
@@ -281,14 +287,14 @@ public static partial class Monde
         Foreuse(f, j, 2301, fer.Take(3).ToArray(), false, r);
         Foreuse(f, j, 2301, fer.Skip(3).ToArray(), false, r);
         Foreuse(f, j, 2301, cuivre.Take(2).ToArray(), true, r);
-        for (int i = 0; i < 3; i++) Machine(f, j, 2302, 1, true, 5, 10 + 2 * i, r);
-        Machine(f, j, 2302, 2, true, 5, 16, r);
-        Machine(f, j, 2302, 3, true, 3, 10, r);
-        Machine(f, j, 2302, 3, false, 3, 12, r);
-        Machine(f, j, 2303, 5, true, 0, 10, r); Machine(f, j, 2303, 5, true, 0, 12, r);
-        Machine(f, j, 2303, 6, false, 0, 14, r);
-        Machine(f, j, 2303, 50, true, -2, 10, r); Machine(f, j, 2303, 50, false, -2, 12, r);
-        Machine(f, j, 2901, 9, true, -4, 12, r);
+        for (int i = 0; i < 3; i++) Machine(f, j, 2302, 1, 0, 5, 10 + 2 * i, r);
+        Machine(f, j, 2302, 2, 0, 5, 16, r);
+        Machine(f, j, 2302, 3, 0, 3, 10, r);
+        Machine(f, j, 2302, 3, 1002, 3, 12, r);
+        Machine(f, j, 2303, 5, 0, 0, 10, r); Machine(f, j, 2303, 5, 0, 0, 12, r);
+        Machine(f, j, 2303, 6, 1104, 0, 14, r);
+        Machine(f, j, 2303, 50, 0, -2, 10, r); Machine(f, j, 2303, 50, 1104, -2, 12, r);
+        Machine(f, j, 2901, 9, 0, -4, 12, r);
         // Deux labos cherchent : ils usent des matrices.
         for (int i = 0; i < 2; i++) Poser(f, j, 2901, -6, 10 + 2 * i, r);
         Plus(debits[f].Cons, 6001, 12); Plus(debits[f].RefCons, 6001, 12);
@@ -337,7 +343,7 @@ public static partial class Monde
         Foreuse(f, j, 2301, titane.Take(3).ToArray(), false, r);
         Foreuse(f, j, 2301, titane.Skip(3).ToArray(), false, r);
         Foreuse(f, j, 2301, silicium.Take(2).ToArray(), false, r);
-        Machine(f, j, 2302, 17, true, 18, 4, r);
+        Machine(f, j, 2302, 17, 0, 18, 4, r);
         Poser(f, j, 2203, 25, 5, r); Poser(f, j, 2203, 25, 7, r); Poser(f, j, 2204, 25, 9, r);
         Poser(f, j, 2201, 15, 5, r);
         int ils = Poser(f, j, 2104, 20, 10, r);

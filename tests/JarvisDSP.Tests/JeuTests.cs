@@ -24,6 +24,9 @@ internal static class Jeu
         Dossier = Path.Combine(Path.GetTempPath(), "jarvis-jeu-" + System.Diagnostics.Process.GetCurrentProcess().Id);
         if (Directory.Exists(Dossier)) Directory.Delete(Dossier, true);
         Plugins = Profil(Dossier);
+        // Un test qui a déjà nommé un type du plug-in l'a fait charger depuis ici : c'est alors son dossier.
+        string deja = AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name == "JarvisDSP").Select(a => Path.GetDirectoryName(a.Location)).FirstOrDefault();
+        if (deja != null) Voix(Plugins = deja);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dossier, "config"));
         GameConfig.gameDocumentFolder = Path.Combine(Dossier, "Jeu");
         Hote.Demarrer(Path.Combine(Dossier, "BepInEx", "core", "BepInEx.Preloader.dll"));
@@ -37,9 +40,15 @@ internal static class Jeu
         Directory.CreateDirectory(Path.Combine(plugins, "Langues", "en"));
         File.Copy(Path.Combine(bin, "JarvisDSP.dll"), Path.Combine(plugins, "JarvisDSP.dll"), true);
         File.Copy(Path.Combine(bin, "Langues", "en", "Réponses.txt"), Path.Combine(plugins, "Langues", "en", "Réponses.txt"), true);
-        File.WriteAllText(Path.Combine(plugins, "JarvisVoix.exe"), "#!/bin/sh\necho lancee > \"$(dirname \"$0\")/voix-lancee\"\n");
-        System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(plugins, "JarvisVoix.exe") + "\"").WaitForExit();
+        Voix(plugins);
         return plugins;
+    }
+
+    // Une voix factice : elle note son lancement à côté d'elle.
+    private static void Voix(string dossier)
+    {
+        File.WriteAllText(Path.Combine(dossier, "JarvisVoix.exe"), "#!/bin/sh\necho lancee > \"$(dirname \"$0\")/voix-lancee\"\n");
+        System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(dossier, "JarvisVoix.exe") + "\"").WaitForExit();
     }
 
     internal static void Partie() { if (!Hote.EnPartie) DSPGame.StartGame("Essai"); }
