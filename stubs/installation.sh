@@ -12,7 +12,9 @@
 #    manifest.json, and JarvisCortex.dll when built;
 #  - HKLM\SOFTWARE\Microsoft\Speech_OneCore\Voices\Tokens (Mono keeps HKLM in $MONO_REGISTRY_PATH,
 #    else /etc/mono/registry): espeak-ng's fr and en voices, named as the synthesis stand-in names
-#    them, with the LCID of their language, for the launcher's Voix window.
+#    them, with the LCID of their language, for the launcher's Voix window;
+#  - $HOME/bin/cmd.exe (stubs/Cmd), the command interpreter that the Cortex window starts the AI
+#    program through; put $HOME/bin on PATH.
 # Usage (after dotnet build Jarvis.slnx):  HOME=/tmp/joueur stubs/installation.sh
 set -e
 depot=$(cd "$(dirname "$0")/.." && pwd)
@@ -47,6 +49,7 @@ if [ -n "$f" ]; then
   printf '{\n  "name": "Jarvis_DSP",\n  "version_number": "%s",\n  "description": "Jarvis, voice commands for Dyson Sphere Program"\n}\n' "$v" > "$plugins/manifest.json"
 fi
 f=$(sortie JarvisCortex.dll); [ -n "$f" ] && cp "$f" "$plugins/"
+f=$(sortie cmd.exe); [ -n "$f" ] && mkdir -p "$HOME/bin" && install -m 755 "$f" "$HOME/bin/cmd.exe"
 jetons=${MONO_REGISTRY_PATH:-/etc/mono/registry}/LocalMachine/software/microsoft/speech_onecore/voices/tokens
 for lg in fr:C en:9; do
   espeak-ng --voices=${lg%:*} | tail -n +2 | while read -r pty langue ag nom reste; do
