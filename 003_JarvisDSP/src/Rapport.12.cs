@@ -176,8 +176,10 @@ namespace JarvisDSP
                     if (rappel != T("Aucune flotte dehors")) Retenir(() => { poursuite = suivie; return T("Rappel annulé"); });
                     return rappel;
                 case "rentrer":
-                    string rentre = Rentrer();
-                    if (rentre == T("La flotte rentre")) Retenir(() => Lancer(j, "toutes", new List<int>()));
+                    List<KeyValuePair<CombatModuleComponent, int>> rentrees = new List<KeyValuePair<CombatModuleComponent, int>>();
+                    string rentre = Rentrer(rentrees);
+                    if (rentrees.Count > 0)
+                        Retenir(() => { foreach (KeyValuePair<CombatModuleComponent, int> x in rentrees) x.Key.DeployFleet(j, x.Value); return T("La flotte repart"); });
                     return rentre;
                 case "evasion": return Evasion(j);
                 case "attaquer": return Attaquer(j, Arg(a, "cible", "proche"), ruche, Arg(a, "lieu", ""));
@@ -241,8 +243,8 @@ namespace JarvisDSP
             return n == 0 ? T("Aucune flotte dehors") : T("La flotte revient");
         }
 
-        // Les escadrilles rentrent dans le mécha.
-        private static string Rentrer()
+        // Les escadrilles rentrent dans le mécha ; rentrees, si on la donne, reçoit chaque case rentrée.
+        private static string Rentrer(List<KeyValuePair<CombatModuleComponent, int>> rentrees = null)
         {
             Player j = GameMain.mainPlayer;
             poursuite = "";
@@ -255,6 +257,7 @@ namespace JarvisDSP
                 {
                     if (c.moduleFleets[i].fleetId <= 0) continue;
                     c.RetractFleet(j, i);
+                    if (rentrees != null) rentrees.Add(new KeyValuePair<CombatModuleComponent, int>(c, i));
                     n++;
                 }
             }
@@ -267,7 +270,7 @@ namespace JarvisDSP
             int dehors = FlottesDehors(out loin);
             string etat = (j.mecha.combatMode ? T("Mode combat") : T("Hors mode combat"))
                 + ". " + (dehors == 0 ? T("Aucune flotte dehors") : dehors > 1 ? T("{0} escadrilles dehors", dehors) : T("1 escadrille dehors"))
-                + (loin > 0 ? T(", la plus loin à {0}", Distance(loin)) : "");
+                + (loin >= 1000 ? T(", la plus loin à {0}", Distance(loin)) : "");
             if (poursuite != "" && poursuitePour == GameMain.data) etat += T(". Attaque en cours");
             if (evasion != 0 && evasionPour == GameMain.data) etat += T(". Évasion en cours");
             return etat + (EnCombat() ? T(". On est au combat") : "");

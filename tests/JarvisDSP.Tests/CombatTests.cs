@@ -1,5 +1,6 @@
-// Tests of the orders of Rapport.12.cs through Rapport.Repondre: /itineraire, /combat, /annuler, /defense,
-// /touches and /touche, then the rules they rest on (undo, target choice, distance and time, the trackers).
+// The orders of Rapport.12.cs through Rapport.Repondre, in a fresh game of the stand-in world for each test:
+// /itineraire, /combat (orders and questions), /annuler, /defense, /touches and /touche, then the rules they rest
+// on (undo, target choice, distance and time, the loss and assault trackers).
 using System.Collections.Generic;
 using System.Linq;
 using JarvisDSP;
@@ -8,66 +9,21 @@ using Xunit;
 
 public class CombatTests
 {
-    private readonly GameData d;
     private readonly Player j;
-    private readonly PlanetData terre, mars;
-    private readonly EnemyDFHiveSystem alpha, beta;
+    private readonly EnemyDFHiveSystem alpha;
+    private readonly PlanetData heliade, tyrsa;
 
-    // Deux systèmes : le Soleil (Terre, où se tient le joueur, et Mars, avec deux ruches) et
-    // Véga, droit devant le mécha.
+    // Icarus sur Héliade I ; la ruche alpha à 4,5 UA dans le même système ; une base debout sur Tyrsa I.
     public CombatTests()
     {
-        LDB.models.Ajouter(new ModelProto { ID = 1, displayName = "Chasseur", ObjectType = EObjectType.Craft },
-            new ModelProto { ID = 2, displayName = "Corvette", ObjectType = EObjectType.Enemy });
-        d = new GameData { galaxy = new GalaxyData() };
-        StarData soleil = Etoile(1, "Soleil", new VectorLF3(0, 0, -200000));
-        StarData vega = Etoile(2, "Véga", new VectorLF3(0, 0, 7.2e6));
-        Etoile(3, "Sirius", new VectorLF3(7.2e6, 0, 0));
-        terre = Planete(soleil, 1, "Terre", new VectorLF3(0, 0, 0));
-        mars = Planete(soleil, 2, "Mars", new VectorLF3(0, 80000, 0));
-        Planete(vega, 1, "Véga I", new VectorLF3(0, 40000, 7.2e6));
-        d.spaceSector.galaxyAstros = new AstroData[400];
-        foreach (StarData s in d.galaxy.stars)
-        {
-            d.spaceSector.galaxyAstros[s.astroId].uPos = s.uPosition;
-            foreach (PlanetData p in s.planets) { d.spaceSector.galaxyAstros[p.astroId].uPos = p.uPosition; d.spaceSector.galaxyAstros[p.astroId].uRadius = p.realRadius; }
-        }
-        d.spaceSector.astros = new AstroData[3];
-        alpha = Ruche(soleil, 0, new VectorLF3(60000, 0, 0));
-        beta = Ruche(soleil, 1, new VectorLF3(-30000, 0, 0));
-        alpha.nextSibling = beta;
-        d.spaceSector.dfHives = new[] { alpha, null, null };
-        j = d.mainPlayer = new Player { uPosition = terre.uPosition, position = new Vector3(0, 200, 0) };
-        j.factory = d.GetOrCreateFactory(terre);
-        d.GetOrCreateFactory(mars);
-        d.localPlanet = terre;
-        d.localStar = soleil;
-        GameMain.data = d;
-        GameMain.instance = new GameMain();
-        GameMain.isRunning = true;
-        GameMain.gameTick = 600;
+        Jeu.Lancer();
+        Jeu.Menu();
+        Jeu.Partie();
+        j = GameMain.mainPlayer;
+        alpha = GameMain.data.spaceSector.GetHiveByAstroId(1000001);
+        heliade = GameMain.galaxy.PlanetById(101);
+        tyrsa = GameMain.galaxy.PlanetById(201);
         Rapport.CombatAutorise = Rapport.RepereAutorise = true;
-    }
-
-    private StarData Etoile(int id, string nom, VectorLF3 pos)
-    {
-        StarData s = new StarData { id = id, index = id - 1, name = nom, uPosition = pos };
-        d.galaxy.stars = d.galaxy.stars.Concat(new[] { s }).ToArray();
-        return s;
-    }
-
-    private PlanetData Planete(StarData s, int k, string nom, VectorLF3 pos)
-    {
-        PlanetData p = new PlanetData { id = s.id * 100 + k, name = nom, star = s, uPosition = pos };
-        s.planets = s.planets.Concat(new[] { p }).ToArray();
-        return p;
-    }
-
-    private EnemyDFHiveSystem Ruche(StarData s, int orbite, VectorLF3 pos)
-    {
-        EnemyDFHiveSystem h = new EnemyDFHiveSystem { starData = s, hiveOrbitIndex = orbite, hiveAstroId = 1000001 + orbite };
-        d.spaceSector.astros[1 + orbite].uPos = pos;
-        return h;
     }
 
     private static string R(string chemin, string args = "")
@@ -76,10 +32,14 @@ public class CombatTests
             : args.Split('&').ToDictionary(x => x.Split('=')[0], x => x.Split('=')[1]));
     }
 
-    // Une corvette de la ruche, dans son repère.
-    private int Corvette(EnemyDFHiveSystem h, VectorLF3 pos)
+    // Icarus posé sur Tyrsa I, près de sa base.
+    private void SurTyrsa()
     {
-        return d.spaceSector.AjouterEnnemi(new EnemyData { astroId = 0, originAstroId = h.hiveAstroId, unitId = 1, protoId = 2, pos = (Vector3)pos });
+        GameMain.data.localPlanet = tyrsa;
+        GameMain.data.localStar = tyrsa.star;
+        j.factory = tyrsa.factory;
+        j.position = Maths.GetPosByLatitudeAndLongitude(-8, 120, tyrsa.realRadius);
+        j.uPosition = tyrsa.uPosition + j.position;
     }
 
     // ── /itineraire ──
@@ -87,8 +47,8 @@ public class CombatTests
     [Fact]
     public void ItineraireVersPoseLeRepere()
     {
-        Assert.StartsWith("Cap sur Véga", R("itineraire", "vers=vega"));
-        Assert.Equal(200, j.navigation.indicatorAstroId);
+        Assert.StartsWith("Cap sur Tyrsa I, 3 années-lumière. Environ ", R("itineraire", "vers=tyrsa i"));
+        Assert.Equal(201, j.navigation.indicatorAstroId);
     }
 
     [Fact]
@@ -102,64 +62,66 @@ public class CombatTests
     public void ItineraireSansArgumentDonneDistanceEtTemps()
     {
         Assert.Equal("Aucun itinéraire en cours", R("itineraire"));
-        j.navigation.indicatorAstroId = mars.astroId;
-        string r = R("itineraire");
-        Assert.StartsWith("Mars, 2 unités astronomiques. Environ ", r);
-        Assert.Contains("à vitesse maximale", r);
+        j.navigation.indicatorAstroId = 102;
+        Assert.StartsWith("Héliade II, 0,8 unités astronomiques. Environ 15 secondes à vitesse maximale", R("itineraire"));
+        j.navigation.indicatorAstroId = 201;
+        Assert.StartsWith("Tyrsa I, 3 années-lumière. Environ 45 secondes en distorsion", R("itineraire"));
     }
 
     [Fact]
     public void ItineraireAnnuleRetireLeRepere()
     {
-        j.navigation.indicatorAstroId = 200;
+        j.navigation.indicatorAstroId = 201;
         Assert.Equal("Itinéraire annulé", R("itineraire", "annule=1"));
         Assert.Equal(0, j.navigation.indicatorAstroId);
         Assert.Equal("Aucun itinéraire à annuler", R("itineraire", "annule=1"));
     }
 
     [Fact]
-    public void ItineraireRucheProcheEtParLettre()
+    public void ItineraireRucheProcheOuParLettre()
     {
-        Assert.StartsWith("Cap sur la ruche bêta", R("itineraire", "ruche=proche"));
-        Assert.StartsWith("Cap sur la ruche alpha", R("itineraire", "ruche=alpha"));
-        Assert.Equal("Pas de ruche gamma active dans ce système", R("itineraire", "ruche=gamma"));
+        Assert.StartsWith("Cap sur la ruche alpha, 4,4 unités astronomiques", R("itineraire", "ruche=proche"));
+        Assert.Equal(1000001, j.navigation.indicatorAstroId);
+        // La ruche bêta vit chez Ombrelle, pas ici.
+        Assert.Equal("Pas de ruche beta active dans ce système", R("itineraire", "ruche=beta"));
     }
 
     [Fact]
-    public void ItineraireMenacePireEtParNumero()
+    public void ItineraireMenacePireOuParNumero()
     {
-        alpha.evolve = new EvolveData { threat = 100, maxThreat = 1000 };
-        beta.evolve = new EvolveData { threat = 900, maxThreat = 1000 };
+        // La base de Tyrsa I (70 %) passe devant la ruche alpha (45 %), puis l'inverse.
         R("itineraire", "menace=pire");
-        Assert.Equal(beta.hiveAstroId, j.navigation.indicatorAstroId);
-        mars.factory.enemySystem.bases.Ajouter(i => new DFGBaseComponent { id = i, builderId = 1, evolve = new EvolveData { threat = 950, maxThreat = 1000 } });
-        mars.factory.enemySystem.builders.Ajouter(i => new EnemyBuilderComponent { id = i, sp = 10 });
+        Assert.Equal(201, j.navigation.indicatorAstroId);
+        alpha.evolve.threat = 900;
         R("itineraire", "menace=pire");
-        Assert.Equal(mars.astroId, j.navigation.indicatorAstroId);
-        j.navigation.indicatorAstroId = 0;
+        Assert.Equal(1000001, j.navigation.indicatorAstroId);
+        // La base numéro 1 d'Héliade I est rasée : celle de Tyrsa I.
         R("itineraire", "menace=1");
-        Assert.Equal(mars.astroId, j.navigation.indicatorAstroId);
+        Assert.Equal(201, j.navigation.indicatorAstroId);
         Assert.Equal("Aucune base numéro 7", R("itineraire", "menace=7"));
     }
 
     [Fact]
     public void ItineraireDevantViseLEtoileDansLAxe()
     {
-        Assert.StartsWith("Cap sur Véga", R("itineraire", "devant=1"));
-        // Tourné vers +x : Sirius.
-        j.uRotation = Quaternion.AngleAxis(90, Vector3.up);
-        Assert.StartsWith("Cap sur Sirius", R("itineraire", "devant=1"));
-        j.uRotation = Quaternion.AngleAxis(90, Vector3.right);
+        Vector3 versTyrsa = (Vector3)(tyrsa.star.uPosition - j.uPosition);
+        j.uRotation = Quaternion.LookRotation(versTyrsa, Vector3.up);
+        Assert.StartsWith("Cap sur Tyrsa, ", R("itineraire", "devant=1"));
+        Assert.Equal(200, j.navigation.indicatorAstroId);
+        // À 10° de l'axe, hors du cône.
+        j.uRotation = Quaternion.AngleAxis(10, Vector3.up) * Quaternion.LookRotation(versTyrsa, Vector3.up);
         Assert.Equal("Aucune étoile droit devant", R("itineraire", "devant=1"));
     }
 
     [Fact]
     public void ItineraireBaliseEtRepereInterdit()
     {
-        d.galacticDigital.AjouterBalise(mars.astroId, 0, "Fer");
-        Assert.StartsWith("Balise Fer. Cap sur Mars, 2 unités astronomiques. Environ 40 secondes", R("itineraire", "balise=fer"));
+        Assert.StartsWith("Balise Dépôt nord, à ", R("itineraire", "balise=proche"));
+        Assert.StartsWith("Balise Titane. Cap sur Héliade II", R("itineraire", "balise=titane"));
+        Assert.Equal(102, j.navigation.indicatorAstroId);
         Rapport.RepereAutorise = false;
-        Assert.Equal("Le repère de navigation est désactivé dans la configuration du mod", R("itineraire", "vers=Mars"));
+        Assert.Equal("Le repère de navigation est désactivé dans la configuration du mod", R("itineraire", "vers=Tyrsa I"));
+        Assert.Equal(102, j.navigation.indicatorAstroId);
     }
 
     // ── /combat ──
@@ -172,7 +134,7 @@ public class CombatTests
             Assert.Equal("Les ordres de combat sont désactivés dans la configuration du mod", R("combat", "ordre=" + o));
         Assert.Equal(0, j.mecha.groundCombatModule.moduleFleets[0].fleetId);
         // Les questions restent permises.
-        Assert.StartsWith("Hors mode combat", R("combat", "ordre=etat"));
+        Assert.Equal("Hors mode combat. Aucune flotte dehors", R("combat", "ordre=etat"));
     }
 
     [Fact]
@@ -180,7 +142,7 @@ public class CombatTests
     {
         Assert.Equal("Mode combat", R("combat", "ordre=mode"));
         Assert.True(j.mecha.combatMode);
-        Assert.True(Rapport.EnCombat());
+        Assert.Equal("Mode combat. Aucune flotte dehors. On est au combat", R("combat", "ordre=etat"));
         Assert.Equal("Fin du mode combat", R("combat", "ordre=quitter"));
         Assert.False(j.mecha.combatMode);
     }
@@ -195,7 +157,7 @@ public class CombatTests
         Assert.Equal("La flotte est déjà dehors", R("combat", "ordre=lancer"));
         Assert.Equal("Il n'y a pas d'escadrille D", R("combat", "ordre=lancer&unites=D"));
         Assert.Equal("3 escadrilles lancées", R("combat", "ordre=lancer&unites=spatiale"));
-        Assert.Equal("6 escadrilles dehors", R("combat", "ordre=etat").Split('.')[1].Trim());
+        Assert.Equal("Hors mode combat. 6 escadrilles dehors", R("combat", "ordre=etat"));
     }
 
     [Fact]
@@ -216,39 +178,43 @@ public class CombatTests
     }
 
     [Fact]
-    public void CombatAttaquerLancheEtViseLaRuche()
+    public void CombatAttaquerLaRucheOuLesBases()
     {
-        int e = Corvette(alpha, new VectorLF3(50000, 0, 0));
+        // Trop loin d'abord : rien ne part.
+        Assert.Equal("Cible à 4,5 unités astronomiques. La flotte fait demi-tour à 2. Rapproche-toi, chef", R("combat", "ordre=attaquer&ruche=alpha"));
+        Assert.Equal(0, j.mecha.spaceCombatModule.moduleFleets[0].fleetId);
+        j.sailing = true;
+        j.uPosition = GameMain.data.spaceSector.astros[1].uPos + new VectorLF3(0, 0, -30000);
         Assert.Equal("La flotte attaque la ruche alpha", R("combat", "ordre=attaquer&ruche=alpha"));
         int f = j.mecha.spaceCombatModule.moduleFleets[0].fleetId;
-        Assert.Equal(e, d.spaceSector.combatSpaceSystem.fleets.buffer[f].target.id);
-        Assert.Equal("Pas de ruche gamma active dans ce système", R("combat", "ordre=attaquer&ruche=gamma"));
+        Assert.Equal(1000001, GameMain.data.spaceSector.enemyPool[GameMain.data.spaceSector.combatSpaceSystem.fleets.buffer[f].target.id].originAstroId);
+        SurTyrsa();
+        j.sailing = false;
+        Assert.Equal("La flotte attaque les bases", R("combat", "ordre=attaquer&cible=bases"));
+        f = j.mecha.groundCombatModule.moduleFleets[0].fleetId;
+        Assert.True(tyrsa.factory.combatGroundSystem.fleets.buffer[f].target.id > 0);
     }
 
     [Fact]
-    public void CombatEvasionMetLeCapSurLaDernierePlanete()
+    public void CombatEvasionMetLeCapSurLaBaseLaPlusProche()
     {
         j.sailing = true;
-        mars.factory.entityPool[1].id = 1;
-        mars.factory.entityCursor = 2;
-        Assert.Equal("Évasion. Cap sur Mars", R("combat", "ordre=evasion"));
-        Assert.Equal(mars.astroId, j.navigation.indicatorAstroId);
+        Assert.Equal("Évasion. Cap sur Héliade I", R("combat", "ordre=evasion"));
+        Assert.Equal(101, j.navigation.indicatorAstroId);
     }
 
     [Fact]
     public void CombatQuestionsEnLectureSeule()
     {
-        int t = Corvette(alpha, new VectorLF3(50000, 0, 0));
-        d.spaceSector.enemyPool[t].unitId = 0;
-        d.spaceSector.enemyPool[t].dfSTurretId = 1;
         Assert.Equal("Aucun combat suivi. Dis d'abord : scanne la ruche", R("combat", "ordre=rapport"));
         Assert.Equal("Rien n'a été détruit pendant ce combat", R("combat", "ordre=pertes"));
-        Assert.StartsWith("Réserves de la ruche alpha. Matière 0%", R("combat", "ordre=reserves&ruche=alpha"));
-        Assert.StartsWith("la ruche alpha, niveau 0. Noyau détruit, 1 tourelle. ", R("combat", "ordre=scan&ruche=alpha"));
-        Assert.Equal("Bases de Terre. Plus rien à détruire", R("combat", "ordre=scan&lieu=sol"));
+        Assert.StartsWith("Réserves de la ruche alpha. Matière 40%, énergie 30%", R("combat", "ordre=reserves"));
+        Assert.Equal("la ruche alpha, niveau 6. Noyau actif, 1 usine, 1 tourelle, 1 récepteur, 1 pont, 5 vaisseaux, 1 relais. On attaque quoi ?", R("combat", "ordre=scan&ruche=alpha"));
+        Assert.Equal("Bases de Héliade I. Plus rien à détruire. 1 base rasée, trou ouvert", R("combat", "ordre=scan&lieu=sol"));
         R("combat", "ordre=scan&ruche=alpha");
-        d.spaceSector.enemyPool[t].id = 0;
-        Assert.Equal("1 tourelle sur 1", R("combat", "ordre=rapport"));
+        SpaceSector sp = GameMain.data.spaceSector;
+        for (int i = 1; i < sp.enemyCursor; i++) if (sp.enemyPool[i].dfSTurretId > 0 && sp.enemyPool[i].originAstroId == 1000001) sp.enemyPool[i].id = 0;
+        Assert.Equal("Noyau actif. 0 usine sur 1. 1 tourelle sur 1. 0 récepteur sur 1", R("combat", "ordre=rapport"));
         Assert.Equal("Ordre de combat inconnu : danser", R("combat", "ordre=danser"));
     }
 
@@ -257,21 +223,34 @@ public class CombatTests
     [Fact]
     public void AnnulerDefaitLeDernierOrdreUneFois()
     {
-        j.navigation.indicatorAstroId = mars.astroId;
-        R("itineraire", "vers=Véga");
+        j.navigation.indicatorAstroId = 102;
+        R("itineraire", "vers=Tyrsa I");
         Assert.Equal("Retour au cap précédent", R("annuler"));
-        Assert.Equal(mars.astroId, j.navigation.indicatorAstroId);
+        Assert.Equal(102, j.navigation.indicatorAstroId);
         Assert.Equal("Rien à annuler", R("annuler"));
-        R("combat", "ordre=lancer");
+        R("combat", "ordre=lancer&unites=A");
         Assert.Equal("La flotte rentre", R("annuler"));
-        Assert.Equal(0, j.mecha.groundCombatModule.moduleFleets[2].fleetId);
+        Assert.Equal(0, j.mecha.groundCombatModule.moduleFleets[0].fleetId);
+    }
+
+    [Fact]
+    public void AnnulerRentrerRelanceLesMemesEscadrilles()
+    {
+        R("combat", "ordre=lancer&unites=B");
+        R("combat", "ordre=lancer&unites=spatiale");
+        R("combat", "ordre=rentrer");
+        Assert.Equal("La flotte repart", R("annuler"));
+        Assert.Equal(new[] { false, true, false }, j.mecha.groundCombatModule.moduleFleets.Select(x => x.fleetId > 0));
+        Assert.Equal(new[] { true, true, true }, j.mecha.spaceCombatModule.moduleFleets.Select(x => x.fleetId > 0));
     }
 
     [Fact]
     public void AnnulerNeDefaitRienDUneAutrePartie()
     {
         R("combat", "ordre=mode");
-        GameMain.data = new GameData { galaxy = d.galaxy, mainPlayer = j };
+        Jeu.Menu();
+        Jeu.Partie();
+        GameMain.data.mainPlayer = j;
         Assert.Equal("Rien à annuler", R("annuler"));
         Assert.True(j.mecha.combatMode);
     }
@@ -279,7 +258,8 @@ public class CombatTests
     [Fact]
     public void AnnulerLAttaqueRentreLaFlotteQuIlALancee()
     {
-        Corvette(alpha, new VectorLF3(50000, 0, 0));
+        j.sailing = true;
+        j.uPosition = GameMain.data.spaceSector.astros[1].uPos + new VectorLF3(0, 0, -30000);
         R("combat", "ordre=attaquer&ruche=alpha");
         Assert.Equal("Attaque annulée", R("annuler"));
         Assert.Equal(0, j.mecha.spaceCombatModule.moduleFleets[0].fleetId);
@@ -292,16 +272,10 @@ public class CombatTests
     [Fact]
     public void DefenseDeLaPlaneteOuLOnEst()
     {
-        DefenseSystem def = j.factory.defenseSystem;
-        def.turrets.Ajouter(i => new TurretComponent { id = i, type = ETurretType.Gauss, itemCount = 10 });
-        def.turrets.Ajouter(i => new TurretComponent { id = i, type = ETurretType.Gauss });
-        def.turrets.Ajouter(i => new TurretComponent { id = i, type = ETurretType.Laser });
-        j.factory.entityPool[1] = new EntityData { id = 1, fieldGenId = 1 };
-        j.factory.entityCursor = 2;
-        j.factory.enemySystem.bases.Ajouter(i => new DFGBaseComponent { id = i, builderId = 1, evolve = new EvolveData { level = 4, threat = 50, maxThreat = 100 }, hasAssaultingUnit = true });
-        j.factory.enemySystem.builders.Ajouter(i => new EnemyBuilderComponent { id = i, sp = 10 });
-        Assert.Equal("DÉFENSE\n- Terre : 3 tourelles, 1 sans munitions\n- Bouclier : 1 générateurs\n- Base numéro 1 : niveau 4, menace 50%, ATTAQUE EN COURS", R("defense"));
-        d.localPlanet = null;
+        Assert.Equal("DÉFENSE\n- Héliade I : 3 tourelles, 1 sans munitions\n- Pas de bouclier\n- Aucune base ennemie\n- 1 base rasée, trou ouvert", R("defense"));
+        SurTyrsa();
+        Assert.Equal("DÉFENSE\n- Tyrsa I : 1 tourelles, 0 sans munitions\n- Pas de bouclier\n- Base numéro 1 : niveau 4, menace 70%", R("defense"));
+        GameMain.data.localPlanet = null;
         Assert.Equal("DÉFENSE\nIl faut être sur une planète exploitée", R("defense"));
     }
 
@@ -310,17 +284,17 @@ public class CombatTests
     [Fact]
     public void TouchesDansLaFormeQueLitLaVoix()
     {
-        DSPGame.key.builtinKeys = new[] { new BuiltinKey("Jump", 5, (int)KeyCode.Mouse3, 0, ECombineKeyAction.OnceClick, false, true, 0),
-            new BuiltinKey("Map", 9, 0, 0, ECombineKeyAction.OnceClick, false, true, 0) };
-        DSPGame.InitBuiltinKeyStringTokens();
-        VFInput.override_keys[9] = new CombineKey((int)KeyCode.Mouse4, 0, ECombineKeyAction.OnceClick, false);
-        string r = R("touches");
-        Assert.Equal(new[] { "TOUCHES", "5|Jump|Mouse3", "9|Map|Mouse4" }, r.Split('\n'));
-        // La voix garde "nom|valeur" des lignes d'au moins trois champs.
-        Assert.Equal(new[] { "Jump|5", "Map|9" }, r.Split('\n').Skip(1).Select(x => x.Split('|')).Where(x => x.Length > 2 && x[1] != "").Select(x => x[1] + "|" + x[0]));
-        Assert.Equal("Map : Mouse4", R("touche", "id=9"));
+        string[] l = R("touches").Split('\n');
+        Assert.Equal("TOUCHES", l[0]);
+        Assert.Contains("20|Carte stellaire|118", l);
+        Assert.Contains("250|Jarvis : parler (maintenir)|Mouse3", l);
+        // La voix garde « nom|valeur » des lignes d'au moins trois champs.
+        Assert.Contains("Carte stellaire|20", l.Skip(1).Select(x => x.Split('|')).Where(x => x.Length > 2 && x[1] != "").Select(x => x[1] + "|" + x[0]));
+        Assert.Equal("Carte stellaire : 118", R("touche", "id=20"));
+        VFInput.override_keys[20] = new CombineKey((int)KeyCode.Mouse4, 0, ECombineKeyAction.OnceClick, false);
+        Assert.Equal("Carte stellaire : Mouse4", R("touche", "id=20"));
+        VFInput.override_keys[20] = default(CombineKey);
         Assert.Equal("Aucune touche numéro 77", R("touche", "id=77"));
-        VFInput.override_keys[9] = default(CombineKey);
     }
 
     // ── le suivi du combat ──
@@ -328,10 +302,13 @@ public class CombatTests
     [Fact]
     public void PertesAnnonceesAuxPaliersDepuisLeDebutDuCombat()
     {
+        if (LDB.models.Select(601) == null) LDB.models.Ajouter(new ModelProto { ID = 601, displayName = "Chasseur", ObjectType = EObjectType.Craft });
         List<string> dits = new List<string>();
-        d.statistics.kill.modelKills = new long[] { 0, 4, 0 };
+        long[] kills = GameMain.statistics.kill.modelKills = new long[602];
+        kills[601] = 4;
         Rapport.SuivreCombat(true, (c, l, n) => dits.Add(c + " " + n));
-        d.statistics.kill.modelKills = new long[] { 0, 29, 12 };
+        kills[601] = 29;
+        kills[503] = 12;
         for (int i = 0; i < 5; i++) Rapport.SuivreCombat(true, (c, l, n) => dits.Add(c + " " + n));
         Assert.Equal(new[] { "154 vaisseaux=25" }, dits);
         Assert.Equal("Vaisseaux perdus, 25 : 25 Chasseur. Ennemis détruits : 12", R("combat", "ordre=pertes"));
@@ -343,19 +320,22 @@ public class CombatTests
     public void AssautSuiviJusquALArrivee()
     {
         List<string> dits = new List<string>();
+        SpaceSector sp = GameMain.data.spaceSector;
+        int e = Enumerable.Range(1, sp.enemyCursor - 1).First(i => sp.enemyPool[i].originAstroId == 1000001 && sp.enemyPool[i].unitId > 0);
+        sp.enemyPool[e].astroId = 0;
         alpha.hasAssaultingUnit = true;
-        int e = Corvette(alpha, new VectorLF3(0, 0, 20200));
+        long depart = GameMain.gameTick;
         for (int t = 0; t <= 8; t++)
         {
-            GameMain.gameTick = 600 + t * 60;
-            d.spaceSector.enemyPool[e].pos = new Vector3(0, 0, 20200 - 1000 * t);
+            GameMain.gameTick = depart + t * 60;
+            sp.enemyPool[e].pos = (Vector3)(heliade.uPosition + new VectorLF3(0, 20200 - 1000 * t, 0));
             Rapport.SuivreAssauts((c, l, n) => dits.Add(c + " " + l + " " + n));
         }
         Assert.True(Rapport.EnCombat());
-        Assert.Equal("140 Terre vaisseaux=1,temps=13", dits[0]);
+        Assert.Equal("140 Héliade I vaisseaux=5,temps=13", dits[0]);
         alpha.hasAssaultingUnit = false;
         Rapport.SuivreAssauts((c, l, n) => dits.Add(c + " " + l + " " + n));
-        Assert.Equal("143 Terre ", dits.Last());
+        Assert.Equal("143 Héliade I ", dits.Last());
         Assert.False(Rapport.EnCombat());
     }
 }
