@@ -383,10 +383,10 @@ namespace JarvisDSP {
                 if (b.vocal == EBroadcastVocal.VeinEncountered || b.vocal == EBroadcastVocal.VeinRareEncountered) {
                     VeinProto vein = LDB.veins.Select(b.context);
                     if (vein != null) lieu = vein.name;
-                    // Only vein discoveries carry a vein id in context. OptionsJarvis.TaireFilon
-                    // can silence them by planet, vein and rarity; all other broadcasts are always
-                    // relayed.
-                    if (OptionsJarvis.TaireFilon(b.astroId, b.context, b.vocal == EBroadcastVocal.VeinRareEncountered)) continue;
+                    // Only vein broadcasts carry a vein id in context. OptionsJarvis.TaireFilon
+                    // can silence them by planet and vein, oil never; all other broadcasts are
+                    // always relayed.
+                    if (OptionsJarvis.TaireFilon(b.astroId, b.context, b.context == (int)EVeinType.Oil)) continue;
                 }
                 Annonces.Ajouter((int)b.vocal, astre, lieu);
             }
