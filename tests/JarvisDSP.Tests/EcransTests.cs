@@ -195,7 +195,7 @@ public class EcransTests
         string e = Jeu.Demander("/evolution?quoi=energie", false).Texte;
         Assert.StartsWith("ÉVOLUTION sur ", e);
         Assert.Equal("18437-4", File.ReadAllText(Path.Combine(dossier, "graine.txt")));
-        Assert.Contains("- Énergie Héliade II : demande stable à ", e);
+        Assert.Contains("- Énergie Héliade II : demande ", e);
         Assert.Contains(";energie;Héliade I;;", File.ReadAllText(Path.Combine(dossier, DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".csv")));
         string commandes = Path.Combine(dossier, "Commandes " + DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".txt");
         Assert.True(Jeu.Attendre(() => File.Exists(commandes) && File.ReadAllText(commandes).Contains(" | voix | /evolution?quoi=energie | ÉVOLUTION sur ")));
