@@ -61,7 +61,7 @@ public static partial class Interface
         GameObject options = Element("Option Window", racine.transform, typeof(UIOptionWindow));
         UIOptionWindow w = options.GetComponent<UIOptionWindow>();
         UIRoot.instance.optionWindow = w;
-        string[] onglets = { "Jeu", "Graphismes", "Son", "Touches", "Interface", "Avancé" };
+        string[] onglets = { "Graphismes", "Son", "Jeu", "Touches", "Interface", "Avancé" };
         Transform ligne = Element("tab-line", options.transform).transform, details = Element("details", options.transform).transform;
         var boutons = new UIButton[onglets.Length];
         var textes = new Text[onglets.Length];
@@ -72,13 +72,14 @@ public static partial class Interface
             boutons[i].data = i;
             ((RectTransform)boutons[i].transform).anchoredPosition = new Vector2(160 * i, 0);
             textes[i] = boutons[i].GetComponentInChildren<Text>(true);
-            panneaux[i] = Element("content-" + i, details, typeof(UITweener)).GetComponent<UITweener>();
+            // Le panneau de l'onglet i s'appelle content-(i+1).
+            panneaux[i] = Element("content-" + (i + 1), details, typeof(UITweener)).GetComponent<UITweener>();
         }
         w.Onglets(boutons, textes, panneaux);
-        Transform contenu = Element("content", Element("viewport", Element("scroll-view", Element("list", panneaux[3].transform).transform).transform).transform).transform;
-        Bouton("revert-button", panneaux[3].transform, "Rétablir");
+        Transform contenu = Element("content", Element("viewport", Element("scroll-view", Element("list", panneaux[2].transform).transform).transform).transform).transform;
+        Bouton("revert-button", panneaux[2].transform, "Rétablir");
         Reglages(contenu);
-        Element("content", Element("viewport", Element("scroll-view", Element("list", panneaux[4].transform).transform, typeof(ScrollRect)).transform).transform);
+        Element("content", Element("viewport", Element("scroll-view", Element("list", panneaux[3].transform).transform, typeof(ScrollRect)).transform).transform);
         options.SetActive(false);
 
         GameObject alertes = Element("Warning Window", racine.transform, typeof(UIWarningWindow));

@@ -67,6 +67,11 @@ public class EcransTests
             Assert.Equal(new[] { "9", "20", "151" }, Annonces.Depuis(new Dictionary<string, string> { { "depuis", n.ToString() } })
                 .Split('\n').Skip(1).Select(l => l.Split('|')[1]));
             Assert.Equal("40", Annonces.Depuis(new Dictionary<string, string>()).Split('|')[3]);
+            // « Changer » : l'onglet des touches, sa liste au bas (les touches des mods).
+            Ligne("jarvis-new-multi-thread", 1).GetComponentInChildren<UIButton>(true).Clic();
+            Transform touches = UIRoot.instance.transform.Find("Option Window/details/content-4");
+            Assert.True(touches.gameObject.activeSelf);
+            Assert.Equal(0f, touches.GetComponentInChildren<ScrollRect>(true).verticalNormalizedPosition);
         }
         finally
         {
