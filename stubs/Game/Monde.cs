@@ -59,6 +59,8 @@ public static partial class Monde
             Objet(2901, "Centre de recherche", 50, Machine(Batiment(2.5f, 8000), ERecipeType.Research, 10000)),
             Objet(3001, "Tourelle gauss", 50, Batiment(2f)), Objet(3002, "Tourelle laser", 50, Batiment(2f, 10000)),
             Objet(3009, "Base de combat", 20, Batiment(4f, 2000)));
+        // Deux objets du même nom, l'un brut, l'autre fabriqué : les noms partagés que le plug-in départage.
+        LDB.items.Ajouter(Objet(1012, "Cristal"), Objet(1113, "Cristal"));
         LDB.items.Select(2901).prefabDesc.isLab = true;
         LDB.items.Select(1006).HeatValue = 2700000;
         LDB.items.Select(1120).HeatValue = 8000000;
@@ -73,6 +75,7 @@ public static partial class Monde
             Recette(9, "Matrice électromagnétique", ERecipeType.Research, 3, new[] { 1202, 1301 }, new[] { 1, 1 }, new[] { 6001 }, new[] { 1 }),
             Recette(17, "Lingot de titane", ERecipeType.Smelt, 2, new[] { 1004 }, new[] { 2 }, new[] { 1106 }, new[] { 1 }),
             Recette(31, "Fondation", ERecipeType.Assemble, 1, new[] { 1005, 1101 }, new[] { 3, 1 }, new[] { 1131 }, new[] { 1 }));
+        LDB.recipes.Ajouter(Recette(32, "Cristal", ERecipeType.Smelt, 2, new[] { 1012 }, new[] { 1 }, new[] { 1113 }, new[] { 1 }));
         foreach (RecipeProto r in LDB.recipes.dataArray)
             foreach (int s in r.Results) LDB.items.Select(s).recipes.Add(r);
         LDB.veins.Ajouter(new VeinProto { ID = 1, name = "Filon de fer", MiningItem = 1001 }, new VeinProto { ID = 2, name = "Filon de cuivre", MiningItem = 1002 },
@@ -201,6 +204,8 @@ public static partial class Monde
         double fois = 3600.0 / r.TimeSpend * LDB.items.Select(objet).prefabDesc.assemblerSpeed / 10000.0;   // recettes par minute
         EntityData e = f.entityPool[id];
         if (e.assemblerId > 0) f.factorySystem.assemblerPool[e.assemblerId].recipeId = recette;
+        // Elle tourne avec ses ingrédients servis, ou elle attend sans rien.
+        if (e.assemblerId > 0) { f.factorySystem.assemblerPool[e.assemblerId].replicating = marche; f.factorySystem.assemblerPool[e.assemblerId].served = marche ? (int[])r.ItemCounts.Clone() : new int[r.Items.Length]; }
         for (int k = 0; k < r.Results.Length; k++) { Plus(d.RefProd, r.Results[k], fois * r.ResultCounts[k]); if (marche) Plus(d.Prod, r.Results[k], fois * r.ResultCounts[k]); }
         for (int k = 0; k < r.Items.Length; k++) { Plus(d.RefCons, r.Items[k], fois * r.ItemCounts[k]); if (marche) Plus(d.Cons, r.Items[k], fois * r.ItemCounts[k]); }
         return id;
