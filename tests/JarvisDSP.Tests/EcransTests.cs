@@ -77,6 +77,7 @@ public class EcransTests
         {
             Ordres("valeur " + Panneau + "/jarvis-autosave 100", "valeur " + Panneau + "/jarvis-building-view 2", "clic " + Panneau + "/jarvis-building-warn/jarvis-nuee");
             caseCasque().isOn = !caseCasque().isOn;
+            UIRoot.instance.optionWindow._Close();
         }
     }
 
