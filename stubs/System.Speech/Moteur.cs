@@ -2,8 +2,9 @@
  * Stand-in for the Windows speech recogniser, a device plus an engine (System.Speech.Recognition
  * SpeechRecognitionEngine and its results), with only the members the voice program and the
  * launcher call. It hears text, not sound: the "microphone" (SetInputToDefaultAudioDevice) is the
- * lines typed on standard input, and a wave (SetInputToWaveFile/WaveStream) is heard as the
- * sentence that the synthesis stand-in wrote in its LIST/INFO chunk (ICMT), other waves as nothing.
+ * lines typed on standard input (or written to the named pipe that JARVIS_MICRO names), and a
+ * wave (SetInputToWaveFile/WaveStream) is heard as the sentence that the synthesis stand-in wrote
+ * in its LIST/INFO chunk (ICMT), other waves as nothing.
  * Heard text is matched against every phrase of the loaded, enabled grammars: each word of the
  * phrase must be found, in order, among the words heard (a word counts when at least half its
  * letters agree); the confidence is the sum of those words' likeness over the number of words
@@ -288,15 +289,23 @@ namespace System.Speech.Recognition
 
         public static void Debrancher(SpeechRecognitionEngine e) { lock (branches) branches.Remove(e); }
 
+        // With JARVIS_MICRO naming a named pipe, the lines come from it instead (reopened after each
+        // writer), for a voice that shares its terminal with the game stand-in that started it.
         static void Lire()
         {
-            string ligne;
-            while ((ligne = Console.In.ReadLine()) != null)
-            {
-                SpeechRecognitionEngine[] l;
-                lock (branches) l = branches.ToArray();
-                foreach (var e in l) e.Entendre(ligne);
-            }
+            var tube = Environment.GetEnvironmentVariable("JARVIS_MICRO");
+            do
+                using (var entree = string.IsNullOrEmpty(tube) ? Console.In : new StreamReader(tube, Encoding.UTF8))
+                {
+                    string ligne;
+                    while ((ligne = entree.ReadLine()) != null)
+                    {
+                        SpeechRecognitionEngine[] l;
+                        lock (branches) l = branches.ToArray();
+                        foreach (var e in l) e.Entendre(ligne);
+                    }
+                }
+            while (!string.IsNullOrEmpty(tube));
         }
     }
 
