@@ -28,7 +28,8 @@ internal static class Manuel
     {
         // The file is rewritten on every open, so it always matches the current phrases; any
         // failure is logged, not thrown.
-        try { Ecrire(); Process.Start(Fichier); }
+        // Mono does not hand a file to the browser through the shell; xdg-open does.
+        try { Ecrire(); if (Type.GetType("Mono.Runtime") != null) Process.Start("xdg-open", "\"" + Fichier + "\""); else Process.Start(Fichier); }
         catch (Exception e) { JarvisVoix.Journal("Manuel : " + e.Message); }
     }
 
