@@ -113,6 +113,9 @@ public class Travaux
             : c.StartsWith("/balises") ? "BALISES\nDépôt nord"
             : c.StartsWith("/objet") ? "OBJET\nCircuit imprimé : 120 par minute, stock 300."
             : null;
+        // Sans manuel au démarrage : pas de navigateur lancé par le test.
+        Reglages.Manuel = false;
+        Reglages.Sauver();
         var tmp = Directory.CreateDirectory(Banc.Fichier("tmp6")).FullName;
         var jeu = Path.Combine(tmp, "DSPGAME");
         File.Copy("/bin/sleep", jeu, true);
