@@ -146,7 +146,7 @@ public class Travaux
     }
 
     [Fact]
-    public void V7_Annonces_UrgenteDAbordSecondairesApresLeCombat()
+    public void V7_Annonces_UrgenteDAbordVolLaPlusRecenteSecondairesApresLeCombat()
     {
         Banc.Jeu();
         Reglages.Annonces = true;
@@ -162,16 +162,21 @@ public class Travaux
         };
         new Thread(() => Banc.Appel("LireAnnonces")) { IsBackground = true }.Start();
         Assert.True(Banc.Attendre(() => Banc.Demande("/annonces"), 5));
-        var dites = Task.Run(() => Banc.Ecouter(Path.GetTempPath(), d => d.Count >= 2, 25));
+        var dites = Task.Run(() => Banc.Ecouter(Path.GetTempPath(), d => d.Any(x => x.StartsWith("Pendant")), 25));
         lignes = new[] { "1|20|Terre Neuve|Fer", "2|140|Terre Neuve|vaisseaux=12,temps=95", "3|187|Sirius|distance=3 années-lumière" };
-        Thread.Sleep(7000);
+        // Deux annonces de vol pendant que l'urgente parle : seule la plus récente peut être dite.
+        Thread.Sleep(1000);
+        lignes = lignes.Concat(new[] { "4|110|Proxima|temps=30" }).ToArray();
+        Thread.Sleep(1000);
+        lignes = lignes.Concat(new[] { "5|125|Véga|temps=20" }).ToArray();
+        Thread.Sleep(5000);
         combat = 0;
         Thread.Sleep(1000);
         Banc.Poser(typeof(JarvisVoix), "FinCombat", DateTime.MinValue);
-        Assert.Equal(new[] {
-            "Attaque sur Terre Neuve : 12 vaisseaux, arrivée dans 2 minutes.",
-            "Pendant le combat : Filon de Fer découvert sur Terre Neuve. Message détecté : Sirius, à 3 années-lumière."
-        }, dites.Result);
+        var l = dites.Result;
+        Assert.Equal("Attaque sur Terre Neuve : 12 vaisseaux, arrivée dans 2 minutes.", l.First());
+        Assert.Equal("Pendant le combat : Filon de Fer découvert sur Terre Neuve. Message détecté : Sirius, à 3 années-lumière.", l.Last());
+        Assert.DoesNotContain(l, x => x.Contains("Proxima"));
     }
 
     [Fact]
