@@ -160,6 +160,7 @@ public class Travaux
             return "ANNONCES|" + lignes.Length + "|" + combat + "|100|Partie 7\n"
                  + string.Join("\n", lignes.Where(l => int.Parse(l.Split('|')[0]) > depuis).ToArray());
         };
+        lock (Banc.Demandes) Banc.Demandes.Clear();
         new Thread(() => Banc.Appel("LireAnnonces")) { IsBackground = true }.Start();
         Assert.True(Banc.Attendre(() => Banc.Demande("/annonces"), 5));
         var dites = Task.Run(() => Banc.Ecouter(Path.GetTempPath(), d => d.Any(x => x.StartsWith("Pendant")), 25));
