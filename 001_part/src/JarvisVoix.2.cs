@@ -1,6 +1,7 @@
 /*
  * Runs a tray-resident voice assistant for the game. Main either runs a standalone mode
- * (synthesized-voice recognition test, wave-file replay, manual, window image, settings window)
+ * (synthesized-voice recognition test, wave-file replay, spoken sample, manual, window image,
+ * settings window)
  * or, guarded by a named mutex, enters Veiller. Veiller builds the recognizer, the tray menu and a
  * 3-second timer that polls the local HTTP server for settings, item names, places and beacon
  * names, loading each as grammars. Recognized phrases pass through Entendu, which filters them by
@@ -243,8 +244,9 @@ static class JarvisVoix
     }
 
     /// <summary>
-    /// Test, replay, manual and image modes return before the mutex, so they can run next to a live
-    /// instance. The mutex is created owned; seul is false when another process already holds it.
+    /// Test, replay, listen, manual and image modes return before the mutex, so they can run next to
+    /// a live instance. The mutex is created owned; seul is false when another process already
+    /// holds it.
     /// </summary>
     [STAThread]
     static int Main(string[] args)
