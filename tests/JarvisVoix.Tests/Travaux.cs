@@ -191,11 +191,12 @@ public class Travaux
             Reglages.Casque = Reglages.ArretMuet = false;
             Reglages.ParlerArret = true;
             using (var u = new UdpClient())
-                foreach (var o in new[] { "casque 1", "muet 1", "parlerarret 0", "volume 30", "arret" })
-                {
-                    var b = Encoding.ASCII.GetBytes(o);
-                    u.Send(b, b.Length, "127.0.0.1", 8771);
-                }
+            {
+                Action<string> envoyer = o => { var b = Encoding.ASCII.GetBytes(o); u.Send(b, b.Length, "127.0.0.1", 8771); };
+                // LireTouches ouvre son port sur son propre fil : « casque 1 » part jusqu'à ce qu'il soit entendu.
+                Assert.True(Banc.Attendre(() => { envoyer("casque 1"); return Reglages.Casque; }, 5));
+                foreach (var o in new[] { "muet 1", "parlerarret 0", "volume 30", "arret" }) envoyer(o);
+            }
             Assert.True(Banc.Attendre(() => Banc.Champ<bool>(typeof(JarvisVoix), "enVeille"), 5));
             Assert.True(Reglages.Casque && Reglages.ArretMuet && !Reglages.ParlerArret);
             Assert.Equal(30, Parleur.Volume);
