@@ -303,6 +303,8 @@ public class CombatTests
     public void PertesAnnonceesAuxPaliersDepuisLeDebutDuCombat()
     {
         if (LDB.models.Select(601) == null) LDB.models.Ajouter(new ModelProto { ID = 601, displayName = "Chasseur", ObjectType = EObjectType.Craft });
+        // Pas de poursuite de graine récente (un autre test en fait une) : elle ferait taire la fin du combat.
+        typeof(Rapport).GetField("chasse", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, System.DateTime.MinValue);
         List<string> dits = new List<string>();
         long[] kills = GameMain.statistics.kill.modelKills = new long[602];
         kills[601] = 4;
