@@ -298,21 +298,30 @@ namespace JarvisDSP
 
         // ───────────── DÉFENSE ─────────────
 
-        private static string Defense()
+        /// <summary>
+        /// Counts live turrets. A non-laser turret is empty when it has neither items nor bullets
+        /// loaded; laser turrets are never counted as empty.
+        /// </summary>
+        private static int Tourelles(PlanetFactory f, out int vides)
         {
-            PlanetData p = GameMain.localPlanet;
-            if (p == null || p.factory == null) return "DÉFENSE\n" + T("Il faut être sur une planète exploitée");
-            PlanetFactory f = p.factory;
-            List<string> l = new List<string>();
-            int tourelles = 0, vides = 0;
+            int tourelles = 0; vides = 0;
             DataPool<TurretComponent> tu = f.defenseSystem.turrets;
-            // Même compte que la menace : un laser n'est jamais à court.
             for (int i = 1; i < tu.cursor; i++)
             {
                 if (tu.buffer[i].id != i) continue;
                 tourelles++;
                 if (tu.buffer[i].type != ETurretType.Laser && tu.buffer[i].itemCount <= 0 && tu.buffer[i].bulletCount <= 0) vides++;
             }
+            return tourelles;
+        }
+
+        private static string Defense()
+        {
+            PlanetData p = GameMain.localPlanet;
+            if (p == null || p.factory == null) return "DÉFENSE\n" + T("Il faut être sur une planète exploitée");
+            PlanetFactory f = p.factory;
+            List<string> l = new List<string>();
+            int vides, tourelles = Tourelles(f, out vides);
             l.Add(p.displayName + " : " + (tourelles == 0 ? T("aucune tourelle") : T("{0} tourelles, {1} sans munitions", tourelles, vides)));
             int champs = 0;
             for (int i = 1; i < f.entityCursor; i++)

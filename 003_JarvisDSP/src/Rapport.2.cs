@@ -94,16 +94,7 @@ namespace JarvisDSP
                         dfb.id, NomPlanete(f), dfb.evolve.level, Pct(menP), dfb.evolve.waves, dfb.totalUnitCount))
                       .Append(attaque ? T(", ATTAQUE EN COURS") : "").Append('\n');
                 }
-                int tourelles = 0, vides = 0;
-                DataPool<TurretComponent> tu = f.defenseSystem.turrets;
-                // Counts live turrets. A non-laser turret is empty when it has neither items nor
-                // bullets loaded; laser turrets are never counted as empty.
-                for (int i = 1; i < tu.cursor; i++)
-                {
-                    if (tu.buffer[i].id != i) continue;
-                    tourelles++;
-                    if (tu.buffer[i].type != ETurretType.Laser && tu.buffer[i].itemCount <= 0 && tu.buffer[i].bulletCount <= 0) vides++;
-                }
+                int vides, tourelles = Tourelles(f, out vides);
                 // A planet's defense line appears when some turret is out of ammunition, or in
                 // detail mode whenever it has turrets.
                 if (vides > 0 || (detail && tourelles > 0))
