@@ -596,12 +596,12 @@ static class JarvisVoix
             if (icone != null) icone.Text = Reglages.Nom;
             return;
         }
-        // Switches language only when the code differs from the current one and its phrase file
+        // Switches language only when the code differs from the one in use and its phrase file
         // exists; ChangerLangue then ends this process.
         if (ordre.StartsWith("langue "))
         {
             var code = ordre.Substring(7).Trim();
-            if (code != Reglages.Langue && File.Exists(Phrases.Fichier(code)) && !fermeture)
+            if (code != Choisies.Code && File.Exists(Phrases.Fichier(code)) && !fermeture)
                 ChangerLangue(new Phrases(Phrases.Fichier(code)));
             return;
         }

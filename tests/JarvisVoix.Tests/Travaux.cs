@@ -208,6 +208,49 @@ public class Travaux
     }
 
     [Fact]
+    public void V8_Langue_LeLauncherEnregistrePuisLaVoixSeRelanceDansLaLangue()
+    {
+        // Le port 8771 du test (V8) est rendu : la voix lancée ici l'écoute.
+        Banc.Poser(typeof(JarvisVoix), "fermeture", true);
+        using (var u = new UdpClient()) u.Send(Encoding.ASCII.GetBytes("bip"), 3, "127.0.0.1", 8771);
+        Thread.Sleep(500);
+        Banc.Poser(typeof(JarvisVoix), "fermeture", false);
+        Banc.Jeu();
+        Banc.Repondre = c => c.StartsWith("/reglage") ? "REGLAGE|combat=1|reprendre=0|casque=0|muet=0|parlerarret=1|langue=fr" : null;
+        Reglages.Manuel = false;
+        Reglages.Langue = "fr";
+        Reglages.Sauver();
+        lock (Banc.Demandes) Banc.Demandes.Clear();
+        int fins = Regex.Matches(Banc.Journal(), "fermeture").Count;
+        var tmp = Directory.CreateDirectory(Banc.Fichier("tmp8")).FullName;
+        File.Copy("/bin/sleep", Path.Combine(tmp, "DSPGAME"), true);
+        var partie = Process.Start(Path.Combine(tmp, "DSPGAME"), "120");
+        var i = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JarvisVoix.exe") + "\"")
+        { UseShellExecute = false, RedirectStandardInput = true };
+        i.EnvironmentVariables["TMPDIR"] = tmp;
+        using (var voix = Process.Start(i))
+            try
+            {
+                Assert.True(Banc.Attendre(() => Banc.Demande("/reglage?langue=fr"), 20), Banc.Journal());
+                // Ce que fait la touche « English » du launcher : la langue enregistrée (« relire »), puis « langue en ».
+                Reglages.Langue = "en";
+                Reglages.Sauver();
+                using (var u = new UdpClient())
+                    foreach (var o in new[] { "relire", "langue en" }) u.Send(Encoding.ASCII.GetBytes(o), o.Length, "127.0.0.1", 8771);
+                Assert.True(voix.WaitForExit(15000));
+                Assert.True(Banc.Attendre(() => Banc.Demande("/reglage?langue=en"), 20), Banc.Journal());
+            }
+            finally
+            {
+                partie.Kill();
+                if (!voix.HasExited) voix.Kill();
+                Banc.Attendre(() => Regex.Matches(Banc.Journal(), "fermeture").Count > fins, 10);
+                Reglages.Langue = "fr";
+                Reglages.Sauver();
+            }
+    }
+
+    [Fact]
     public void V9_Ecouter_DitLeTexteAvecLaVoixEtLaRadio()
     {
         Parleur.Volume = 100;
