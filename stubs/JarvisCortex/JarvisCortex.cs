@@ -1,10 +1,14 @@
 /*
  * Stand-in for the companion Cortex plug-in (JarvisCortex.dll), which is not part of this repo. It
  * serves /branche, the route the launcher's Cortex window asks, and is the example of JarvisApi:
- * the route is added through AjouterRoute, and the other public members are each used once. The
- * game stand-in loads it from the profile's plugins folder like JarvisDSP.dll.
+ * the route is added through AjouterRoute, and the other public members are each used once. At its
+ * start it writes CLAUDE.md, the AI's instructions, in Documents/Dyson Sphere Program/Jarvis IA, the
+ * folder where the launcher's Cortex window starts the AI. The game stand-in loads it from the
+ * profile's plugins folder like JarvisDSP.dll.
  */
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using BepInEx;
 using JarvisDSP;
@@ -18,6 +22,13 @@ namespace JarvisCortex
         {
             JarvisApi.AjouterRoute("branche", Branche,
                 "/branche : le Cortex dit s'il est branché sur la partie ; dire=TEXTE : le fait dire avec la voix de Cortex ; proposer=1 : une question à « oui » ; objet=n : le nom d'un objet");
+            // Les consignes de l'IA, dans le dossier où le launcher la lance.
+            string dossier = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Dyson Sphere Program", "Jarvis IA");
+            Directory.CreateDirectory(dossier);
+            File.WriteAllText(Path.Combine(dossier, "CLAUDE.md"), "# Cortex\n\nTu es Cortex, le mentor du joueur de Dyson Sphere Program.\n"
+                + "Le jeu répond en texte sur http://127.0.0.1:8770/ (GET) :\n"
+                + "- /branche : « BRANCHE|oui|<dossier du journal> » quand une partie tourne ; dire=TEXTE le dit au joueur avec ta voix.\n"
+                + "- /aide : les commandes du jeu (/resume, /production, /energie...).\n");
         }
 
         // « BRANCHE|oui » en partie (puis le dossier du journal), « BRANCHE|non » hors partie ;
