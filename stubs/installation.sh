@@ -9,7 +9,9 @@
 #  - the R2modman profile "Jarvis" under the ApplicationData folder (~/.config): winhttp.dll and
 #    doorstop_config.ini, BepInEx/core (BepInEx.dll, BepInEx.Preloader.dll and their libraries),
 #    BepInEx/plugins/Jarvis_DSP: JarvisDSP.dll, JarvisVoix.exe with its libraries, their Langues/,
-#    manifest.json, and JarvisCortex.dll when built;
+#    manifest.json, and JarvisVoix, a hard link of mono-sgen, so that a voice started by hand as
+#    "./JarvisVoix JarvisVoix.exe" is seen as JarvisVoix; BepInEx/plugins/Jarvis_Cortex:
+#    JarvisCortex.dll when built (no manifest: the launcher reads its version in the DLL);
 #  - HKLM\SOFTWARE\Microsoft\Speech_OneCore\Voices\Tokens (Mono keeps HKLM in $MONO_REGISTRY_PATH,
 #    else /etc/mono/registry): espeak-ng's fr and en voices, named as the synthesis stand-in names
 #    them, with the LCID of their language, for the launcher's Voix window;
@@ -23,6 +25,7 @@ sortie() { find "$depot" -path "$depot/tests" -prune -o -path "*/bin/Debug/net48
 steam=$HOME/Steam; biblio=$HOME/SteamLibrary; jeu="$biblio/steamapps/common/Dyson Sphere Program"
 profil=${XDG_CONFIG_HOME:-$HOME/.config}/r2modmanPlus-local/DysonSphereProgram/profiles/Jarvis
 plugins=$profil/BepInEx/plugins/Jarvis_DSP
+mono=$(readlink -f "$(command -v mono-sgen)")
 mkdir -p "$HOME/.mono/registry/CurrentUser/software/valve/steam" "$steam/steamapps" "$biblio/steamapps" "$jeu" "$profil/BepInEx/core" "$plugins"
 
 printf '<values>\n<value name="SteamPath"\ntype="string">%s</value>\n</values>\n' "$steam" \
@@ -35,20 +38,21 @@ printf '"AppState"\n{\n\t"appid"\t\t"1366540"\n\t"name"\t\t"Dyson Sphere Program
 f=$(sortie DSPGAME.exe)
 if [ -n "$f" ]; then
   cp -r "$(dirname "$f")"/. "$jeu/"
-  ln -f "$(readlink -f "$(command -v mono-sgen)")" "$jeu/DSPGAME" 2>/dev/null || cp "$(readlink -f "$(command -v mono-sgen)")" "$jeu/DSPGAME"
+  ln -f "$mono" "$jeu/DSPGAME" 2>/dev/null || cp "$mono" "$jeu/DSPGAME"
 fi
 
 echo "stand-in of doorstop's winhttp.dll: under Mono, DSPGAME.exe does the loader's part" > "$profil/winhttp.dll"
 printf '[General]\nenabled = true\ntarget_assembly = BepInEx\\core\\BepInEx.Preloader.dll\n' > "$profil/doorstop_config.ini"
 for n in BepInEx.dll BepInEx.Preloader.dll 0Harmony.dll; do f=$(sortie $n); [ -n "$f" ] && cp "$f" "$profil/BepInEx/core/"; done
-f=$(sortie JarvisVoix.exe); [ -n "$f" ] && cp -r "$(dirname "$f")"/. "$plugins/"
+f=$(sortie JarvisVoix.exe)
+if [ -n "$f" ]; then cp -r "$(dirname "$f")"/. "$plugins/"; ln -f "$mono" "$plugins/JarvisVoix" 2>/dev/null || cp "$mono" "$plugins/JarvisVoix"; fi
 f=$(sortie JarvisDSP.dll)
 if [ -n "$f" ]; then
   cp "$f" "$plugins/"; [ -d "$(dirname "$f")/Langues" ] && cp -r "$(dirname "$f")/Langues" "$plugins/"
   v=$(LC_ALL=C grep -aoP 'galmetor\.dsp\.jarvis.{1,80}?\K[0-9]+\.[0-9]+\.[0-9]+' "$f" | head -1)
   printf '{\n  "name": "Jarvis_DSP",\n  "version_number": "%s",\n  "description": "Jarvis, voice commands for Dyson Sphere Program"\n}\n' "$v" > "$plugins/manifest.json"
 fi
-f=$(sortie JarvisCortex.dll); [ -n "$f" ] && cp "$f" "$plugins/"
+f=$(sortie JarvisCortex.dll); [ -n "$f" ] && mkdir -p "$plugins/../Jarvis_Cortex" && cp "$f" "$plugins/../Jarvis_Cortex/"
 f=$(sortie cmd.exe); [ -n "$f" ] && mkdir -p "$HOME/bin" && install -m 755 "$f" "$HOME/bin/cmd.exe"
 jetons=${MONO_REGISTRY_PATH:-/etc/mono/registry}/LocalMachine/software/microsoft/speech_onecore/voices/tokens
 for lg in fr:C en:9; do
