@@ -13,7 +13,7 @@
 #    "./JarvisVoix JarvisVoix.exe" is seen as JarvisVoix; BepInEx/plugins/Jarvis_Cortex:
 #    JarvisCortex.dll when built (no manifest: the launcher reads its version in the DLL);
 #  - HKLM\SOFTWARE\Microsoft\Speech_OneCore\Voices\Tokens (Mono keeps HKLM in $MONO_REGISTRY_PATH,
-#    else /etc/mono/registry): espeak-ng's fr and en voices, named as the synthesis stand-in names
+#    else /etc/mono/registry): espeak-ng's fr and en voices (not the mbrola ones, not installed), named as the synthesis stand-in names
 #    them, with the LCID of their language, for the launcher's Voix window;
 #  - $HOME/bin/cmd.exe (stubs/Cmd), the command interpreter that the Cortex window starts the AI
 #    program through; put $HOME/bin on PATH.
@@ -56,8 +56,8 @@ f=$(sortie JarvisCortex.dll); [ -n "$f" ] && mkdir -p "$plugins/../Jarvis_Cortex
 f=$(sortie cmd.exe); [ -n "$f" ] && mkdir -p "$HOME/bin" && install -m 755 "$f" "$HOME/bin/cmd.exe"
 jetons=${MONO_REGISTRY_PATH:-/etc/mono/registry}/LocalMachine/software/microsoft/speech_onecore/voices/tokens
 for lg in fr:C en:9; do
-  espeak-ng --voices=${lg%:*} | tail -n +2 | while read -r pty langue ag nom reste; do
-    [[ $langue == ${lg%:*}* ]] || continue
+  espeak-ng --voices=${lg%:*} | tail -n +2 | while read -r pty langue ag nom fichier reste; do
+    [[ $langue == ${lg%:*}* && $fichier != mb/* ]] || continue
     mkdir -p "$jetons/${nom,,}/attributes"
     printf '<values>\n<value name="Name"\ntype="string">%s</value>\n<value name="Language"\ntype="string">%s</value>\n</values>\n' \
       "${nom//_/ }" "${lg#*:}" > "$jetons/${nom,,}/attributes/values.xml"

@@ -666,6 +666,8 @@ namespace JarvisDSP {
                 "/fantomes : les fantômes du chantier ; valider=1 (&immediat=1) au « oui », annuler=1 au « non » ; tous=1 : tous ceux de la planète");
             JarvisApi.AjouterRoute("foreuse", Chantier.Foreuse,
                 "/foreuse?gisement=n&objet= : où poser une foreuse pour prendre le plus de filons du gisement");
+            JarvisApi.AjouterRoute("planete", a => Planete.Decrire(Chantier.Arg(a, "nom")),
+                "/planete?nom= : la planète où est Icarus (ou nom=), ses gisements numérotés, son courant, ses stations, ses foreuses, ses trous");
             JarvisApi.AjouterRoute("mecha", MechaCortex.Lire,
                 "/mecha : état du mécha, os, emplacements, matériaux ; guide=1, ouvrir=1, charger=, etapes=, creer=, peindre= (l'IA n'applique jamais)");
             JarvisApi.AjouterRoute("ui", a => {

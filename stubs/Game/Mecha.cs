@@ -84,7 +84,7 @@ public partial class PlayerAction_Build
     }
 }
 
-// Outil de terrassement : reboucher un trou de base coûte des fondations du sac, puis du sable.
+// Outil de terrassement : reboucher un trou de base coûte des fondations du sac, puis du sable ; la base rasée part avec son trou.
 public partial class BuildTool_Reform
 {
     public PlanetFactory factory;
@@ -100,6 +100,8 @@ public partial class BuildTool_Reform
         p.package.TakeItem(fondation, fondationsParTrou, out int _);
         p.sandCount -= sableParTrou;
         factory.ruinPool[ruinId] = default(RuinData);
+        for (int i = 1; i < factory.enemySystem.bases.cursor; i++)
+            if (factory.enemySystem.bases.buffer[i]?.ruinId == ruinId) factory.enemySystem.RemoveBase(i, false);
         if (GameMain.gameScenario != null) GameMain.gameScenario.NotifyOnRemovePit();
         return true;
     }

@@ -435,7 +435,7 @@ public static partial class Monde
         j.uPosition = p.uPosition + j.position;
         j.uRotation = Maths.SphericalRotation(j.position, 0);
         foreach (int[] x in new[] { new[] { 1131, 300 }, new[] { 1101, 300 }, new[] { 1201, 120 }, new[] { 1301, 60 }, new[] { 1006, 40 },
-                                    new[] { 2301, 6 }, new[] { 2316, 4 }, new[] { 2201, 50 }, new[] { 2104, 2 }, new[] { 2213, 2 }, new[] { 1601, 100 } })
+                                    new[] { 2301, 6 }, new[] { 2316, 4 }, new[] { 2201, 50 }, new[] { 2104, 2 }, new[] { 2213, 2 }, new[] { 1601, 100 }, new[] { 2101, 10 } })
             j.package.AddItem(x[0], x[1], 0, out int _);
         j.sandCount = 12000;
         j.mecha.coreEnergy = j.mecha.coreEnergyCap * 0.7;

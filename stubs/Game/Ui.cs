@@ -198,7 +198,13 @@ public partial struct CombineKey
     public bool IsNull() { return keyCode == 0 && !noneKey; }
     public bool GetKey() { return !IsNull() && Input.GetKey((KeyCode)keyCode); }
     public bool GetKeyDown() { return !IsNull() && Input.GetKeyDown((KeyCode)keyCode); }
-    public override string ToString() { return ((KeyCode)keyCode).ToString(); }
+    // Comme les réglages l'affichent : une lettre ou un chiffre par son caractère, après Shift, Ctrl, Alt (bits 1, 2, 4).
+    public override string ToString()
+    {
+        bool car = keyCode >= 'a' && keyCode <= 'z' || keyCode >= '0' && keyCode <= '9';
+        return ((modifier & 1) != 0 ? "Shift+" : "") + ((modifier & 2) != 0 ? "Ctrl+" : "") + ((modifier & 4) != 0 ? "Alt+" : "")
+            + (car ? char.ToUpperInvariant((char)keyCode).ToString() : ((KeyCode)keyCode).ToString());
+    }
 }
 
 public partial struct BuiltinKey

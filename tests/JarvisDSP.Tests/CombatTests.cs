@@ -286,11 +286,11 @@ public class CombatTests
     {
         string[] l = R("touches").Split('\n');
         Assert.Equal("TOUCHES", l[0]);
-        Assert.Contains("20|Carte stellaire|118", l);
+        Assert.Contains("20|Carte stellaire|V", l);
         Assert.Contains("250|Jarvis : parler (maintenir)|Mouse3", l);
         // La voix garde « nom|valeur » des lignes d'au moins trois champs.
         Assert.Contains("Carte stellaire|20", l.Skip(1).Select(x => x.Split('|')).Where(x => x.Length > 2 && x[1] != "").Select(x => x[1] + "|" + x[0]));
-        Assert.Equal("Carte stellaire : 118", R("touche", "id=20"));
+        Assert.Equal("Carte stellaire : V", R("touche", "id=20"));
         VFInput.override_keys[20] = new CombineKey((int)KeyCode.Mouse4, 0, ECombineKeyAction.OnceClick, false);
         Assert.Equal("Carte stellaire : Mouse4", R("touche", "id=20"));
         VFInput.override_keys[20] = default(CombineKey);
