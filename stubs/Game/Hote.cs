@@ -5,7 +5,7 @@
 // menu and runs 60 frames a second: Time advances, the game ticks and the world moves on (Monde.Avancer), the open
 // windows update, and each plug-in's Update runs. « Continuer » or DSPGame.StartGame starts a game with the world of
 // Monde. The player's hands are lines on standard input: continuer, nouvelle [NOM], options, clic CHEMIN,
-// valeur CHEMIN N, touche CODE, tenir CODE, lacher CODE, sauver [NOM], menu, quitter.
+// valeur CHEMIN N, touche CODE, tenir CODE, lacher CODE, voler NOM, sauver [NOM], menu, quitter.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -120,6 +120,7 @@ public static partial class Hote
         {
             GameMain.gameTick++;
             Monde.Avancer(GameMain.data, GameMain.gameTick);
+            Vol(GameMain.data);
             GameMain.data.warningSystem.DrawFocusDetail();
             Interface.Alertes(GameMain.data.warningSystem);
         }
@@ -157,11 +158,69 @@ public static partial class Hote
                 if (m[0] == "touche") lachees.Add(k);
                 break;
             case "lacher": lachees.Add((KeyCode)int.Parse(a)); break;
+            case "voler": Voler(a); break;
             case "sauver": GameSave.SaveCurrentGame(a == "" ? GameMain.gameName : a); break;
             case "menu": Menu(); break;
             case "quitter": Quitter(); break;
             default: Console.WriteLine("[Jeu] ordre inconnu : " + o); break;
         }
+    }
+
+    // Le vol d'Icarus : l'astre visé (0 : aucun), et la distorsion quand il est dans un autre système.
+    private static int cap;
+    private static bool distorsion;
+
+    // voler NOM : Icarus décolle vers une planète ou une étoile du monde.
+    private static void Voler(string nom)
+    {
+        GalaxyData g = EnPartie ? GameMain.galaxy : null;
+        PlanetData p = g?.stars.SelectMany(x => x.planets).FirstOrDefault(x => string.Equals(x.displayName, nom, StringComparison.OrdinalIgnoreCase));
+        StarData s = p?.star ?? g?.stars.FirstOrDefault(x => string.Equals(x.displayName, nom, StringComparison.OrdinalIgnoreCase));
+        if (s == null) throw new ArgumentException("aucune planète ni étoile de ce nom");
+        Player j = GameMain.mainPlayer;
+        cap = p != null ? p.astroId : s.astroId;
+        distorsion = s != GameMain.localStar;
+        j.sailing = true; j.factory = null; GameMain.data.localPlanet = null;
+        Console.WriteLine("[Jeu] Icarus décolle vers " + (p != null ? p.displayName : s.displayName));
+    }
+
+    // Une image de vol, à la vitesse du mécha : la distorsion (pleine en 3 s, freinée à l'approche) vers un autre
+    // système, puis la voile. Icarus se pose sur la planète (le repère qui y menait s'éteint), ou s'arrête à 80 km de
+    // l'étoile. Posé pour la première fois sur une planète, il y trouve ses filons : le jeu les annonce (rares : glace
+    // combustible et au-delà).
+    private static void Vol(GameData g)
+    {
+        if (cap == 0) return;
+        Player j = g.mainPlayer;
+        AstroData a = g.spaceSector.Astre(cap);
+        VectorLF3 rel = a.uPos - j.uPosition;
+        double d = rel.magnitude, reste = d - a.uRadius - (cap % 100 == 0 ? 80000 : 0);
+        VectorLF3 sens = rel * (1 / Math.Max(1, d));
+        j.warping = distorsion && reste > 5000;
+        j.warpState = j.warping ? Math.Min(1, j.warpState + 1 / 180f) : 0;
+        double w = j.warping ? Math.Min(j.mecha.maxWarpSpeed * (Math.Pow(1001, j.warpState) - 1) / 1000, (reste - 4000) * 3) : 0;
+        double pas = (w + j.mecha.maxSailSpeed) / 60;
+        j.controller.actionSail.currentWarpVelocity = sens * w;
+        j.uVelocity = sens * j.mecha.maxSailSpeed;
+        j.uPosition += sens * Math.Max(0, Math.Min(pas, reste));
+        g.localStar = g.galaxy.stars.FirstOrDefault(x => (x.uPosition - j.uPosition).magnitude < 400000);
+        if (reste > pas) return;
+        PlanetData p = g.galaxy.PlanetById(cap);
+        if (p == null) Console.WriteLine("[Jeu] Icarus arrêté près de " + g.galaxy.StarById(cap / 100).displayName);
+        cap = 0;
+        j.uVelocity = j.controller.actionSail.currentWarpVelocity = default(VectorLF3);
+        if (p == null) return;
+        j.sailing = false;
+        g.localPlanet = p;
+        j.factory = j.controller.actionBuild.reformTool.factory = g.GetOrCreateFactory(p);
+        j.position = ((Vector3)(j.uPosition - p.uPosition)).normalized * p.realRadius;
+        j.uPosition = p.uPosition + j.position;
+        if (j.navigation.indicatorAstroId == p.id) j.navigation.indicatorAstroId = 0;
+        if (!g.warningSystem.broadcasts.Any(b => b.astroId == p.id))
+            foreach (EVeinType t in p.runtimeVeinGroups.Select(v => v.type).Where(t => t != EVeinType.None).Distinct())
+                g.warningSystem.broadcasts.Add(new BroadcastData { astroId = p.id, context = (int)t,
+                    vocal = t >= EVeinType.Fireice ? EBroadcastVocal.VeinRareEncountered : EBroadcastVocal.VeinEncountered });
+        Console.WriteLine("[Jeu] Icarus posé sur " + p.displayName);
     }
 
     // Le chargement d'une sauvegarde (ou d'une partie neuve) : le monde, le temps de jeu enregistré, plus de menu.
@@ -171,6 +230,7 @@ public static partial class Hote
         string[] lignes = GameSave.SaveExist(nom) ? File.ReadAllLines(GameSave.Chemin(nom)) : new string[0];
         GameMain.gameTick = lignes.Length > 1 && long.TryParse(lignes[1], out long t) ? t : Monde.Depart;
         GameMain.gameName = nom;
+        cap = 0;
         Monde.Creer(desc);
         GameMain.instance.isMenuDemo = false;
         UIRoot.instance.uiMainMenu._Close();
