@@ -77,10 +77,10 @@ public static partial class Monde
         LDB.recipes.Ajouter(Recette(32, "Cristal", ERecipeType.Smelt, 2, new[] { 1012 }, new[] { 1 }, new[] { 1113 }, new[] { 1 }));
         foreach (RecipeProto r in LDB.recipes.dataArray)
             foreach (int s in r.Results) LDB.items.Select(s).recipes.Add(r);
-        LDB.veins.Ajouter(new VeinProto { ID = 1, name = "Filon de fer", MiningItem = 1001 }, new VeinProto { ID = 2, name = "Filon de cuivre", MiningItem = 1002 },
-            new VeinProto { ID = 3, name = "Filon de silicium", MiningItem = 1003 }, new VeinProto { ID = 4, name = "Filon de titane", MiningItem = 1004 },
-            new VeinProto { ID = 5, name = "Gisement de pierre", MiningItem = 1005 }, new VeinProto { ID = 6, name = "Filon de charbon", MiningItem = 1006 },
-            new VeinProto { ID = 7, name = "Source de pétrole", MiningItem = 1007 }, new VeinProto { ID = 8, name = "Glace combustible", MiningItem = 1011 });
+        LDB.veins.Ajouter(new VeinProto { ID = 1, name = "Fer", MiningItem = 1001 }, new VeinProto { ID = 2, name = "Cuivre", MiningItem = 1002 },
+            new VeinProto { ID = 3, name = "Silicium", MiningItem = 1003 }, new VeinProto { ID = 4, name = "Titane", MiningItem = 1004 },
+            new VeinProto { ID = 5, name = "Pierre", MiningItem = 1005 }, new VeinProto { ID = 6, name = "Charbon", MiningItem = 1006 },
+            new VeinProto { ID = 7, name = "Pétrole", MiningItem = 1007 }, new VeinProto { ID = 8, name = "Glace combustible", MiningItem = 1011 });
         LDB.techs.Ajouter(new TechProto { ID = 1001, name = "Électromagnétisme", Items = new[] { 6001 } },
             new TechProto { ID = 1002, name = "Matrice électromagnétique", Items = new[] { 6001 } },
             new TechProto { ID = 1101, name = "Logistique planétaire", Items = new[] { 6001 } },

@@ -99,8 +99,8 @@ public class EcransTests
             diffusions.Add(new BroadcastData { vocal = EBroadcastVocal.VeinEncountered, astroId = 101, context = (int)EVeinType.Iron });
             Images(100);
             string a = Annonces.Depuis(new Dictionary<string, string> { { "depuis", n.ToString() } });
-            Assert.Contains("|20|Héliade I|Source de pétrole", a);
-            Assert.Contains("|20|Héliade I|Filon de fer", a);
+            Assert.Contains("|20|Héliade I|Pétrole", a);
+            Assert.Contains("|20|Héliade I|Fer", a);
             Assert.DoesNotContain("Glace combustible", a);
         }
         finally { Jeu.Menu(); }
