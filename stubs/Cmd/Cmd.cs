@@ -33,10 +33,9 @@ static class Cmd
     static string Chercher(string nom)
     {
         if (Path.HasExtension(nom) || nom.Contains("/")) return nom;
-        foreach (string d in new[] { "." }.Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)))
-            foreach (string ext in (Environment.GetEnvironmentVariable("PATHEXT") ?? ".COM;.EXE;.BAT;.CMD").Split(';'))
-                if (d != "" && File.Exists(Path.Combine(d, nom + ext.ToLowerInvariant()))) return Path.Combine(d, nom + ext.ToLowerInvariant());
-        return nom;
+        string[] exts = (Environment.GetEnvironmentVariable("PATHEXT") ?? ".COM;.EXE;.BAT;.CMD").Split(';');
+        return new[] { "." }.Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)).Where(d => d != "")
+            .SelectMany(d => exts.Select(ext => Path.Combine(d, nom + ext.ToLowerInvariant()))).FirstOrDefault(File.Exists) ?? nom;
     }
 
     static int Executer(string ligne)

@@ -174,8 +174,9 @@ public static partial class Hote
     private static void Voler(string nom)
     {
         GalaxyData g = EnPartie ? GameMain.galaxy : null;
-        PlanetData p = g?.stars.SelectMany(x => x.planets).FirstOrDefault(x => string.Equals(x.displayName, nom, StringComparison.OrdinalIgnoreCase));
-        StarData s = p?.star ?? g?.stars.FirstOrDefault(x => string.Equals(x.displayName, nom, StringComparison.OrdinalIgnoreCase));
+        Func<string, bool> nomme = x => string.Equals(x, nom, StringComparison.OrdinalIgnoreCase);
+        PlanetData p = g?.stars.SelectMany(x => x.planets).FirstOrDefault(x => nomme(x.displayName));
+        StarData s = p?.star ?? g?.stars.FirstOrDefault(x => nomme(x.displayName));
         if (s == null) throw new ArgumentException("aucune planète ni étoile de ce nom");
         Player j = GameMain.mainPlayer;
         cap = p != null ? p.astroId : s.astroId;
