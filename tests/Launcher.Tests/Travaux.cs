@@ -49,7 +49,12 @@ public class Travaux : Bac
         string voix = Path.Combine(Monde, "JarvisVoix");
         Process.Start("cp", "/bin/sleep \"" + voix + "\"").WaitForExit();
         using (var p = Process.Start(new ProcessStartInfo(voix, "30") { UseShellExecute = false }))
-            try { Assert.Equal("configurer|", Entendu(() => Lanceur.Configurer(null))); }
+            try
+            {
+                // Sous Mono, l'enfant garde un moment le nom de Mono avant son exec.
+                for (int i = 0; i < 50 && Process.GetProcessesByName("JarvisVoix").Length == 0; i++) System.Threading.Thread.Sleep(100);
+                Assert.Equal("configurer|", Entendu(() => Lanceur.Configurer(null)));
+            }
             finally { p.Kill(); }
     }
 
