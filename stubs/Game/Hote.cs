@@ -207,10 +207,10 @@ public static partial class Hote
         g.localStar = g.galaxy.stars.FirstOrDefault(x => (x.uPosition - j.uPosition).magnitude < 400000);
         if (reste > pas) return;
         PlanetData p = g.galaxy.PlanetById(cap);
-        if (p == null) Console.WriteLine("[Jeu] Icarus arrêté près de " + g.galaxy.StarById(cap / 100).displayName);
+        StarData s = g.galaxy.StarById(cap / 100);
         cap = 0;
         j.uVelocity = j.controller.actionSail.currentWarpVelocity = default(VectorLF3);
-        if (p == null) return;
+        if (p == null) { Console.WriteLine("[Jeu] Icarus arrêté près de " + s.displayName); return; }
         j.sailing = false;
         g.localPlanet = p;
         j.factory = j.controller.actionBuild.reformTool.factory = g.GetOrCreateFactory(p);
