@@ -35,8 +35,8 @@ class FenetreLauncher : Form
         // Lowers the font one point at a time, from 22 down to no less than 11, until every
         // language name fits within the button width minus 14 pixels; all buttons share the
         // result.
-        while (taille > 11F && Textes.Toutes.Any(z => TextRenderer.MeasureText(z.Nom,
-            new Font("Segoe UI", taille, FontStyle.Bold)).Width > l - 14))
+        while (taille > 11F && Textes.Toutes.Any(z => { using (var f = new Font("Segoe UI", taille, FontStyle.Bold))
+            return TextRenderer.MeasureText(z.Nom, f).Width > l - 14; }))
             taille--;
         foreach (var s in Textes.Toutes)
         {

@@ -86,10 +86,10 @@ internal class FenetreCortex : Form
         copier.Font = new Font("Segoe UI", 18F, FontStyle.Bold);
         copier.Click += delegate
         {
-            // Clipboard access can throw when another process holds the clipboard. The failure is
-            // ignored and the button still switches to its "copied" text.
+            // Clipboard access can throw when another process holds the clipboard. The button then
+            // keeps its "copy" text, so the player can click again.
             try { Clipboard.SetText(phrase.Text); }
-            catch (Exception) { }
+            catch (Exception) { return; }
             copier.Text = Style.E("cortex_copie");
             attend = true;
             suite.ForeColor = Style.Pale;
@@ -326,8 +326,8 @@ internal class FenetreCortex : Form
         {
             string r = Demander("branche");
             // Only a reply beginning with this marker turns the follow-up text into the large
-            // green "connected" message.
-            if (r != null && r.StartsWith("BRANCHE|oui"))
+            // green "connected" message; once shown, it is left as it is.
+            if (r != null && r.StartsWith("BRANCHE|oui") && suite.Text != Style.E("cortex_branche"))
             {
                 attend = false;
                 suite.Text = Style.E("cortex_branche");

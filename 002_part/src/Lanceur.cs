@@ -99,10 +99,12 @@ internal static class Lanceur {
         string dossier = DossierVoix();
         if (dossier == null) { MessageBox.Show(Style.E("voix_absente"), Style.E("titre")); return; }
         // Double quotes are stripped from both values so they can't close the quoted arguments
-        // early, and a null voice becomes an empty quoted argument. For example, voix Ana, texte
+        // early, and backslashes that end a value are doubled so they don't escape its closing
+        // quote; a null voice becomes an empty quoted argument. For example, voix Ana, texte
         // Bonjour and radio true give --ecouter "Ana" "Bonjour" radio.
         Process.Start(Path.Combine(dossier, "JarvisVoix.exe"),
-            "--ecouter \"" + (voix ?? "").Replace("\"", "") + "\" \"" + texte.Replace("\"", "") + "\"" + (radio ? " radio" : ""));
+            "--ecouter \"" + Regex.Replace((voix ?? "").Replace("\"", ""), @"\\+$", "$0$0") + "\" \""
+            + Regex.Replace(texte.Replace("\"", ""), @"\\+$", "$0$0") + "\"" + (radio ? " radio" : ""));
     }
 
     // On demande à la voix déjà allumée (elle écoute son port { cf. DireALaVoix }) : de toute façon
