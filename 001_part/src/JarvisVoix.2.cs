@@ -559,7 +559,7 @@ static class JarvisVoix
         int v;
         // Non-numeric values are ignored; others are clamped, so "volume 150" sets 100.
         if (!int.TryParse(valeur, out v)) return;
-        Parleur.Volume = Math.Max(0, Math.Min(100, v));
+        Parleur.Volume = v = Math.Max(0, Math.Min(100, v));
         // Each call takes a new generation and cuts current speech; after 400 ms only the latest
         // generation speaks, and a volume of 0 stays silent.
         int n = Interlocked.Increment(ref essaiVolume);
@@ -692,7 +692,7 @@ static class JarvisVoix
     /// </summary>
     public static SpeechRecognitionEngine NouvelleOreille()
     {
-        suites.Clear();
+        lock (suites) suites.Clear();
         var oreille = new SpeechRecognitionEngine(new CultureInfo(Langue));
         // A phrase ends after 600 ms of silence, or 1200 ms when the recognizer's match is still
         // ambiguous.
@@ -759,7 +759,7 @@ static class JarvisVoix
         var g = new Grammar(gb);
         g.Name = cle;
         g.Enabled = reveil;
-        if (!reveil) suites.Add(g);
+        if (!reveil) lock (suites) suites.Add(g);
         return g;
     }
 
@@ -1075,6 +1075,8 @@ static class JarvisVoix
         }
         catch (Exception e)
         {
+            // An engine created before the failure is released.
+            if (oreille != null) oreille.Dispose();
             oreille = null;
             Journal("ERREUR " + e.Message);
             MessageBox.Show(Ecrit("sans_micro") + "\n\n" + e.Message, Reglages.Nom);
@@ -1173,7 +1175,7 @@ static class JarvisVoix
         {
             foreach (var l in lieux)
             {
-                suites.Remove(l);
+                lock (suites) suites.Remove(l);
                 oreille.UnloadGrammar(l);
             }
             lieux.Clear();
@@ -1263,7 +1265,7 @@ static class JarvisVoix
         balisesDe = r;
         try
         {
-            foreach (var b in balises) { suites.Remove(b); oreille.UnloadGrammar(b); }
+            foreach (var b in balises) { lock (suites) suites.Remove(b); oreille.UnloadGrammar(b); }
             balises.Clear();
             var noms = r.Split('\n').Skip(1).Select(x => x.Trim())
                          .Where(x => x != "").ToList();
@@ -1277,10 +1279,12 @@ static class JarvisVoix
     static void Suites(bool actives)
     {
         // A grammar is on only when actives is true, flotte_proche only in a hotkey window, and,
-        // while a question is pending, only oui, non and stop.
-        foreach (var s in suites)
-            s.Enabled = actives && (parTouche || s.Name != "flotte_proche")
-                     && (!question || s.Name == "oui" || s.Name == "non" || s.Name == "stop");
+        // while a question is pending, only oui, non and stop. The set is locked, as the UI timer
+        // reloads places and beacons while a pool thread may open a window.
+        lock (suites)
+            foreach (var s in suites)
+                s.Enabled = actives && (parTouche || s.Name != "flotte_proche")
+                         && (!question || s.Name == "oui" || s.Name == "non" || s.Name == "stop");
     }
 
     /// <summary>

@@ -212,6 +212,10 @@ static class Parleur
     /// </summary>
     static SoundPlayer lecteur;
     /// <summary>
+    /// Held while a message checks it is still current and starts playing, and while Taire cuts it.
+    /// </summary>
+    static readonly object verrou = new object();
+    /// <summary>
     /// True from the start of playback until it ends or is interrupted.
     /// </summary>
     public static volatile bool Parle;
@@ -354,9 +358,13 @@ static class Parleur
             string f = Path.Combine(Path.GetTempPath(), "jarvis-voix" + n % 4 + ".wav");
             // Files are named by n % 4, so four consecutive messages use four different files.
             File.WriteAllBytes(f, b);
-            Parle = true;
-            lecteur = new SoundPlayer(f);
-            lecteur.Play();   // un message plus récent coupe celui-ci
+            lock (verrou)
+            {
+                if (n != numero) return false;   // coupé pendant l'écriture du fichier
+                Parle = true;
+                lecteur = new SoundPlayer(f);
+                lecteur.Play();   // un message plus récent coupe celui-ci
+            }
             // Duration is the data bytes times 1000 over the byte rate at byte 28, plus 100 ms.
             // For example, 44100 bytes at 44100 bytes/s gives 1100 ms.
             int duree = (int)((b.Length - Donnees(b)) * 1000L / BitConverter.ToInt32(b, 28)) + 100;
@@ -383,8 +391,11 @@ static class Parleur
     public static void Taire()
     {
         // Makes any waiting DireEtAttendre leave its loop and return false.
-        Interlocked.Increment(ref numero);
-        Parle = false;
-        if (lecteur != null) lecteur.Stop();
+        lock (verrou)
+        {
+            Interlocked.Increment(ref numero);
+            Parle = false;
+            if (lecteur != null) lecteur.Stop();
+        }
     }
 }

@@ -265,6 +265,10 @@ static class Parleur {
   /// </summary>
   static System.Media.SoundPlayer lecteur;
   /// <summary>
+  /// Held while a sentence checks it is still current and starts playing, and while Taire cuts it.
+  /// </summary>
+  static readonly object verrou = new object();
+  /// <summary>
   /// True from the start of playback until the current sentence ends or is cut off.
   /// </summary>
   public static volatile bool Parle;
@@ -402,8 +406,11 @@ static class Parleur {
       // different files; calls 5 and 6 use jarvis-voix1 and jarvis-voix2.
       string fichier = Path.Combine(Path.GetTempPath(), "jarvis-voix" + (moi % 4) + ".wav");
       File.WriteAllBytes(fichier, w);
-      Parle = true;
-      (lecteur = new System.Media.SoundPlayer(fichier)).Play();
+      lock (verrou) {
+        if (moi != numero) return false; // coupée pendant l'écriture du fichier
+        Parle = true;
+        (lecteur = new System.Media.SoundPlayer(fichier)).Play();
+      }
       // Data bytes times 1000 divided by the byte rate at offset 28, plus a 100 ms margin. For
       // example, 64000 bytes at 32000 bytes per second gives 2100 ms.
       int attente = (int)((w.Length - Donnees(w)) * 1000L / BitConverter.ToInt32(w, 28)) + 100;
@@ -428,9 +435,11 @@ static class Parleur {
 
   public static void Taire() {
     // Raising the counter makes any sentence still synthesising or waiting stop and return false.
-    Interlocked.Increment(ref numero);
-    Parle = false;
-    if (lecteur != null) lecteur.Stop();
+    lock (verrou) {
+      Interlocked.Increment(ref numero);
+      Parle = false;
+      if (lecteur != null) lecteur.Stop();
+    }
   }
 
   /// <summary>

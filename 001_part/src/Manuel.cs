@@ -65,7 +65,8 @@ internal static class Manuel
         HashSet<string> prevu = new HashSet<string>(p.Manuel.Select(x => x.Key));
         List<KeyValuePair<string, string>> plan = new List<KeyValuePair<string, string>>(p.Manuel);
         string[] reste = p.Commandes.Keys.Where(k => !prevu.Contains(k)).ToArray();
-        if (reste.Length > 0) plan.Add(new KeyValuePair<string, string>("theme", t("manuel_autres")));
+        // The label goes in unencoded, as the theme's title is encoded when written.
+        if (reste.Length > 0) plan.Add(new KeyValuePair<string, string>("theme", (p.Textes.TryGetValue("manuel_autres", out string autres) ? autres : "manuel_autres").Replace("{nom}", Reglages.Nom)));
         plan.AddRange(reste.Select(k => new KeyValuePair<string, string>(k, "")));
 
         HashSet<string> faites = new HashSet<string>();

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Speech.Recognition;
+using System.Threading.Tasks;
 using Xunit;
 
 public class Regles
@@ -147,6 +148,10 @@ public class Regles
             Banc.Appel("Suites", false);
             Assert.Equal("resume", r.Grammar.Name);
             Assert.True(r.Confidence >= JarvisVoix.SeuilPour("resume"));
+            // Un fil rouvre la fenêtre d'écoute pendant que le minuteur recharge des lieux.
+            var fenetre = Task.Run(() => { for (int i = 0; i < 300; i++) Banc.Appel("Suites", false); });
+            for (int i = 0; i < 300; i++) JarvisVoix.GrammaireNoms("itineraire", lieux, false);
+            fenetre.Wait();
         }
     }
 }
