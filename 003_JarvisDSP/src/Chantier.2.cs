@@ -1140,16 +1140,16 @@ namespace JarvisDSP
                         int max = sit != null && sit.prefabDesc != null ? sit.prefabDesc.stationMaxItemCount : 5000;
                         if (GameMain.history != null) max += sc.isStellar ? GameMain.history.remoteStationExtraStorage : GameMain.history.localStationExtraStorage;
                         for (int k = 0; k < r.Objets.Length && k < sc.storage.Length; k++)
-                            if (r.Logique != null && k < r.Logique.Length && r.Logique[k].Length >= 4)
+                            if (r.Logique != null && k < r.Logique.Length && r.Logique[k].Length >= 3)
                             {
                                 // A Logique row is applied as item, local logic, remote logic and
-                                // max; a max of 0 takes the station capacity, and remote logic
-                                // counts only on interstellar stations. Without a row, a
+                                // an optional max; no max or 0 takes the station capacity, and
+                                // remote logic counts only on interstellar stations. Without a row, a
                                 // Distorteur slot supplies locally and demands remotely, and other
                                 // items are demanded locally and supplied remotely if the station
                                 // is interstellar.
                                 int[] l = r.Logique[k];
-                                f.transport.SetStationStorage(d.stationId, k, l[0], l[3] > 0 ? l[3] : max, (ELogisticStorage)l[1], (ELogisticStorage)(sc.isStellar ? l[2] : 0), GameMain.mainPlayer);
+                                f.transport.SetStationStorage(d.stationId, k, l[0], l.Length > 3 && l[3] > 0 ? l[3] : max, (ELogisticStorage)l[1], (ELogisticStorage)(sc.isStellar ? l[2] : 0), GameMain.mainPlayer);
                             }
                             else if (r.Objets[k] == Distorteur)
                                 f.transport.SetStationStorage(d.stationId, k, Distorteur, LimiteDistorteurs(), ELogisticStorage.Supply, ELogisticStorage.Demand, GameMain.mainPlayer);

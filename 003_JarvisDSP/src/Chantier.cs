@@ -101,8 +101,9 @@ namespace JarvisDSP
                 foreach (bool nord in new[] { true, false })
                 {
                     Branche br = null;
-                    // The north and south halves are split by the sign of XV, not by Y.
-                    foreach (Source s3 in l.Where(x => x.Groupe == gi && (x.XV > 0) == nord).OrderByDescending(x => Mathf.Abs(x.XV - XLiquides)))
+                    // The north and south halves are split by the vein's latitude (Y), as for the
+                    // southern veins dropped above.
+                    foreach (Source s3 in l.Where(x => x.Groupe == gi && (x.Y > 0) == nord).OrderByDescending(x => Mathf.Abs(x.XV - XLiquides)))
                     {
                         // Packing is greedy: with flows 40, 50 and 30, the first branch takes 40 +
                         // 50 = 90, and adding 30 would reach 120 > 96, so it opens a second
@@ -130,9 +131,10 @@ namespace JarvisDSP
             {
                 VeinData v = f.veinPool[i];
                 // Non-oil veins within 40 degrees of latitude are the obstacles that the lanes
-                // must keep clear of.
+                // must keep clear of, in grid units as the sources (x, y).
                 if (v.id != i || v.amount <= 0 || v.type == EVeinType.Oil || Mathf.Abs(LatDe(v.pos)) >= 40) continue;
-                filons.Add(v.pos.normalized * p.realRadius);
+                Vector3 fp = v.pos.normalized * p.realRadius;
+                filons.Add(new Vector3(Mathf.DeltaAngle(r.Lon0, LonDe(fp)) / r.Deg, (LatDe(fp) - r.Lat0) / r.Deg));
             }
             Func<float, float, float, float, bool> ligneLibre = (x0, y0, x1, y1) => !filons.Any(fl =>
             {

@@ -68,14 +68,13 @@ namespace JarvisDSP
         /// </summary>
         static string Propre(string s) { return (s ?? "").Replace(';', ',').Replace('\n', ' ').Replace('\r', ' ').Trim(); }
         // Chaque plan vit dans son dossier, nommé comme la partie. Un dossier dont le
-        // fichier graine.txt porte la clé courante est repris, quel que soit son nom.
-        static string DossierPartie(string partie)
+        // fichier graine.txt porte la clé donnée est repris, quel que soit son nom.
+        static string DossierPartie(string partie, string cle)
         {
             // Invalid filename characters become underscores and leading or trailing spaces and
             // dots are trimmed. An empty result maps to "sans nom".
             string nom = string.Join("_", partie.Split(Path.GetInvalidFileNameChars())).Trim(' ', '.');
             string b = Path.Combine(Dossier, nom == "" ? "sans nom" : nom);
-            string cle = Cle;
             // Without a key there is no caching and no graine.txt, and the name-based folder is
             // used as is.
             if (cle == "") return b;
@@ -106,11 +105,11 @@ namespace JarvisDSP
         // Fire and forget : l'écriture se fait sur un thread de fond.
         public static void Commande(string qui, string quoi, string reponse)
         {
-            // Time and game are captured on the calling thread, so the line goes to the game that
-            // was active when the command was given, even if Partie changes before the background
-            // write.
+            // Time, game and key are captured on the calling thread, so the line goes to the game
+            // that was active when the command was given, even if Partie or Cle changes before the
+            // background write.
             DateTime du = DateTime.Now;
-            string partie = Partie;
+            string partie = Partie, cle = Cle;
             // Only the first line of the reply is kept, cut to 160 characters plus an ellipsis.
             string r = (reponse ?? "").Replace("\r", "").Split('\n')[0];
             if (r.Length > 160) r = r.Substring(0, 160) + "…";
@@ -119,7 +118,7 @@ namespace JarvisDSP
             System.Threading.ThreadPool.QueueUserWorkItem(_ => { try { lock (verrou)
             {
                 // With no game loaded, the command goes to the root folder.
-                string d = partie == "" ? Dossier : DossierPartie(partie);
+                string d = partie == "" ? Dossier : DossierPartie(partie, cle);
                 Directory.CreateDirectory(d);
                 File.AppendAllText(Path.Combine(d, "Commandes " + du.ToString("yyyy-MM-dd", Inv) + ".txt"), ligne, new UTF8Encoding(false));
             } } catch { } });
@@ -136,7 +135,7 @@ namespace JarvisDSP
             foreach (var l in lignes.Split('\n')) if (l != "") b.Append(pre).Append(l).Append("\r\n");
             lock (verrou)
             {
-                string d = DossierPartie(partie);
+                string d = DossierPartie(partie, Cle);
                 Directory.CreateDirectory(d);
                 File.AppendAllText(Path.Combine(d, date.ToString("yyyy-MM-dd", Inv) + ".csv"), b.ToString(), new UTF8Encoding(false));
             }
@@ -159,7 +158,7 @@ namespace JarvisDSP
         static List<Releve> Lire(string partie, double heures)
         {
             var l = new List<Releve>();
-            string dossier = DossierPartie(partie);
+            string dossier = DossierPartie(partie, Cle);
             if (!Directory.Exists(dossier)) return l;
             // Une partie a pu durer plusieurs sauvegardes : un relevé de reprise repart de zéro,
             // ses débits ne sont comparables ni au relevé précédent ni au suivant.

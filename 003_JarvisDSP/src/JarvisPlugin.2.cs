@@ -132,6 +132,7 @@ namespace JarvisDSP
         bool touchesActives;
         bool copiloteActif = true;
         bool chantierActif = true;
+        bool journalActif = true;
         static Func<Dictionary<string, string>, string> et;
         ConfigEntry<bool> combat;
         ConfigEntry<bool> reprendre;
@@ -299,9 +300,9 @@ namespace JarvisDSP
             if (!enPartie && GameMain.data != null && GameMain.data.gameDesc != null)
                 Historique.Cle = GameMain.data.gameDesc.galaxySeed + "-" + GameMain.data.gameDesc.starCount;
             Historique.Partie = partie;
-            // With minutes at 0 or less, the current game and tick are still published, but
-            // nothing is written.
-            if (minutes.Value <= 0) return;
+            // With minutes at 0 or less, or after an error, the current game and tick are still
+            // published, but nothing is written.
+            if (minutes.Value <= 0 || !journalActif) return;
             string lignes = null;
             if (!enPartie)
             {
@@ -432,8 +433,9 @@ namespace JarvisDSP
                 HttpListenerContext c;
                 try { c = serveur.GetContext(); }
                 catch { if (!actif) break; Thread.Sleep(200); continue; }
+                // A request that failed before its answer was written still gets a 500.
                 try { Servir(c); }
-                catch (Exception e) { Logger.LogWarning("Requête échouée : " + e.Message); }
+                catch (Exception e) { Logger.LogWarning("Requête échouée : " + e.Message); try { c.Response.StatusCode = 500; c.Response.Close(); } catch { } }
             }
         }
 
@@ -553,7 +555,7 @@ namespace JarvisDSP
                 catch (Exception e) { Logger.LogError("Continuer : " + e); chargerAuDemarrage = false; }
             }
             try { Journaliser(); }
-            catch (Exception e) { Logger.LogError("Journal : " + e); minutes.Value = 0; }
+            catch (Exception e) { Logger.LogError("Journal : " + e); journalActif = false; }
             try { if (touchesActives) TouchesJarvis.Suivre(); }
             catch (Exception e) { Logger.LogError("Touches : " + e); touchesActives = false; }
             try { if (annoncesActives) LireAnnonces(); }

@@ -155,6 +155,9 @@ namespace JarvisDSP {
         // Suivi du chantier (Chantier.Suivre).
         private bool chantierActif = true;
 
+        // Relevés du journal (Journaliser) : coupés pour la session après une erreur, sans toucher à Minutes.
+        private bool journalActif = true;
+
         // Raccourcis clavier (TouchesJarvis).
         private bool touchesActives;
 
@@ -257,8 +260,10 @@ namespace JarvisDSP {
                     Thread.Sleep(200);
                     continue;
                 }
+                // A request that failed before its answer was written still gets a 500, so its
+                // client is not left waiting.
                 try { Servir(c); }
-                catch (Exception e) { Logger.LogWarning("Requête échouée : " + e.Message); }
+                catch (Exception e) { Logger.LogWarning("Requête échouée : " + e.Message); try { c.Response.StatusCode = 500; c.Response.Close(); } catch { } }
             }
         }
 
@@ -499,9 +504,9 @@ namespace JarvisDSP {
             if (!enPartie && GameMain.data != null && GameMain.data.gameDesc != null)
                 Historique.Cle = GameMain.data.gameDesc.galaxySeed + "-" + GameMain.data.gameDesc.starCount;
             Historique.Partie = nom;
-            // With Minutes at 0 or below, the name and tick above are still published, but nothing
-            // is written.
-            if (minutes.Value <= 0) return;
+            // With Minutes at 0 or below, or after an error, the name and tick above are still
+            // published, but nothing is written.
+            if (minutes.Value <= 0 || !journalActif) return;
             string lignes = null;
             if (!enPartie) {
                 enPartie = true;
@@ -724,7 +729,7 @@ namespace JarvisDSP {
                 catch (Exception e) { Logger.LogError("Options du jeu : " + e); }
             }
             try { Journaliser(); }
-            catch (Exception e) { Logger.LogError("Journal : " + e); minutes.Value = 0; }
+            catch (Exception e) { Logger.LogError("Journal : " + e); journalActif = false; }
             try { if (touchesActives) TouchesJarvis.Suivre(); }
             catch (Exception e) { Logger.LogError("Touches : " + e); touchesActives = false; }
             try { if (annoncesActives) LireAnnonces(); }

@@ -187,7 +187,9 @@ namespace JarvisDSP
                 // matching bone that used slot de now uses slot vers.
                 if (a.ContainsKey("zone"))
                 {
-                    if (!a.ContainsKey("de") || !a.ContainsKey("vers") || !int.TryParse(a["de"], out int de) || !int.TryParse(a["vers"], out int vers))
+                    // The target slot must be one of the design's slots.
+                    if (!a.ContainsKey("de") || !a.ContainsKey("vers") || !int.TryParse(a["de"], out int de) || !int.TryParse(a["vers"], out int vers)
+                        || vers < 0 || vers >= cp.customArmor.materials.Length)
                         return "REFUS : zone=<parties>&de=<emplacement>&vers=<emplacement>.";
                     string[] zone = SansAccent(a["zone"].ToLowerInvariant()).Split(',').Select(z => z.Trim()).Where(z => z != "").ToArray();
                     int changes = 0;

@@ -333,9 +333,10 @@ namespace JarvisDSP
             // On clone les panneaux déjà faits : mêmes polices, couleurs et marges que le jeu.
             Transform cadre = w.transform.Find("tab-line/tab-button-5");
             Transform panneau = w.transform.Find("details/content-3");
-            // If the window layout is not found, contenu stays null and the build is tried again
-            // at the next opening.
-            if (cadre == null || panneau == null) { log.LogWarning("Onglet Jarvis : fenêtre des options inattendue"); return; }
+            // If the window layout or one of the six template rows is not found, contenu stays
+            // null and the build is tried again at the next opening.
+            string[] lignesModeles = { "autosave", "tech-queue", "intelligent-move", "building-view", "building-warn", "new-multi-thread" };
+            if (cadre == null || panneau == null || lignesModeles.Any(m => panneau.Find("list/scroll-view/viewport/content/" + m) == null)) { log.LogWarning("Onglet Jarvis : fenêtre des options inattendue"); return; }
 
             GameObject onglet = UnityEngine.Object.Instantiate(cadre.gameObject, cadre.parent);
             onglet.name = "tab-button-jarvis";
@@ -382,7 +383,7 @@ namespace JarvisDSP
             Dictionary<string, GameObject> modeles = new Dictionary<string, GameObject>();
             // Game rows used as templates for each kind of setting. If any is missing, building
             // stops at this point.
-            foreach (string m in new[] { "autosave", "tech-queue", "intelligent-move", "building-view", "building-warn", "new-multi-thread" })
+            foreach (string m in lignesModeles)
             {
                 Transform t = liste.Find(m);
                 if (t == null) { log.LogWarning("Onglet Jarvis : ligne modèle absente : " + m); return; }

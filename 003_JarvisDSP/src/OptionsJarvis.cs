@@ -335,7 +335,10 @@ namespace JarvisDSP
             // L'onglet tab-button-5 et le panneau content-3 servent de modèles.
             Transform modeleOnglet = w.transform.Find("tab-line/tab-button-5");
             Transform modeleContenu = w.transform.Find("details/content-3");
-            if (modeleOnglet == null || modeleContenu == null)
+            // These are the six template rows the settings rows are copied from, and all six must
+            // exist in the panel; they are looked for in the model before anything is built.
+            string[] lignesModeles = { "autosave", "tech-queue", "intelligent-move", "building-view", "building-warn", "new-multi-thread" };
+            if (modeleOnglet == null || modeleContenu == null || lignesModeles.Any(g => modeleContenu.Find("list/scroll-view/viewport/content/" + g) == null))
             {
                 log.LogWarning("Onglet Jarvis : fenêtre des options inattendue");
                 return;
@@ -390,9 +393,7 @@ namespace JarvisDSP
             // Les lignes modèles, recopiées pour chaque réglage.
             Dictionary<
                 string, GameObject> modeles = new Dictionary<string, GameObject>();
-            // These are the six template rows the settings rows are copied from, and all six must
-            // exist in the panel.
-            foreach (string g in new[] { "autosave", "tech-queue", "intelligent-move", "building-view", "building-warn", "new-multi-thread" })
+            foreach (string g in lignesModeles)
             {
                 Transform m = panneau.Find(g);
                 if (m == null) { log.LogWarning("Onglet Jarvis : ligne modèle absente : " + g); return; }

@@ -494,6 +494,7 @@ namespace JarvisDSP
             if (outil == null || outil.factory != p.factory) return T("L'outil de terrassement du jeu n'est pas prêt. Rien n'est rebouché.");
             // Pits are counted again at run time, since they may have changed since the offer.
             List<int> trous = TrousOuverts(p.factory);
+            if (trous.Count == 0) return T("Aucun trou à reboucher sur {0}.", p.displayName);
             long f0 = Fondations(j), s0 = j.sandCount;
             int fait = 0;
             foreach (int ruinId in trous)

@@ -26,7 +26,7 @@ namespace JarvisDSP
             // Splits on the list separators and all whitespace, drops empty pieces and rejoins
             // with single spaces, so "Fer | mine\n" becomes "Fer mine"; null gives an empty
             // string.
-            return string.Join(" ", (s ?? "").Split("|=;*\t\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)).Trim();
+            return string.Join(" ", (s ?? "").Split("|=;* \t\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)).Trim();
         }
 
         // Le nom saisi en jeu, sinon la phrase de la balise, sinon son numéro.
@@ -584,6 +584,7 @@ namespace JarvisDSP
             // Pits are counted again at acceptance, because they may have changed since the offer
             // was made.
             List<int> trous = TrousOuverts(planete.factory);
+            if (trous.Count == 0) return T("Aucun trou à reboucher sur {0}.", planete.displayName);
             long fondationsAvant = Fondations(joueur), sableAvant = joueur.sandCount;
             int rebouches = 0;
             foreach (int id in trous)

@@ -240,17 +240,21 @@ public class EcransTests
         Jeu.Menu(); Jeu.Partie();
         PlanetFactory f = GameMain.galaxy.PlanetById(101).factory;
         EntityData station = f.entityPool.Last(x => x.id > 0 && x.stationId > 0);
+        EntityData autre = f.entityPool.First(x => x.id > 0 && x.stationId > 0);
         string p(float v) => v.ToString("R", CultureInfo.InvariantCulture);
         string d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Jarvis DSP");
         Directory.CreateDirectory(d);
+        // L'autre station a sa logique notée sans maximum (objet:local:interstellaire).
         File.WriteAllText(Path.Combine(d, "Chantier.txt"),
-            "partie|Essai|101\nregler|" + p(station.pos.x) + "|" + p(station.pos.y) + "|" + p(station.pos.z) + "|1210,1106|-1|0|Relais\n");
+            "partie|Essai|101\nregler|" + p(station.pos.x) + "|" + p(station.pos.y) + "|" + p(station.pos.z) + "|1210,1106|-1|0|Relais\n"
+            + "regler|" + p(autre.pos.x) + "|" + p(autre.pos.y) + "|" + p(autre.pos.z) + "|1106|-1|0||1106:1:0\n");
         Jeu.Menu(); Jeu.Partie();
         Images(3);
         StationComponent s = GameMain.galaxy.PlanetById(101).factory.transport.stationPool[station.stationId];
         Assert.Equal(new[] { 1210, 1106 }, s.storage.Take(2).Select(x => x.itemId));
         Assert.Equal(ELogisticStorage.Demand, s.storage[0].remoteLogic);
         Assert.Equal(100, s.deliveryDrones);
+        Assert.Equal(ELogisticStorage.Supply, GameMain.galaxy.PlanetById(101).factory.transport.stationPool[autre.stationId].storage[0].localLogic);
         Jeu.Menu();
     }
 }

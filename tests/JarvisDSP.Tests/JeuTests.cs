@@ -147,6 +147,12 @@ public class JeuTests
         Assert.False(File.Exists(cfg));
         Assert.Contains(casque ? "|casque=0|" : "|casque=1|", Jeu.Demander("/reglage?casque=" + (casque ? "non" : "1")).Texte);
         Assert.Contains("Casque = " + !casque, File.ReadAllText(cfg));
+        // Un fichier de réglages qui ne peut s'écrire : la requête a tout de même sa réponse.
+        File.Delete(cfg);
+        Directory.CreateDirectory(cfg);
+        try { Assert.Equal(500, Jeu.Demander("/reglage?casque=" + (casque ? "1" : "0")).Code); }
+        finally { Directory.Delete(cfg); }
+        Jeu.Demander("/reglage?casque=" + (casque ? "0" : "1"));
         Jeu.Demander("/reglage?casque=" + (casque ? "1" : "0"));
     }
 
