@@ -51,7 +51,8 @@ internal static class Manuel
     {
         // A key missing from Textes falls back to the key itself, so an untranslated label shows
         // as its key rather than failing. {nom} is substituted before encoding.
-        Func<string, string> t = k => H((p.Textes.TryGetValue(k, out string v) ? v : k).Replace("{nom}", Reglages.Nom));
+        Func<string, string> texte = k => (p.Textes.TryGetValue(k, out string v) ? v : k).Replace("{nom}", Reglages.Nom);
+        Func<string, string> t = k => H(texte(k));
         // These data attributes carry the labels for the page's fixed controls; the script copies
         // them from the visible section on each language change.
         b.Append("<section lang=").Append(code).Append(" data-chercher='").Append(t("manuel_chercher"))
@@ -66,7 +67,7 @@ internal static class Manuel
         List<KeyValuePair<string, string>> plan = new List<KeyValuePair<string, string>>(p.Manuel);
         string[] reste = p.Commandes.Keys.Where(k => !prevu.Contains(k)).ToArray();
         // The label goes in unencoded, as the theme's title is encoded when written.
-        if (reste.Length > 0) plan.Add(new KeyValuePair<string, string>("theme", (p.Textes.TryGetValue("manuel_autres", out string autres) ? autres : "manuel_autres").Replace("{nom}", Reglages.Nom)));
+        if (reste.Length > 0) plan.Add(new KeyValuePair<string, string>("theme", texte("manuel_autres")));
         plan.AddRange(reste.Select(k => new KeyValuePair<string, string>(k, "")));
 
         HashSet<string> faites = new HashSet<string>();
