@@ -80,8 +80,8 @@ public abstract class Bac : IDisposable
         Ecrire(Path.Combine(lib, "steamapps", "appmanifest_1366540.acf"), "\"AppState\" { \"appid\" \"1366540\" " + (installdir ? "\"installdir\"  \"DSP\"" : "") + " }");
         string jeu = Path.Combine(lib, "steamapps", "common", installdir ? "DSP" : "Dyson Sphere Program");
         Ecrire(Path.Combine(jeu, "DSPGAME.exe"), "");
-        // Le lien « DSPGAME » que steam.exe lance : ici, il note ses arguments dans lance.txt.
-        File.Move(Programme("DSPGAME", "printf %s \"$*\" > lance.txt"), Path.Combine(jeu, "DSPGAME"));
+        // Le lien « DSPGAME » que steam.exe lance : ici, il note ses arguments dans lance.txt, qui paraît entier.
+        File.Move(Programme("DSPGAME", "printf %s \"$*\" > lance.tmp && mv lance.tmp lance.txt"), Path.Combine(jeu, "DSPGAME"));
         return jeu;
     }
 
