@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Drawing;
 using System.Windows.Forms;
@@ -32,16 +33,16 @@ class Phrases {
   /// <summary>
   /// Filled from [textes]; a repeated key keeps the value that comes last in the file.
   /// </summary>
-  public readonly System.Collections.Generic.Dictionary<string, string> Textes = new System.Collections.Generic.Dictionary<string, string>();
-  public readonly System.Collections.Generic.Dictionary<string, Commande> Commandes = new System.Collections.Generic.Dictionary<string, Commande>();
+  public readonly Dictionary<string, string> Textes = new Dictionary<string, string>();
+  public readonly Dictionary<string, Commande> Commandes = new Dictionary<string, Commande>();
   /// <summary>
   /// Pairs from [lecture], in file order: a compiled pattern and its replacement text.
   /// </summary>
-  public readonly System.Collections.Generic.List<KeyValuePair<System.Text.RegularExpressions.Regex, string>> Lecture = new System.Collections.Generic.List<KeyValuePair<System.Text.RegularExpressions.Regex, string>>();
+  public readonly List<KeyValuePair<Regex, string>> Lecture = new List<KeyValuePair<Regex, string>>();
   /// <summary>
   /// A list rather than a dictionary, so [manuel] entries keep their file order and duplicate keys.
   /// </summary>
-  public readonly System.Collections.Generic.List<KeyValuePair<string, string>> Manuel = new System.Collections.Generic.List<KeyValuePair<string, string>>();
+  public readonly List<KeyValuePair<string, string>> Manuel = new List<KeyValuePair<string, string>>();
 
   // nom affiché de la langue, dans la langue elle-même (ex. « Español » pour es)
   public override string ToString() {
@@ -49,19 +50,19 @@ class Phrases {
   }
 
   // toutes les langues livrées (Langues/<code>/Phrases.txt)
-  public static System.Collections.Generic.List<Phrases> Toutes() {
-    var ls = new System.Collections.Generic.List<Phrases>();
+  public static List<Phrases> Toutes() {
+    var ls = new List<Phrases>();
     // Folders are sorted by path so the list order does not depend on how the file system
     // enumerates them.
-    string dossier = System.IO.Path.Combine(JarvisVoix.Dossier, "Langues");
-    if (System.IO.Directory.Exists(dossier))
-      foreach (string d in System.Linq.Enumerable.OrderBy(System.IO.Directory.GetDirectories(dossier), x => x)) {
-        string f = System.IO.Path.Combine(d, "Phrases.txt");
-        if (System.IO.File.Exists(f)) {
+    string dossier = Path.Combine(JarvisVoix.Dossier, "Langues");
+    if (Directory.Exists(dossier))
+      foreach (string d in Directory.GetDirectories(dossier).OrderBy(x => x)) {
+        string f = Path.Combine(d, "Phrases.txt");
+        if (File.Exists(f)) {
           // A file that fails to parse is logged and skipped, so one broken language does not hide
           // the others.
           try { ls.Add(new Phrases(f)); }
-          catch (Exception e) { JarvisVoix.Journal(System.IO.Path.GetFileName(d) + @"\Phrases.txt : " + e.Message); }
+          catch (Exception e) { JarvisVoix.Journal(Path.GetFileName(d) + @"\Phrases.txt : " + e.Message); }
         }
       }
     return ls;
@@ -70,7 +71,7 @@ class Phrases {
   // le fichier d'une langue dans Langues\<code>
   public static string Fichier(string code) {
     // Only builds the path; it does not check that the folder or file exists.
-    return System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.Combine(JarvisVoix.Dossier, "Langues"), code), "Phrases.txt");
+    return Path.Combine(Path.Combine(Path.Combine(JarvisVoix.Dossier, "Langues"), code), "Phrases.txt");
   }
 
   public Phrases(string fichier) {
@@ -87,8 +88,8 @@ class Phrases {
       if (section == "lecture") {
         // motif technique => phrase de remplacement (« _ » à la place de l'espace)
         int f = x.IndexOf("=>");
-        Lecture.Add(new KeyValuePair<System.Text.RegularExpressions.Regex, string>(
-          new System.Text.RegularExpressions.Regex(x.Substring(0, f).Trim()), x.Substring(f + 2).Trim().Replace("_", " ")));
+        Lecture.Add(new KeyValuePair<Regex, string>(
+          new Regex(x.Substring(0, f).Trim()), x.Substring(f + 2).Trim().Replace("_", " ")));
         continue;
       }
 
@@ -108,14 +109,14 @@ class Phrases {
         // Chemin "a/b", Lignes 3 and Phrases {"x", "y"}. Fewer than three fields or a non-integer
         // count throws.
         var c = new Commande { Cle = cle, Chemin = v[0].Trim(), Lignes = int.Parse(v[1]) };
-        c.Phrases = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(v[2].Split(';'), s => s.Trim()), s => s != ""));
+        c.Phrases = v[2].Split(';').Select(s => s.Trim()).Where(s => s != "").ToArray();
         Commandes[cle] = c;
       }
     }
 
     // nom lisible de la langue, remonte à la langue parente
-    var ci = new System.Globalization.CultureInfo(Langue);
-    while (!ci.Parent.Equals(System.Globalization.CultureInfo.InvariantCulture)) ci = ci.Parent;
+    var ci = new CultureInfo(Langue);
+    while (!ci.Parent.Equals(CultureInfo.InvariantCulture)) ci = ci.Parent;
     // Capitalises the first letter with that culture's own rules, so "français" becomes
     // "Français".
     Nom = char.ToUpper(ci.NativeName[0], ci) + ci.NativeName.Substring(1);
@@ -201,7 +202,7 @@ static class Reglages {
   public static void Sauver() {
     // Known keys are written in a fixed order, each with its own comment line, whatever the order
     // in the old file.
-    var l = new System.Collections.Generic.List<string>(new[] {
+    var l = new List<string>(new[] {
       "# Réglages personnels (modifiables dans la fenêtre « Jarvis — Réglages »)",
       "# Langue utilisée : dossier « Langues/<langue> »",
       "langue = " + Langue,
@@ -239,7 +240,7 @@ static class Reglages {
     l.Add("voix_cortex = " + VoixCortex);
     l.Add("nom_cortex = " + NomCortex);
     // Holds the keys this method writes itself, so the copy below does not duplicate them.
-    var dejaLa = new System.Collections.Generic.HashSet<string>(l.Where(x => !x.StartsWith("#") && x.Contains("=")).Select(x => x.Substring(0, x.IndexOf('=')).Trim()));
+    var dejaLa = new HashSet<string>(l.Where(x => !x.StartsWith("#") && x.Contains("=")).Select(x => x.Substring(0, x.IndexOf('=')).Trim()));
     // les autres lignes « clé = valeur » du fichier sont conservées
     if (File.Exists(Fichier))
       foreach (var ligne in File.ReadAllLines(Fichier, System.Text.Encoding.UTF8)) {
@@ -277,10 +278,9 @@ static class Parleur {
   /// Matches on the first two letters of langue, ignoring case, so a code shorter than two
   /// characters throws. The Replace turns "Microsoft Julie" into "Julie".
   /// </summary>
-  public static System.Collections.Generic.List<string> Voix(string langue) {
-    return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
-      System.Linq.Enumerable.Where(SpeechSynthesizer.AllVoices, v => v.Language.StartsWith(langue.Substring(0, 2), StringComparison.OrdinalIgnoreCase)),
-      v => v.DisplayName.Replace("Microsoft ", "")));
+  public static List<string> Voix(string langue) {
+    return SpeechSynthesizer.AllVoices.Where(v => v.Language.StartsWith(langue.Substring(0, 2), StringComparison.OrdinalIgnoreCase))
+      .Select(v => v.DisplayName.Replace("Microsoft ", "")).ToList();
   }
 
   /// <summary>
@@ -290,8 +290,8 @@ static class Parleur {
     byte[] d;
     using (var syn = new SpeechSynthesizer()) {
       // la voix demandée, sinon une voix de la langue de Jarvis
-      var v = System.Linq.Enumerable.FirstOrDefault(SpeechSynthesizer.AllVoices, x => voix != "" && x.DisplayName.EndsWith(voix))
-           ?? System.Linq.Enumerable.FirstOrDefault(SpeechSynthesizer.AllVoices, x => x.Language == JarvisVoix.Langue);
+      var v = SpeechSynthesizer.AllVoices.FirstOrDefault(x => voix != "" && x.DisplayName.EndsWith(voix))
+           ?? SpeechSynthesizer.AllVoices.FirstOrDefault(x => x.Language == JarvisVoix.Langue);
       if (v != null) syn.Voice = v;
       // SSML is built only when the text contains {pause}; otherwise plain text synthesis avoids
       // any XML escaping.
