@@ -320,17 +320,16 @@ static class Parleur
 
     static void Filtrer(double[] x, double f, bool haut)    // filtre de Butterworth (ordre 2)
     {
-        // q is sin(w)/(2Q) with Q about 0.707. b2 actually holds the first feedback coefficient,
-        // and b0 is reused as the third feed-forward one because both are equal in each filter
-        // type.
+        // q is sin(w)/(2Q) with Q about 0.707. b0 is reused as the third feed-forward
+        // coefficient because both are equal in each filter type.
         double w = 2 * Math.PI * f, c = Math.Cos(w), q = Math.Sin(w) / 1.4142;
-        double a0 = 1 + q, b0 = (haut ? 1 + c : 1 - c) / 2 / a0, b1 = (haut ? -(1 + c) : 1 - c) / a0, b2 = -2 * c / a0, a2 = (1 - q) / a0;
+        double a0 = 1 + q, b0 = (haut ? 1 + c : 1 - c) / 2 / a0, b1 = (haut ? -(1 + c) : 1 - c) / a0, a1 = -2 * c / a0, a2 = (1 - q) / a0;
         double p1 = 0, p2 = 0, o1 = 0, o2 = 0;
         for (int i = 0; i < x.Length; i++)
         {
-            // Output is b0·x + b1·x[-1] + b0·x[-2] − b2·y[-1] − a2·y[-2]. p1 and p2 hold past
+            // Output is b0·x + b1·x[-1] + b0·x[-2] − a1·y[-1] − a2·y[-2]. p1 and p2 hold past
             // inputs, o1 and o2 past outputs.
-            double y = b0 * x[i] + b1 * p1 + b0 * p2 - b2 * o1 - a2 * o2;
+            double y = b0 * x[i] + b1 * p1 + b0 * p2 - a1 * o1 - a2 * o2;
             p2 = p1; p1 = x[i]; o2 = o1; o1 = y; x[i] = y;
         }
     }

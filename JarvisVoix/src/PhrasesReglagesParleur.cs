@@ -364,14 +364,14 @@ static class Parleur {
   static void Filtrer(double[] x, double f, bool haut) {
     const double q = 0.7071;
     double w = 2 * Math.PI * f, c = Math.Cos(w), s = Math.Sin(w) / (2 * q), a0 = 1 + s;
-    // Despite their names, b2 holds the feedback weight of the previous output and a1 that of the
-    // output before it. The last input term reuses b0.
-    double b0 = (haut ? 1 + c : 1 - c) / 2 / a0, b1 = (haut ? -(1 + c) : 1 - c) / a0, b2 = -2 * c / a0, a1 = (1 - s) / a0;
-    double d1 = 0, d2 = 0, prevIn = 0, prevOut = 0;
+    // a1 is the feedback weight of the previous output and a2 that of the output before it. The
+    // last input term reuses b0.
+    double b0 = (haut ? 1 + c : 1 - c) / 2 / a0, b1 = (haut ? -(1 + c) : 1 - c) / a0, a1 = -2 * c / a0, a2 = (1 - s) / a0;
+    double x1 = 0, y2 = 0, x2 = 0, y1 = 0;
     for (int i = 0; i < x.Length; i++) {
-      double y = b0 * x[i] + b1 * d1 + b0 * prevIn - b2 * prevOut - a1 * d2;
-      // d1 and prevIn hold the last two inputs, and prevOut and d2 the last two outputs.
-      prevIn = d1; d1 = x[i]; d2 = prevOut; prevOut = y;
+      double y = b0 * x[i] + b1 * x1 + b0 * x2 - a1 * y1 - a2 * y2;
+      // x1 and x2 hold the last two inputs, and y1 and y2 the last two outputs.
+      x2 = x1; x1 = x[i]; y2 = y1; y1 = y;
       x[i] = y;
     }
   }
