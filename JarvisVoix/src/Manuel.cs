@@ -71,21 +71,21 @@ internal static class Manuel
         plan.AddRange(reste.Select(k => new KeyValuePair<string, string>(k, "")));
 
         HashSet<string> faites = new HashSet<string>();
-        // ferme means a theme is open, dansRow means a column grid div is open inside it, and
+        // dansTheme means a theme is open, dansRow means a column grid div is open inside it, and
         // dansColonne means a column is open. Every open tag is closed by a later theme, a later
         // column or the final cleanup.
-        bool ferme = false, dansRow = false, dansColonne = false; int n = 0;
+        bool dansTheme = false, dansRow = false, dansColonne = false; int n = 0;
         foreach (KeyValuePair<string, string> e in plan)
         {
             if (e.Key == "theme")
             {
                 if (dansColonne) b.Append("</details>\n");
-                if (ferme) b.Append(dansRow ? "</div></details>\n" : "</details>\n");
+                if (dansTheme) b.Append(dansRow ? "</div></details>\n" : "</details>\n");
                 // n counts across themes and columns, so ids run code+1, code+2 and so on in plan
                 // order. The script remembers open state by these ids, so reordering the plan
                 // moves saved states onto other blocks.
                 b.Append("<details class=theme id=").Append(code).Append(++n).Append("><summary>").Append(H(e.Value)).Append("</summary>\n");
-                ferme = true; dansColonne = dansRow = false;
+                dansTheme = true; dansColonne = dansRow = false;
             }
             else if (e.Key == "note")
                 b.Append("<p class=note>").Append(H(e.Value.Replace("{nom}", Reglages.Nom))).Append("</p>\n");
@@ -103,7 +103,7 @@ internal static class Manuel
             if (p.Commandes.ContainsKey(e.Key) && faites.Add(e.Key)) Fiche(b, p.Commandes[e.Key], e.Value);
         }
         if (dansColonne) b.Append("</details>\n");
-        if (ferme) b.Append(dansRow ? "</div></details>\n" : "</details>\n");
+        if (dansTheme) b.Append(dansRow ? "</div></details>\n" : "</details>\n");
         b.Append("</section>\n");
     }
 
