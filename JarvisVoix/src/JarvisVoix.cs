@@ -62,7 +62,7 @@ static class JarvisVoix
     /// True once the server has answered /reglage; the "relire" hotkey clears it so the timer sends
     /// the settings again.
     /// </summary>
-    static bool combatEnvoye;
+    static bool reglageEnvoye;
     static bool essaiMicro;
     /// <summary>
     /// When set, the next /reglage request also pushes the local combat, reprendre and casque
@@ -425,7 +425,7 @@ static class JarvisVoix
                 // Example: with reglageChange set, language fr, Combat on, Reprendre off and
                 // Casque on, the path is "/reglage?langue=fr&combat=1&reprendre=0&casque=1". A
                 // null reply leaves both flags so the next tick retries.
-                if (!combatEnvoye)
+                if (!reglageEnvoye)
                 {
                     var r = Demander("/reglage?langue=" + Reglages.Langue + (reglageChange
                         ? "&combat=" + (Reglages.Combat ? "1" : "0")
@@ -434,7 +434,7 @@ static class JarvisVoix
                         : ""), 1500);
                     if (r != null)
                     {
-                        combatEnvoye = true;
+                        reglageEnvoye = true;
                         reglageChange = false;
                         GarderReglage(r);
                     }
@@ -592,7 +592,7 @@ static class JarvisVoix
         {
             Reglages.Charger();
             reglageChange = true;
-            combatEnvoye = false;
+            reglageEnvoye = false;
             if (icone != null) icone.Text = Reglages.Nom;
             return;
         }
