@@ -273,16 +273,15 @@ class FenetreReglage : Form
 
     bool Entendre(SpeechRecognitionEngine e, out RecognitionResult entendu)
     {
-        // This local fini is a wait handle, distinct from the field of the same name.
-        RecognitionResult r = null; ManualResetEvent fini = new ManualResetEvent(false);
-        EventHandler<RecognizeCompletedEventArgs> fin = delegate (object s, RecognizeCompletedEventArgs a) { r = a.Result; fini.Set(); };
+        RecognitionResult r = null; ManualResetEvent termine = new ManualResetEvent(false);
+        EventHandler<RecognizeCompletedEventArgs> fin = delegate (object s, RecognizeCompletedEventArgs a) { r = a.Result; termine.Set(); };
         // The handler is removed after each call so repeated calls do not stack handlers on the
         // shared engine.
         e.RecognizeCompleted += fin; e.RecognizeAsync(RecognizeMode.Single);
         bool saute = false;
         // A pause cancels the listen once, then still waits for completion; closing leaves at
         // once.
-        while (!fini.WaitOne(100) && !ferme) if (enPause && !saute) { saute = true; e.RecognizeAsyncCancel(); }
+        while (!termine.WaitOne(100) && !ferme) if (enPause && !saute) { saute = true; e.RecognizeAsyncCancel(); }
         e.RecognizeCompleted -= fin; entendu = r; return !saute && !ferme;
     }
 
