@@ -161,7 +161,8 @@ public class Travaux
                  + string.Join("\n", lignes.Where(l => int.Parse(l.Split('|')[0]) > depuis).ToArray());
         };
         lock (Banc.Demandes) Banc.Demandes.Clear();
-        new Thread(() => Banc.Appel("LireAnnonces")) { IsBackground = true }.Start();
+        var annonces = new Thread(() => Banc.Appel("LireAnnonces")) { IsBackground = true };
+        annonces.Start();
         Assert.True(Banc.Attendre(() => Banc.Demande("/annonces"), 5));
         var dites = Task.Run(() => Banc.Ecouter(Path.GetTempPath(), d => d.Any(x => x.StartsWith("Pendant")), 25));
         lignes = new[] { "1|20|Terre Neuve|Fer", "2|140|Terre Neuve|vaisseaux=12,temps=95", "3|187|Sirius|distance=3 années-lumière" };
@@ -175,6 +176,10 @@ public class Travaux
         Thread.Sleep(1000);
         Banc.Poser(typeof(JarvisVoix), "FinCombat", DateTime.MinValue);
         var l = dites.Result;
+        // Le fil des annonces s'arrête : il remettrait sinon le volume du jeu (100) sous les tests suivants.
+        Banc.Poser(typeof(JarvisVoix), "fermeture", true);
+        Assert.True(annonces.Join(10000));
+        Banc.Poser(typeof(JarvisVoix), "fermeture", false);
         Assert.Equal("Attaque sur Terre Neuve : 12 vaisseaux, arrivée dans 2 minutes.", l.First());
         Assert.Equal("Pendant le combat : Filon de Fer découvert sur Terre Neuve. Message détecté : Sirius, à 3 années-lumière.", l.Last());
         Assert.DoesNotContain(l, x => x.Contains("Proxima"));
