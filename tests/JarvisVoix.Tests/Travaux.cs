@@ -1,4 +1,4 @@
-// One test per job of the voice program (V1-V9 of JOBS.md), each through the program's own entry.
+// One test per job of the voice program, each through the program's own entry.
 using System;
 using System.Diagnostics;
 using System.Drawing;
@@ -17,7 +17,7 @@ public class Travaux
     public Travaux() { Assert.NotNull(Banc.Donnees); }
 
     [Fact]
-    public void V1_Manuel_TouteslesLangues()
+    public void Manuel_ToutesLesLangues()
     {
         Assert.Equal(0, Banc.Main("--manuel"));
         var page = File.ReadAllText(Banc.Fichier("11 Manuel.html"));
@@ -28,7 +28,7 @@ public class Travaux
     }
 
     [Fact]
-    public void V2_Image_DeLaFenetreDeReglage()
+    public void Image_DeLaFenetreDeReglage()
     {
         var png = Banc.Fichier("reglage.png");
         Assert.Equal(0, Banc.Main("--image", png));
@@ -38,7 +38,7 @@ public class Travaux
     }
 
     [Fact]
-    public void V3_Reglage_EssaiDuMicroRegleLeSeuil()
+    public void Reglage_EssaiDuMicroRegleLeSeuil()
     {
         Reglages.Seuil = 0.6f;
         // La 5e phrase est dite avec deux mots de trop : comprise à 0,60, d'où un seuil de 0,58.
@@ -69,7 +69,7 @@ public class Travaux
     }
 
     [Fact]
-    public void V4_Test_ScoreParVoix()
+    public void Test_ScoreParVoix()
     {
         Assert.Equal(0, Banc.Main("--test"));
         var rapport = File.ReadAllText(Banc.Fichier("JarvisVoix-test.txt"));
@@ -82,7 +82,7 @@ public class Travaux
     }
 
     [Fact]
-    public void V5_Rejouer_LesOndesEnregistrees()
+    public void Rejouer_LesOndesEnregistrees()
     {
         var dossier = Banc.Fichier("voix-test");
         Directory.CreateDirectory(dossier);
@@ -101,7 +101,7 @@ public class Travaux
     }
 
     [Fact]
-    public void V6_Veille_CommandeDiteEtFinAvecLeJeu()
+    public void Veille_CommandeDiteEtFinAvecLeJeu()
     {
         Banc.Jeu();
         Banc.Repondre = c =>
@@ -146,7 +146,7 @@ public class Travaux
     }
 
     [Fact]
-    public void V7_Annonces_UrgenteDAbordVolLaPlusRecenteSecondairesApresLeCombat()
+    public void Annonces_UrgenteDAbordVolLaPlusRecenteSecondairesApresLeCombat()
     {
         Banc.Jeu();
         Reglages.Annonces = true;
@@ -186,7 +186,7 @@ public class Travaux
     }
 
     [Fact]
-    public void V8_Touches_OrdresUdp()
+    public void Touches_OrdresUdp()
     {
         Banc.Poser(typeof(JarvisVoix), "principal", new SynchronizationContext());
         Assert.True((bool)Banc.Appel("DemarrerOreille"));
@@ -213,9 +213,9 @@ public class Travaux
     }
 
     [Fact]
-    public void V8_Langue_LeLauncherEnregistrePuisLaVoixSeRelanceDansLaLangue()
+    public void Langue_LeLauncherEnregistrePuisLaVoixSeRelanceDansLaLangue()
     {
-        // Le port 8771 du test (V8) est rendu : la voix lancée ici l'écoute.
+        // Le port 8771 du test des touches (Touches_OrdresUdp) est rendu : la voix lancée ici l'écoute.
         Banc.Poser(typeof(JarvisVoix), "fermeture", true);
         using (var u = new UdpClient()) u.Send(Encoding.ASCII.GetBytes("bip"), 3, "127.0.0.1", 8771);
         Thread.Sleep(500);
@@ -256,7 +256,7 @@ public class Travaux
     }
 
     [Fact]
-    public void V9_Ecouter_DitLeTexteAvecLaVoixEtLaRadio()
+    public void Ecouter_DitLeTexteAvecLaVoixEtLaRadio()
     {
         Parleur.Volume = 100;
         var voix = Parleur.Voix("fr").Last();
@@ -267,7 +267,7 @@ public class Travaux
     }
 
     [Fact]
-    public void V9_Relance_AttendLaFinDeLAutre()
+    public void Relance_AttendLaFinDeLAutre()
     {
         var pris = new ManualResetEvent(false);
         new Thread(() =>
