@@ -1,4 +1,4 @@
-// Une épreuve par travail du launcher (L1-L8), par le code que le programme lui-même appelle.
+// Une épreuve par travail du launcher, par le code que le programme lui-même appelle.
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
