@@ -64,8 +64,8 @@ internal static class Lanceur {
         if (!Directory.Exists(plugins)) return null;
         // Searches every subfolder of plugins and takes the first match. Returns the folder of
         // that executable, or null when there is no profile, no plugins folder or no match.
-        string dll = Directory.GetFiles(plugins, "JarvisVoix.exe", SearchOption.AllDirectories).FirstOrDefault();
-        return dll == null ? null : Path.GetDirectoryName(dll);
+        string exe = Directory.GetFiles(plugins, "JarvisVoix.exe", SearchOption.AllDirectories).FirstOrDefault();
+        return exe == null ? null : Path.GetDirectoryName(exe);
     }
 
     // La voix écoute son port : un mot d'ordre lui suffit pour rouvrir ses préférences.
