@@ -43,10 +43,10 @@ internal static class Installation {
 
     // Tous les profils avec BepInEx, de R2modman et du Thunderstore Mod Manager.
     public static List<Profil> Profils() {
-        string local = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        string appdata = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         var liste = new List<Profil>();
         foreach (string racine in new[] { R2modman,
-                Path.Combine(local, @"Thunderstore Mod Manager\DataFolder\DysonSphereProgram\profiles") }) {
+                Path.Combine(appdata, @"Thunderstore Mod Manager\DataFolder\DysonSphereProgram\profiles") }) {
             if (!Directory.Exists(racine)) continue;
             // Folders are sorted by path within each root, and the first root's profiles come
             // first. This order decides which profile Courant's FirstOrDefault returns.
