@@ -54,10 +54,10 @@ class FenetreLauncher : Form
         var modifier = Style.Bouton(this, Style.E("configurer"), 150, 245, 600, 64, Style.Bleu);
         modifier.Click += delegate { Lanceur.Configurer(this); };
 
-        var cortex = Installation.Courant();
+        var profil = Installation.Courant();
         // The colour shows whether Cortex was present when the window was built; the click checks
         // the installation again before opening the window.
-        bool aCortex = cortex != null && cortex.Cortex != null;
+        bool aCortex = profil != null && profil.Cortex != null;
         var bCortex = Style.Bouton(this, Style.E("cortex"), 150, 325, 600, 64, aCortex ? Style.Orange : Style.Gris);
         bCortex.Click += delegate
         {
