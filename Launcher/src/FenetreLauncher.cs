@@ -40,11 +40,10 @@ class FenetreLauncher : Form
             taille--;
         foreach (var s in Textes.Toutes)
         {
-            var ici = s;
             // The current language is found by reference and shown in blue.
             var b = Style.Bouton(this, s.Nom, x, 25, l, 80, ReferenceEquals(s, Textes.Choisie) ? Style.Bleu : Style.Gris);
             b.Font = new Font("Segoe UI", taille, FontStyle.Bold);
-            b.Click += delegate { Langue(ici); };
+            b.Click += delegate { Langue(s); };
             x += l + ecart;
         }
         var jouer = Style.Bouton(this, Style.E("jouer"), 150, 135, 600, 90, Style.Vert);
