@@ -103,7 +103,7 @@ class FenetreLauncher : Form
 
         // Builds two lines: the launcher version, then either the profile name with its Jarvis
         // version (plus the Cortex version when present) or the not-installed text.
-        string texte = Style.E("version").Replace("{version}", "1.3.0") + "\n";
+        string texte = Style.E("version").Replace("{version}", VersionJarvis.Voix) + "\n";
         texte += installe
             ? Style.E("installe").Replace("{profil}", p.Nom)
                 .Replace("{version}", p.Jarvis + (p.Cortex != null ? " + Cortex " + p.Cortex : ""))
