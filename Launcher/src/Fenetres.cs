@@ -219,20 +219,20 @@ internal class FenetreCortex : Form
                         try
                         {
                             if (at == null) continue;
-                            string soi = at.GetValue("Name") as string, atout = at.GetValue("Language") as string;
-                            if (soi == null || atout == null) continue;
+                            string nom = at.GetValue("Name") as string, langues = at.GetValue("Language") as string;
+                            if (nom == null || langues == null) continue;
                             int lid;
                             // The first ';'-separated part of Language is a hexadecimal locale ID.
                             // For example, 40C parses to 0x40C, whose culture has the two-letter
                             // code fr and so matches a language setting starting with "fr".
-                            if (!int.TryParse(atout.Split(';')[0], NumberStyles.HexNumber, null, out lid)) continue;
+                            if (!int.TryParse(langues.Split(';')[0], NumberStyles.HexNumber, null, out lid)) continue;
                             // An unknown locale ID throws ArgumentException and the voice is
                             // skipped. A language setting shorter than two characters makes
                             // Substring throw ArgumentOutOfRangeException, which derives from
                             // ArgumentException, so no voice is kept.
                             try { if (!new CultureInfo(lid).TwoLetterISOLanguageName.Equals(langue.Substring(0, 2), StringComparison.OrdinalIgnoreCase)) continue; } catch (ArgumentException) { continue; }
                             // "Microsoft Paul" devient "Paul" : seul le préfixe de marque est retiré.
-                            noms.Add(soi.Replace("Microsoft ", ""));
+                            noms.Add(nom.Replace("Microsoft ", ""));
                         }
                         finally { if (at != null) at.Dispose(); }
                     }
