@@ -299,7 +299,7 @@ internal class FenetreCortex : Form
             // The 800 ms timeout keeps the UI thread, which this timer runs on, from stalling
             // long. The null proxy sends the loopback request directly. Any failure, including no
             // listener, gives null.
-            var q = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:8770/" + chemin);
+            var q = WebRequest.Create("http://127.0.0.1:8770/" + chemin);
             q.Timeout = 800;
             q.Proxy = null;
             using (var rep = q.GetResponse())
