@@ -77,16 +77,16 @@ static class Style
 
     public static LinkLabel Lien(Control dans, string t, int x, int y, int l, string url)
     {
-        var l2 = new LinkLabel();
-        l2.SetBounds(x, y, l, 30);
-        l2.Text = t;
-        l2.LinkColor = Color.LightSkyBlue;
-        l2.Font = new Font("Segoe UI", 11F);
+        var lien = new LinkLabel();
+        lien.SetBounds(x, y, l, 30);
+        lien.Text = t;
+        lien.LinkColor = Color.LightSkyBlue;
+        lien.Font = new Font("Segoe UI", 11F);
         // The URL is passed to Process.Start, which in .NET Framework opens it through the shell,
         // usually in the default browser.
-        l2.LinkClicked += delegate { System.Diagnostics.Process.Start(url); };
-        dans.Controls.Add(l2);
-        return l2;
+        lien.LinkClicked += delegate { System.Diagnostics.Process.Start(url); };
+        dans.Controls.Add(lien);
+        return lien;
     }
 
     /// <summary>
