@@ -27,7 +27,7 @@ internal class FenetreCortex : Form
 {
     /// <summary>
     /// Built-in assistants. Their array order fixes the first combo-box indices, so Choisie maps an
-    /// index below Toutes.Length straight into this array. Each Lanceur template holds a {p}
+    /// index below Toutes.Length straight into this array. Each Lancer template holds a {p}
     /// placeholder that Initier replaces with the quoted greeting.
     /// </summary>
     static readonly IA[] Toutes = new[] {
