@@ -1,4 +1,4 @@
-// The orders of Rapport.12.cs through Rapport.Repondre, in a fresh game of the stand-in world for each test:
+// The orders of Rapport.Ordres.cs through Rapport.Repondre, in a fresh game of the stand-in world for each test:
 // /itineraire, /combat (orders and questions), /annuler, /defense, /touches and /touche, then the rules they rest
 // on (undo, target choice, distance and time, the loss and assault trackers).
 using System.Collections.Generic;
