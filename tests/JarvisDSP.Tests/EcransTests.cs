@@ -13,7 +13,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Les écrans et les veilleurs du plug-in (P6, P7) dans le jeu de la doublure : ce que le joueur fait passe par les
+// Les écrans et les veilleurs du plug-in dans le jeu de la doublure : ce que le joueur fait passe par les
 // ordres de l'hôte (Hote.Ordre) et ses images ; ce que le plug-in envoie à la voix est écouté sur 127.0.0.1:8771.
 public class EcransTests
 {
@@ -45,7 +45,7 @@ public class EcransTests
         return UIRoot.instance.transform.Find(Panneau).Cast<Transform>().Where(t => t.name == nom).ElementAt(rang);
     }
 
-    // P7 : l'onglet Jarvis, copié des lignes du jeu à l'ouverture des options ; ses réglages vont à la voix et au
+    // L'onglet Jarvis, copié des lignes du jeu à l'ouverture des options ; ses réglages vont à la voix et au
     // filtre des annonces (niveau, types coupés), les réponses aux ordres passent toujours.
     [Fact]
     public void OngletJarvisReglages()
@@ -81,7 +81,7 @@ public class EcransTests
         }
     }
 
-    // P6 : les diffusions du jeu vont aux annonces ; filon épuisé au réglage 1 : le pétrole toujours, un autre filon
+    // Les diffusions du jeu vont aux annonces ; filon épuisé au réglage 1 : le pétrole toujours, un autre filon
     // (même rare) seulement quand une foreuse de la planète n'a plus rien à extraire.
     [Fact]
     public void DiffusionsDeFilons()
@@ -106,7 +106,7 @@ public class EcransTests
         finally { Jeu.Menu(); }
     }
 
-    // P7 : clic droit sur une alerte : son objet n'est plus dessiné dans le détail (l'alerte reste), l'icône pâlit ;
+    // Clic droit sur une alerte : son objet n'est plus dessiné dans le détail (l'alerte reste), l'icône pâlit ;
     // un second clic la remet.
     [Fact]
     public void AlertesMasquees()
@@ -127,14 +127,14 @@ public class EcransTests
         Assert.True(dessinee());
     }
 
-    // P7 : les touches ajoutées : « parler » tenue puis lâchée, « marche » et « arrêt » (même bouton par défaut).
+    // Les touches ajoutées : « parler » tenue puis lâchée, « marche » et « arrêt » (même bouton par défaut).
     [Fact]
     public void TouchesVersLaVoix()
     {
         Assert.Equal(new[] { "parle", "fini", "bascule" }, Voix(() => Ordres("tenir 326", "lacher 326", "touche 327")));
     }
 
-    // P7 : la dernière sauvegarde faite est retenue ; « Continuer » la reprend plutôt que la partie quittée en dernier.
+    // La dernière sauvegarde faite est retenue ; « Continuer » la reprend plutôt que la partie quittée en dernier.
     [Fact]
     public void ContinuerReprendLaDerniereSauvegarde()
     {
@@ -148,7 +148,7 @@ public class EcransTests
         Jeu.Menu();
     }
 
-    // P7 : « Reprendre » au lancement : compte à rebours sur « Continuer », puis la sauvegarde retenue se charge. Un
+    // « Reprendre » au lancement : compte à rebours sur « Continuer », puis la sauvegarde retenue se charge. Un
     // second jeu, dans un domaine à part, dont l'heure est avancée à la main.
     [Fact]
     public void CompteAReboursReprend()
@@ -186,7 +186,7 @@ public class EcransTests
         AppDomain.CurrentDomain.SetData("partie", GameMain.gameName);
     }
 
-    // P7 : le journal : la clé de la partie (graine.txt), les relevés (CSV) et les commandes du jour, relus par
+    // Le journal : la clé de la partie (graine.txt), les relevés (CSV) et les commandes du jour, relus par
     // /evolution.
     [Fact]
     public void JournalRelu()
@@ -208,7 +208,7 @@ public class EcransTests
         Jeu.Menu();
     }
 
-    // P7 : en distorsion vers une graine, le copilote compte la coupure : trois bips puis « coupe » à la voix.
+    // En distorsion vers une graine, le copilote compte la coupure : trois bips puis « coupe » à la voix.
     [Fact]
     public void BipsDeCoupure()
     {
@@ -233,7 +233,7 @@ public class EcransTests
         finally { Jeu.Menu(); }
     }
 
-    // P7 : au chargement, le chantier en attente de la partie est relu ; une station posée à l'endroit noté est réglée.
+    // Au chargement, le chantier en attente de la partie est relu ; une station posée à l'endroit noté est réglée.
     [Fact]
     public void ChantierRelu()
     {

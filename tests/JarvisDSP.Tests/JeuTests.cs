@@ -92,7 +92,7 @@ public class JeuTests
         Assert.StartsWith("Jarvis Voice Command - Dyson Sphere Program 1.3.0 (lecture seule", Rapport.Repondre("aide", new Dictionary<string, string>()));
     }
 
-    // P1 : au réveil, le plug-in lit et écrit son fichier de réglages (le port en vient), pose ses crochets, inscrit les
+    // Au réveil, le plug-in lit et écrit son fichier de réglages (le port en vient), pose ses crochets, inscrit les
     // routes du chantier, lance la voix posée à côté de lui et ouvre son serveur ; OnDestroy le ferme. Un second jeu,
     // dans un domaine à part, sur le port 8772 (Mono peut y reprendre la copie du plug-in déjà chargée : le dossier de
     // la voix est celui du plug-in créé).
@@ -136,7 +136,7 @@ public class JeuTests
         AppDomain.CurrentDomain.SetData("crochets", Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToArray());
     }
 
-    // P2 : /reglage lit et change les cases ; le fichier de réglages n'est écrit que si une valeur change.
+    // /reglage lit et change les cases ; le fichier de réglages n'est écrit que si une valeur change.
     [Fact]
     public void ReglageEcritSeulementUnChangement()
     {
@@ -156,7 +156,7 @@ public class JeuTests
         Jeu.Demander("/reglage?casque=" + (casque ? "1" : "0"));
     }
 
-    // P2 : /reglage, /annonces et /evolution sont servis sans le jeu (aucune image) ; /annonces?depuis=N rend ce qui
+    // /reglage, /annonces et /evolution sont servis sans le jeu (aucune image) ; /annonces?depuis=N rend ce qui
     // suit N ; une page web (en-tête Origin) est refusée.
     [Fact]
     public void RoutesDeServiceSansLeJeu()
@@ -172,7 +172,7 @@ public class JeuTests
         Assert.Equal((403, "Refusé."), Jeu.Demander("/reglage", true, "http://page.test"));
     }
 
-    // P2 : les autres routes passent par la file et l'Update du jeu : au menu la réponse d'attente, en partie le
+    // Les autres routes passent par la file et l'Update du jeu : au menu la réponse d'attente, en partie le
     // rapport ; une route qui lève rend « ERREUR » et l'exception.
     [Fact]
     public void FileRepondueParUpdate()
@@ -185,7 +185,7 @@ public class JeuTests
         Assert.StartsWith("ERREUR System.InvalidOperationException: panne voulue", Jeu.Demander("/panne").Texte);
     }
 
-    // P2 : le jeu ne fait plus d'image : au bout de 10 s, 503 et la phrase d'attente.
+    // Le jeu ne fait plus d'image : au bout de 10 s, 503 et la phrase d'attente.
     [Fact]
     public void JeuFigeDonne503()
     {
@@ -195,7 +195,7 @@ public class JeuTests
         Hote.Image();
     }
 
-    // P8 : /reglage?langue=en, puis /resume répond en anglais (Langues/en/Réponses.txt à côté du plug-in) ; un code
+    // /reglage?langue=en, puis /resume répond en anglais (Langues/en/Réponses.txt à côté du plug-in) ; un code
     // qui n'est pas un nom de dossier est ignoré ; le français n'a pas de fichier.
     [Fact]
     public void ReponsesEnAnglais()
