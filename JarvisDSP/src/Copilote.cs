@@ -186,7 +186,7 @@ namespace JarvisDSP
                 double objectif = e.CibleGenre == 1 ? e.CibleRayon + Math.Min(500 + 0.1 * vitesse, 4000)
                                 : e.CibleGenre == 2 ? 47500 : 80000;
                 // Ruche : l'arrêt dépend du régime de distorsion au moment de couper.
-                if (e.CibleGenre == 3)
+                if (e.CibleGenre == TypeAstre.Inconnu)
                 {
                     objectif = Arret(e, regime * (1 - frein));
                     // Less than one slice to go: the flight finishes with a fractional slice.
@@ -412,7 +412,7 @@ namespace JarvisDSP
                     bips = 0; pointee = viseeDite = false;
                 }
                 // Ruche visée : la coupure est prévue pour les bips.
-                if (e.CibleGenre == 3)
+                if (e.CibleGenre == TypeAstre.Inconnu)
                 {
                     double devant = e.CX * e.VX + e.CY * e.VY + e.CZ * e.VZ;
                     // Latches once the target's projection on V exceeds 95 % of its distance, and
@@ -443,7 +443,7 @@ namespace JarvisDSP
                     if (t == null) dire(112, "", "");
                     else if (t.Arrets < 0) dire(118, cible, "temps=" + Secondes(t.Temps));
                     else if (t.Arrets > 0) dire(111, cible, "temps=" + Secondes(t.Temps) + ",arrets=" + t.Arrets + ",recharge=" + Secondes(t.Recharge));
-                    else if (e.CibleGenre == 3)
+                    else if (e.CibleGenre == TypeAstre.Inconnu)
                     {
                         if (t.Temps > 8) dire(173, cible, "temps=" + Secondes(t.Temps - Parole));
                     }
@@ -462,7 +462,7 @@ namespace JarvisDSP
                     bool sansMesure = e.MemeSysteme && e.CibleGenre == 1 && systemeDepart == e.Systeme;
                     // 1e9 means no estimate: no target, a Genre 3 target (left to the beeps), no
                     // approach, or a Genre 1 target in the starting system.
-                    double sortie = cible == "" || e.CibleGenre == 3 || e.Approche <= 0 || sansMesure ? 1e9
+                    double sortie = cible == "" || e.CibleGenre == TypeAstre.Inconnu || e.Approche <= 0 || sansMesure ? 1e9
                                     : Simuler(e, out plus);
                     // Announced when fewer than 7 s remain, with Parole taken off.
                     if (sortie < 7)
@@ -494,7 +494,7 @@ namespace JarvisDSP
                         // Wait is the missing energy divided by the recharge rate.
                         dire(116, cible, "recharge=" + Secondes((braver - e.Energie) / e.Recharge));
                     }
-                    else if (e.CibleGenre != 3)
+                    else if (e.CibleGenre != TypeAstre.Inconnu)
                     {
                         // A changed or unknown system is announced by name.
                         if (e.Systeme == "" || e.Systeme != systemeDepart) dire(115, e.Systeme, "");
@@ -523,7 +523,7 @@ namespace JarvisDSP
                     // Pas de double annonce juste après celle de sortie.
                     if (e.Temps - sortieTemps > 6) dire(120, cible, "");
                 }
-                else if (!arriveeDite && !croisiereDite && e.CibleGenre != 3 && e.MemeSysteme && eta > 30
+                else if (!arriveeDite && !croisiereDite && e.CibleGenre != TypeAstre.Inconnu && e.MemeSysteme && eta > 30
                          && e.Vitesse > 0.9 * e.VMaxVoile)
                 {
                     // Given once, in the same system, more than 30 s out, above 90 % of top sail

@@ -446,7 +446,7 @@ namespace JarvisDSP {
             bool enChasse = e.Distorsion && e.Cible != "";
             if (enChasse == chasse) {
                  if (!enChasse || (e.Temps - chasseTemps < 3 &&
-                     (e.CibleGenre != 3 || Copilote.AvantBip(e.Temps) > 2)))
+                     (e.CibleGenre != TypeAstre.Inconnu || Copilote.AvantBip(e.Temps) > 2)))
                      return;
             }
             // Frames per second are estimated from game time against wall-clock time. For example,
@@ -459,8 +459,8 @@ namespace JarvisDSP {
             // are the dot products of the target vector C with the vectors F and V, divided by the
             // distance; the distance is floored at 1, so a zero distance does not divide by zero.
             Logger.LogInfo("Vol vers " + e.Cible + " " + (enChasse ? (chasse ? "" : "DÉBUT ") : "FIN ")
-                + "reste " + (e.Distance / 40000).ToString("0.00") + " UA, approche "
-                + (e.Approche / 40000).ToString("0.00") + " UA/s, régime " + e.EtatDistorsion.ToString("0.00")
+                + "reste " + (e.Distance / Copilote.UA).ToString("0.00") + " UA, approche "
+                + (e.Approche / Copilote.UA).ToString("0.00") + " UA/s, régime " + e.EtatDistorsion.ToString("0.00")
                 + ", réglage " + e.Reglage.ToString("0.00")
                 + ", nez " + ((e.CX * e.FX + e.CY * e.FY + e.CZ * e.FZ) / Math.Max(1, e.Distance)).ToString("0.000")
                 + ", vol " + ((e.CX * e.VX + e.CY * e.VY + e.CZ * e.VZ) / Math.Max(1, e.Distance)).ToString("0.000")

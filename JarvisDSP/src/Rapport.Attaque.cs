@@ -108,7 +108,7 @@ namespace JarvisDSP
             if (loin > Portee(sol))
                 return sol
                     ? T("La cible la plus proche est à {0} mètres, trop loin pour la flotte. Rapproche-toi, chef", N(loin))
-                    : T("Cible à {0} unités astronomiques. La flotte fait demi-tour à 2. Rapproche-toi, chef", N(loin / 40000.0));
+                    : T("Cible à {0} unités astronomiques. La flotte fait demi-tour à 2. Rapproche-toi, chef", N(loin / Copilote.UA));
             CombatModuleComponent c = ModuleDe(j, sol);
             bool dehors = false;
             // dehors records whether any fleet was already out before this launch; the undo calls
@@ -575,7 +575,7 @@ namespace JarvisDSP
         {
             // A system counts as visible when it is the local one or once universeObserveLevel
             // reaches 3.
-            return s == GameMain.localStar || GameMain.history.universeObserveLevel >= 3;
+            return s == GameMain.localStar || GameMain.history.universeObserveLevel >= NiveauExploration;
         }
 
         /// <summary>
@@ -615,7 +615,7 @@ namespace JarvisDSP
                         if (!SystemeVisible(x.Vers.starData))
                         {
                             if (GameMain.localStar == null) continue;
-                            if ((x.Pos - GameMain.localStar.uPosition).magnitude > 2400000.0) continue;
+                            if ((x.Pos - GameMain.localStar.uPosition).magnitude > Copilote.AL) continue;
                         }
                         // Straight-line distance to the hive divided by the constant
                         // VitesseGraine.
@@ -630,8 +630,8 @@ namespace JarvisDSP
         {
             // 15000 is said as 15 kilometres, 100000 as 2.5 AU, 4800000 as 2 light-years.
             if (d < 20000.0) return T("{0} kilomètres", N(d / 1000.0));
-            if (d < 240000.0) return T("{0} unités astronomiques", N(d / 40000.0));
-            return T("{0} années-lumière", N(d / 2400000.0));
+            if (d < 240000.0) return T("{0} unités astronomiques", N(d / Copilote.UA));
+            return T("{0} années-lumière", N(d / Copilote.AL));
         }
 
         private static string Temps(double s)
@@ -656,7 +656,7 @@ namespace JarvisDSP
             // from LireVol and running Copilote.Simuler; empty with no flight state, warp
             // impossible, or the point nearer than 40000 units. At least 1 second is reported.
             EtatVol vol = LireVol(); VectorLF3 d = but - GameMain.mainPlayer.uPosition;
-            if (vol == null || !vol.DistorsionPossible || d.magnitude < 40000.0) return "";
+            if (vol == null || !vol.DistorsionPossible || d.magnitude < Copilote.UA) return "";
             vol.CibleGenre = TypeAstre.Inconnu; vol.CibleRayon = 0;
             vol.CX = d.x; vol.CY = d.y; vol.CZ = d.z; vol.Distance = d.magnitude;
             if (!vol.Distorsion) vol.EtatDistorsion = 0;    // sinon il garde une ancienne charge

@@ -258,7 +258,7 @@ namespace JarvisDSP
             if (!SurPlace(m)) return;
             // Arrival within 40 m of ground distance ends the following. baliseVisee is cleared
             // before speaking, so the arrival is announced only once.
-            if (DistanceSol(m) < 40)
+            if (DistanceSol(m) < BaliseAtteinte)
             {
                 string commentaire = Commentaire(m);
                 baliseVisee = 0;
@@ -372,7 +372,7 @@ namespace JarvisDSP
             double distance = DistanceSol(ou);
             // Within 40 m the station number is announced once and the station stops being
             // followed.
-            if (distance < 40) { stationVisee = 0; dire(181, "", numero.ToString()); return; }
+            if (distance < StationAtteinte) { stationVisee = 0; dire(181, "", numero.ToString()); return; }
             // After the first announcement, a reminder needs both conditions: the RappelStation
             // delay has passed and the distance has changed by at least EcartStation since the
             // last report. The first announcement, when stationAnnoncee is false, is spoken at

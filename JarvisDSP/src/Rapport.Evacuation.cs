@@ -759,8 +759,8 @@ namespace JarvisDSP
                     // Distances of at least 2.4e6 are shown as that value divided by 2.4e6 in the
                     // light-year format. Shorter ones are shown in kilometres, divided by 1000.
                     double d = (m.uPosition - j.uPosition).magnitude;
-                    dire(187, NomMessage(m), "distance=" + (d >= 2.4e6
-                        ? T("{0} années-lumière", Math.Round(d / 2.4e6).ToString())
+                    dire(187, NomMessage(m), "distance=" + (d >= Copilote.AL
+                        ? T("{0} années-lumière", Math.Round(d / Copilote.AL).ToString())
                         : T("{0} kilomètres", Math.Round(d / 1000.0).ToString())));
                 }
             }

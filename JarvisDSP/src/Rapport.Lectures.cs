@@ -610,7 +610,7 @@ namespace JarvisDSP
             // enhanced reactor output is added to Recharge only while fuel remains.
             e.Autonomie = liée / Math.Max(1d, m.reactorPowerGen);
             e.Recharge = m.corePowerGen + (liée > 0 ? m.reactorPowerGenEnhanced : 0d);
-            if (m.warpStorage != null) e.Distorseurs = m.warpStorage.grids.Where(g => g.itemId == 1210).Sum(g => g.count);
+            if (m.warpStorage != null) e.Distorseurs = m.warpStorage.grids.Where(g => g.itemId == Chantier.Distorteur).Sum(g => g.count);
 
             // When VolVersGraine returns true, the guess is cleared and only the local system is
             // added, with no target set.

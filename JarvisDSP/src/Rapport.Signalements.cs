@@ -33,8 +33,8 @@ namespace JarvisDSP
                                             .OrderBy(g => (g.Pos - moi).magnitude).ToList();
             // Le jeu ne retient que ce qu'il a observé : au-delà du système, les graines
             // restent invisibles sans l'exploration de l'univers.
-            string limite = GameMain.history.universeObserveLevel >= 3 ? "" :
-                T(". Je ne vois que ce système. Il faudrait {0}", RechercheExploration(3));
+            string limite = GameMain.history.universeObserveLevel >= NiveauExploration ? "" :
+                T(". Je ne vois que ce système. Il faudrait {0}", RechercheExploration(NiveauExploration));
             // The visibility note is still added when nothing is seen, so the player learns that
             // seeds outside the system may be hidden.
             if (graines.Count == 0)
@@ -108,7 +108,7 @@ namespace JarvisDSP
             // The negative id marks an enemy rather than an astro target, and SuivreInterception
             // gets the enemy id back with -e.CibleId when CibleGenre is 3.
             e.CibleId = -ennemi;
-            e.CibleGenre = 3;
+            e.CibleGenre = TypeAstre.Inconnu;
             e.CX = rel.x; e.CY = rel.y; e.CZ = rel.z;
             e.Distance = distance;
             // An enemy with astroId 0 has its own velocity subtracted from v, giving a relative
@@ -131,7 +131,7 @@ namespace JarvisDSP
             // This has two modes. While the flight target is a seed, it keeps the tracking fields
             // in step and feeds the intercept estimator. Otherwise it checks once whether the last
             // followed seed vanished at close range, then clears the tracking.
-            if (e.CibleGenre == 3)
+            if (e.CibleGenre == TypeAstre.Inconnu)
             {
                 // une graine qu'on poursuit : le même cap, via l'indicateur des bêtes
                 if (suivie != -e.CibleId || suiviePour != GameMain.data)
@@ -504,7 +504,7 @@ namespace JarvisDSP
             // Par la ruche la plus faible, ou par les planètes occupées.
             bool vaudraLaPeine = depart == "ruche" ? faible != null
                 : depart == "planetes" ? planetes.Count == 0 && faible != null
-                : !planeteIci && faible != null && (faible.evolve.level <= 5 || planetes.Count == 0);
+                : !planeteIci && faible != null && (faible.evolve.level <= NiveauJeune || planetes.Count == 0);
             string annonce = "PURGE\n" + T("Purge de {0}. ", systeme.displayName) + string.Join(", ", restants.ToArray()) + ". ";
             // "ruche" starts with the weakest hive whenever one lives. "planetes" starts with a
             // hive only when no planet is occupied. The default starts with a hive only when the
@@ -516,7 +516,7 @@ namespace JarvisDSP
                 // purgeCible holds either a hive astro id or a planet astro id, and SuivrePurge
                 // tells them apart by the 1000000 threshold.
                 purgeCible = faible.hiveAstroId;
-                return annonce + (depart == "" && faible.evolve.level <= 5
+                return annonce + (depart == "" && faible.evolve.level <= NiveauJeune
                     ? T("Elle est jeune : on commence par {0}", NomRuche(faible))
                     : T("On commence par {0}", NomRuche(faible))) + Proposer(faible.hiveAstroId);
             }
@@ -569,7 +569,7 @@ namespace JarvisDSP
             EnemyDFHiveSystem faible = vivantes.OrderBy(h => h.evolve.level).FirstOrDefault();
             // Une ruche jeune passe avant une planète occupée qui n'est pas celle où l'on
             // est ; sinon, la planète occupée la plus proche.
-            if (sales.Count > 0 && !(faible != null && faible.evolve.level <= 5 && sales[0].Planete != (GameMain.mainPlayer.sailing ? null : GameMain.localPlanet)))
+            if (sales.Count > 0 && !(faible != null && faible.evolve.level <= NiveauJeune && sales[0].Planete != (GameMain.mainPlayer.sailing ? null : GameMain.localPlanet)))
             { purgeCible = sales[0].Planete.astroId; dire(Proposer(purgeCible) == "" ? 176 : 175, sales[0].Planete.displayName, "nombre=" + sales[0].Total); return; }
             // Puis les ruches, de la plus faible.
             if (faible == null) return;

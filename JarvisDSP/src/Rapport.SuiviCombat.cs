@@ -589,7 +589,7 @@ namespace JarvisDSP
                 }
                 double loin = (pos - o).magnitude;
                 // Space enemies farther than 2400000 from the player are never considered.
-                if (!sol && loin > 2400000) {
+                if (!sol && loin > Copilote.AL) {
                     continue;
                 }
                 // Any enemy within fleet range beats every enemy out of range. In range, the score
