@@ -612,14 +612,14 @@ namespace JarvisDSP
                 foreach (int i in Autour(grille.Batiments, q, e))
                 {
                     if (f.entityPool[i].id != i) continue;
-                    if (Array.IndexOf(tours, (int)f.entityPool[i].protoId) < 0) continue;
+                    if (Array.IndexOf(tours, f.entityPool[i].protoId) < 0) continue;
                     Vector3 d = f.entityPool[i].pos - q;
                     if (d.sqrMagnitude < p2) return true;
                 }
                 foreach (int i in Autour(grille.Fantomes, q, e))
                 {
                     if (f.prebuildPool[i].id != i) continue;
-                    if (Array.IndexOf(tours, (int)f.prebuildPool[i].protoId) < 0) continue;
+                    if (Array.IndexOf(tours, f.prebuildPool[i].protoId) < 0) continue;
                     Vector3 d = f.prebuildPool[i].pos - q;
                     if (d.sqrMagnitude < p2) return true;
                 }
@@ -628,14 +628,14 @@ namespace JarvisDSP
             for (int i = 1; i < f.entityCursor; i++)
             {
                 if (f.entityPool[i].id != i) continue;
-                if (Array.IndexOf(tours, (int)f.entityPool[i].protoId) < 0) continue;
+                if (Array.IndexOf(tours, f.entityPool[i].protoId) < 0) continue;
                 Vector3 d = f.entityPool[i].pos - q;
                 if (d.sqrMagnitude < p2) return true;
             }
             for (int i = 1; i < f.prebuildCursor; i++)
             {
                 if (f.prebuildPool[i].id != i) continue;
-                if (Array.IndexOf(tours, (int)f.prebuildPool[i].protoId) < 0) continue;
+                if (Array.IndexOf(tours, f.prebuildPool[i].protoId) < 0) continue;
                 Vector3 d = f.prebuildPool[i].pos - q;
                 if (d.sqrMagnitude < p2) return true;
             }

@@ -536,8 +536,8 @@ namespace JarvisDSP
                 });
                 // Reuses the UIButton on the toggle, or adds one, so the checkbox can carry a
                 // tooltip. The tip texts are set in Rafraichir.
-                bulleCasque = ((Component)caseCasque).gameObject.GetComponent<UIButton>()
-                    ?? ((Component)caseCasque).gameObject.AddComponent<UIButton>();
+                bulleCasque = caseCasque.gameObject.GetComponent<UIButton>()
+                    ?? caseCasque.gameObject.AddComponent<UIButton>();
                 // Copies the first pastille's tips value as a starting point, and gives the button
                 // an empty transitions array when it has none.
                 if (boutonsTypes.Count > 0) bulleCasque.tips = boutonsTypes[0].tips;
@@ -553,8 +553,8 @@ namespace JarvisDSP
                     muet.Value = v;
                     TouchesJarvis.Dire(v ? "muet 1" : "muet 0");
                 });
-                bulleMuet = ((Component)caseMuet).gameObject.GetComponent<UIButton>()
-                    ?? ((Component)caseMuet).gameObject.AddComponent<UIButton>();
+                bulleMuet = caseMuet.gameObject.GetComponent<UIButton>()
+                    ?? caseMuet.gameObject.AddComponent<UIButton>();
                 if (boutonsTypes.Count > 0) bulleMuet.tips = boutonsTypes[0].tips;
                 if (bulleMuet.transitions == null) bulleMuet.transitions = new UIButton.Transition[0];
                 caseParler = reglette("tech-queue", () => Rapport.T("– écouter la touche « parler »"), 40f).GetComponentInChildren<UIToggle>(true);
@@ -627,9 +627,9 @@ namespace JarvisDSP
             // Compares each RectTransform with the combo's own width within 1 px. The combo
             // itself, its list and any part that matches get the new width; other parts keep their
             // size.
-            RectTransform r = (RectTransform)((Component)c).transform;
+            RectTransform r = (RectTransform)c.transform;
             float d = r.sizeDelta.x;
-            foreach (RectTransform x in ((Component)c).GetComponentsInChildren<RectTransform>(true))
+            foreach (RectTransform x in c.GetComponentsInChildren<RectTransform>(true))
                 if (Mathf.Abs(x.sizeDelta.x - d) < 1f) x.sizeDelta = new Vector2(largeur, x.sizeDelta.y);
         }
 

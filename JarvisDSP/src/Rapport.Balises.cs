@@ -94,12 +94,11 @@ namespace JarvisDSP
         public static string Cote(double angle)
         {
             double valeur = System.Math.Abs(angle);
-            string devant = valeur < 25 ? T("droit devant")
+            return valeur < 25 ? T("droit devant")
                 : valeur < 65 ? T("devant, {0}", angle > 0 ? T("à droite") : T("à gauche"))
                 : valeur < 115 ? (angle > 0 ? T("à droite") : T("à gauche"))
                 : valeur < 155 ? T("derrière, {0}", angle > 0 ? T("à droite") : T("à gauche"))
                 : T("derrière toi");
-            return devant;
         }
 
         // La ligne de direction d'une balise : distance, puis côté par rapport

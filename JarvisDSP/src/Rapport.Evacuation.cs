@@ -257,7 +257,7 @@ namespace JarvisDSP
                         ouverts.Add(poste);
                     }
                     int pris;
-                    int inc = Prendre(f, sources, duSac, j, o.Key, (int)Math.Min(reste, (long)capacite), out pris);
+                    int inc = Prendre(f, sources, duSac, j, o.Key, (int)Math.Min(reste, capacite), out pris);
                     // When nothing could be taken, the item stops here without using a slot.
                     if (pris <= 0)
                         break;

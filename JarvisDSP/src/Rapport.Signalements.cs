@@ -315,7 +315,7 @@ namespace JarvisDSP
             if (id == 0) return "RESSOURCE\n" + refus;
             // These are all vein types mined for the item. The array is empty when the item comes
             // only from gas or an ocean.
-            VeinProto[] vertes = ((ProtoSet<VeinProto> )LDB.veins).dataArray.Where(v => v != null && v.MiningItem == id).ToArray();
+            VeinProto[] vertes = LDB.veins.dataArray.Where(v => v != null && v.MiningItem == id).ToArray();
             VectorLF3 moi = GameMain.mainPlayer.uPosition;
             // Toutes les planètes connues du joueur, classées de la plus proche.
             List<PlanetData> connues = GameMain.galaxy.stars.Where(s => s != null)

@@ -176,9 +176,9 @@ namespace JarvisDSP
         // Touches ajoutées, boutons latéraux de la souris par défaut.
         private static readonly BuiltinKey[] touches =
         {
-            new BuiltinKey("JarvisParler", Parler, SourisPrecedent, (byte)8, default(ECombineKeyAction), false, true, Groupe),
-            new BuiltinKey("JarvisMarche", Marche, SourisSuivant, (byte)8, default(ECombineKeyAction), false, true, Groupe),
-            new BuiltinKey("JarvisArret", Arret, SourisSuivant, (byte)8, default(ECombineKeyAction), false, true, Groupe),
+            new BuiltinKey("JarvisParler", Parler, SourisPrecedent, 8, default(ECombineKeyAction), false, true, Groupe),
+            new BuiltinKey("JarvisMarche", Marche, SourisSuivant, 8, default(ECombineKeyAction), false, true, Groupe),
+            new BuiltinKey("JarvisArret", Arret, SourisSuivant, 8, default(ECombineKeyAction), false, true, Groupe),
         };
 
         /// <summary>
