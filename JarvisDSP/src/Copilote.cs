@@ -301,11 +301,11 @@ namespace JarvisDSP
                 t.Temps = e.Distance / vit;
                 return t;
             }
-            double braver;
-            t.Temps = Simuler(e, out braver);
+            double energie;
+            t.Temps = Simuler(e, out energie);
             // Energy missing at the end: warp energy, minus what recharges during the flight, plus
             // the departure cost unless already warping, minus stored energy.
-            double déficit = braver - e.Recharge * t.Temps + (e.Distorsion ? 0 : e.CoutDepart) - e.Energie;
+            double déficit = energie - e.Recharge * t.Temps + (e.Distorsion ? 0 : e.CoutDepart) - e.Energie;
             if (déficit > 0)
             {
                 double parArrêt = e.Capacite - e.CoutDepart;
@@ -326,11 +326,11 @@ namespace JarvisDSP
         // Énergie à avoir avant de partir, plafonnée sous la capacité.
         private static double Besoin(EtatVol e)
         {
-            double braver;
-            double temps = Simuler(e, out braver);
+            double energie;
+            double temps = Simuler(e, out energie);
             // The need is the departure cost plus the net warp energy. For example, with capacity
             // 100 a need of 120 is returned as 98.
-            return Math.Min(e.CoutDepart + Math.Max(0, braver - e.Recharge * temps), e.Capacite * 0.98);
+            return Math.Min(e.CoutDepart + Math.Max(0, energie - e.Recharge * temps), e.Capacite * 0.98);
         }
 
         // Ruche vivante proche de l'axe du mécha, plus près que la cible.
@@ -487,12 +487,12 @@ namespace JarvisDSP
                     arriveeDite = croisiereDite = false;
                     // The need is computed only for a target in another system reachable by warp;
                     // otherwise it is 0 and no recharge is announced.
-                    double braver = cible != "" && !e.MemeSysteme && e.DistorsionPossible ? Besoin(e) : 0;
-                    if (braver > e.Energie && e.Recharge > 0)
+                    double besoin = cible != "" && !e.MemeSysteme && e.DistorsionPossible ? Besoin(e) : 0;
+                    if (besoin > e.Energie && e.Recharge > 0)
                     {
                         recharge = true;
                         // Wait is the missing energy divided by the recharge rate.
-                        dire(116, cible, "recharge=" + Secondes((braver - e.Energie) / e.Recharge));
+                        dire(116, cible, "recharge=" + Secondes((besoin - e.Energie) / e.Recharge));
                     }
                     else if (e.CibleGenre != TypeAstre.Inconnu)
                     {
