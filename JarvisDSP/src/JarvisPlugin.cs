@@ -413,15 +413,15 @@ namespace JarvisDSP {
             // keeping its last value.
             Annonces.Combat = false;                      // mis à jour plus bas
             if (!Rapport.EnPartie()) return;
-            Rapport.SuivreAssauts((module, message, astre) => Annonces.Ajouter(module, message, astre));
-            Rapport.ContinuerAttaque((module, message, astre) => Annonces.Ajouter(module, message, astre));
-            Rapport.SuivreRetour((module, message, astre) => Annonces.Ajouter(module, message, astre));
-            Rapport.SuivreGraines((module, message, astre) => Annonces.Ajouter(module, message, astre));
-            Rapport.SuivreNettoyage((module, message, astre) => Annonces.Ajouter(module, message, astre));
-            Rapport.SuivreBalise((module, message, astre) => Annonces.Ajouter(module, message, astre));
-            Rapport.SuivreEspace((module, message, astre) => Annonces.Ajouter(module, message, astre));
+            Rapport.SuivreAssauts((code, lieu, nom) => Annonces.Ajouter(code, lieu, nom));
+            Rapport.ContinuerAttaque((code, lieu, nom) => Annonces.Ajouter(code, lieu, nom));
+            Rapport.SuivreRetour((code, lieu, nom) => Annonces.Ajouter(code, lieu, nom));
+            Rapport.SuivreGraines((code, lieu, nom) => Annonces.Ajouter(code, lieu, nom));
+            Rapport.SuivreNettoyage((code, lieu, nom) => Annonces.Ajouter(code, lieu, nom));
+            Rapport.SuivreBalise((code, lieu, nom) => Annonces.Ajouter(code, lieu, nom));
+            Rapport.SuivreEspace((code, lieu, nom) => Annonces.Ajouter(code, lieu, nom));
             Annonces.Combat = Rapport.EnCombat();
-            Rapport.SuivreCombat(Annonces.Combat, (module, message, astre) => Annonces.Ajouter(module, message, astre));
+            Rapport.SuivreCombat(Annonces.Combat, (code, lieu, nom) => Annonces.Ajouter(code, lieu, nom));
         }
 
         // Vol : annonces du copilote, trace des vols en distorsion, interception et carburant.
@@ -430,10 +430,10 @@ namespace JarvisDSP {
             prochainVol = DateTime.Now.AddSeconds(0.25);
             EtatVol v = Rapport.EnPartie() ? Rapport.LireVol() : null;
             if (v == null) return;
-            Copilote.Suivre(v, (module, message, astre) => Annonces.Ajouter(module, message, astre));
+            Copilote.Suivre(v, (code, lieu, nom) => Annonces.Ajouter(code, lieu, nom));
             NoterChasse(v);
-            Rapport.SuivreInterception(v, (module, message, astre) => Annonces.Ajouter(module, message, astre));
-            Copilote.Carburant(v, (module, message, astre) => Annonces.Ajouter(module, message, astre));
+            Rapport.SuivreInterception(v, (code, lieu, nom) => Annonces.Ajouter(code, lieu, nom));
+            Copilote.Carburant(v, (code, lieu, nom) => Annonces.Ajouter(code, lieu, nom));
         }
 
         private bool chasse;
