@@ -101,17 +101,17 @@ namespace JarvisDSP
             }
 
             var ps = fab.powerSystem;
-            int portes = 0, reseaux = 0;
+            int distributeurs = 0, reseaux = 0;
             if (ps != null)
             {
                 // Only nodes with a positive cover radius count as distributing buildings.
                 // Networks count when the slot is non-null and its id matches its index.
                 for (int i = 1; i < ps.nodeCursor; i++)
-                    if (ps.nodePool[i].id == i && ps.nodePool[i].coverRadius > 0) portes++;
+                    if (ps.nodePool[i].id == i && ps.nodePool[i].coverRadius > 0) distributeurs++;
                 for (int i = 1; i < ps.netCursor; i++)
                     if (ps.netPool[i] != null && ps.netPool[i].id == i) reseaux++;
             }
-            sb.Append("\nCOURANT : ").Append(reseaux).Append(" réseau(x), ").Append(portes)
+            sb.Append("\nCOURANT : ").Append(reseaux).Append(" réseau(x), ").Append(distributeurs)
               .Append(" bâtiments qui distribuent (pylônes...)");
             var gens = new Dictionary<string, int>();
             if (ps != null)
@@ -130,7 +130,7 @@ namespace JarvisDSP
             sb.Append(", centrales : ").Append(gens.Count == 0 ? "aucune" : string.Join(", ",
                 gens.Select(x => x.Value + " " + x.Key).ToArray())).Append('\n');
 
-            int niveaux = 0, cuves = 0, orbitales = 0;
+            int planetaires = 0, interstellaires = 0, orbitales = 0;
             var stations = fab.transport;
             if (stations != null)
             {
@@ -142,11 +142,11 @@ namespace JarvisDSP
                     // Of the rest, stellar stations are interstellar and all others are planetary.
                     if (s.isCollector) orbitales++;
                     else if (s.isVeinCollector) continue;
-                    else if (s.isStellar) cuves++;
-                    else niveaux++;
+                    else if (s.isStellar) interstellaires++;
+                    else planetaires++;
                 }
             }
-            sb.Append("STATIONS : ").Append(niveaux).Append(" planétaires, ").Append(cuves).Append(" interstellaires");
+            sb.Append("STATIONS : ").Append(planetaires).Append(" planétaires, ").Append(interstellaires).Append(" interstellaires");
             if (orbitales > 0) sb.Append(", ").Append(orbitales).Append(" collecteurs orbitaux");
             sb.Append('\n');
 
