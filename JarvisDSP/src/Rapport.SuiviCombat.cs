@@ -233,8 +233,8 @@ namespace JarvisDSP
                     continue;
                 }
                 foreach (TypeCible t in Types) {
-                    Func<EnemyData, bool> arbre = espace ? t.Espace : t.Sol;
-                    if (arbre == null || !arbre(enemis[i])) {
+                    Func<EnemyData, bool> filtre = espace ? t.Espace : t.Sol;
+                    if (filtre == null || !filtre(enemis[i])) {
                         continue;
                     }
                     // A ground core whose base is not standing stops the search for that enemy
@@ -308,18 +308,18 @@ namespace JarvisDSP
         /// </summary>
         private static int RelaisDe(EnemyDFHiveSystem h, out int planete)
         {
-            Dictionary<int, int> dernier = new Dictionary<int, int>();
+            Dictionary<int, int> parCible = new Dictionary<int, int>();
             int total = 0;
             for (int i = 1; i < h.relays.cursor; i++) {
                 DFRelayComponent r = h.relays.buffer[i];
                 if (r != null && r.id == i) {
                     total++;
                     int v;
-                    dernier.TryGetValue(r.targetAstroId, out v);
-                    dernier[r.targetAstroId] = v + 1;
+                    parCible.TryGetValue(r.targetAstroId, out v);
+                    parCible[r.targetAstroId] = v + 1;
                 }
             }
-            planete = dernier.Where(x => x.Key > 0).OrderByDescending(x => x.Value).Select(x => x.Key).FirstOrDefault();
+            planete = parCible.Where(x => x.Key > 0).OrderByDescending(x => x.Value).Select(x => x.Key).FirstOrDefault();
             return total;
         }
 
@@ -407,15 +407,15 @@ namespace JarvisDSP
             }
             // On the ground the core is a count like any other target; in space only "active" or
             // "destroyed" is said.
-            string pupitre = ou + ". " + (sol ? Nombre(TypeDe("noyau"), compte["noyau"])
+            string reponse = ou + ". " + (sol ? Nombre(TypeDe("noyau"), compte["noyau"])
                 : (compte["noyau"] > 0 ? T("Noyau actif") : T("Noyau détruit")))
                 + (reste.Length == 0 ? "" : ", " + string.Join(", ", reste)) + relais;
             CombatModuleComponent module = sol ? j.mecha.groundCombatModule : j.mecha.spaceCombatModule;
             // Checks the combat module for the same side as the scan.
             if (module != null && !module.autoReplenishFleet) {
-                pupitre += T(". Attention, le remplissage automatique de la flotte est coupé");
+                reponse += T(". Attention, le remplissage automatique de la flotte est coupé");
             }
-            return pupitre + T(". On attaque quoi ?");
+            return reponse + T(". On attaque quoi ?");
         }
 
         /// <summary>
@@ -550,8 +550,8 @@ namespace JarvisDSP
             TypeCible type = TypeDe(quoi);
             // An unknown quoi leaves no predicate, so any enemy passes that test. A known type
             // without a predicate for this side yields no target.
-            Func<EnemyData, bool> antenne = type == null ? null : sol ? type.Sol : type.Espace;
-            if (type != null && antenne == null) {
+            Func<EnemyData, bool> filtre = type == null ? null : sol ? type.Sol : type.Espace;
+            if (type != null && filtre == null) {
                 return false;
             }
             VectorLF3 o = sol ? (VectorLF3)j.position : j.uPosition;
@@ -565,20 +565,20 @@ namespace JarvisDSP
             // For "graine", candidates are limited to the enemy ids from Graines(). For "relais",
             // only enemies with a relay qualify. Otherwise, space targets must come from this
             // hive.
-            HashSet<int> eponymes = quoi == "graine"
+            HashSet<int> graines = quoi == "graine"
                 ? new HashSet<int>(Graines().Select(g => g.Ennemi)) : null;
             for (int i = 1; i < curseur; i++) {
                 EnemyData e = pool[i];
                 if (e.id != i || e.isInvincible) {
                     continue;
                 }
-                if (eponymes != null ? !eponymes.Contains(i)
+                if (graines != null ? !graines.Contains(i)
                     : (quoi == "relais" ? e.dfRelayId <= 0 : !sol && e.originAstroId != ruche)) {
                     continue;
                 }
                 // Without a type predicate, dynamic enemies are skipped, except for seeds and
                 // relays.
-                if (antenne != null ? !antenne(e) : eponymes == null && quoi != "relais" && e.dynamic) {
+                if (filtre != null ? !filtre(e) : graines == null && quoi != "relais" && e.dynamic) {
                     continue;
                 }
                 VectorLF3 pos = e.pos;
