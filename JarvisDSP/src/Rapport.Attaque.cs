@@ -320,15 +320,15 @@ namespace JarvisDSP
             distance = 0;
             // The false pass reads the module Attaquer uses in space, the true pass the ground
             // one, which needs a factory; distance is only measured in the false pass.
-            foreach (bool spa in new[] { false, true })
+            foreach (bool sol in new[] { false, true })
             {
-                if (spa && j.factory == null) continue;
-                CombatModuleComponent comb = ModuleDe(j, spa);
+                if (sol && j.factory == null) continue;
+                CombatModuleComponent comb = ModuleDe(j, sol);
                 for (int i = 0; comb != null && i < comb.fleetCount; i++)
                 {
                     if (comb.moduleFleets[i].fleetId <= 0) continue;
                     dehors++;
-                    if (!spa) distance = Math.Max(distance,
+                    if (!sol) distance = Math.Max(distance,
                         (PosFlotte(j, false, comb.moduleFleets[i].fleetId) - j.uPosition).magnitude);
                 }
             }
@@ -414,12 +414,12 @@ namespace JarvisDSP
         private static string Repondre(bool oui)
         {
             // An offer counts only for the same save and before its deadline.
-            Func<string> da = propositionPour == GameMain.data && DateTime.Now < propositionFin ? proposition : null;
-            Func<string> nondit = da != null && da == refusDe ? refus : null;
+            Func<string> offre = propositionPour == GameMain.data && DateTime.Now < propositionFin ? proposition : null;
+            Func<string> refusOffre = offre != null && offre == refusDe ? refus : null;
             // All three fields are cleared before the callback runs, so an answer is used once and
             // a callback can leave a new offer.
             proposition = null; refus = null; refusDe = null;
-            return (oui ? "OUI\n" : "NON\n") + (da == null ? T("Je n'ai rien demandé") : oui ? da() : nondit != null ? nondit() : T("D'accord"));
+            return (oui ? "OUI\n" : "NON\n") + (offre == null ? T("Je n'ai rien demandé") : oui ? offre() : refusOffre != null ? refusOffre() : T("D'accord"));
         }
 
         // ───────────── OÙ / MES PLANÈTES ─────────────
@@ -584,9 +584,9 @@ namespace JarvisDSP
         private static List<Graine> Graines()
         {
             var vol = new List<Graine>();
-            var cdf = GameMain.data.spaceSector;
+            var sp = GameMain.data.spaceSector;
             // Empty without a space sector or outside combat mode.
-            if (cdf == null || !cdf.isCombatMode) return vol;
+            if (sp == null || !sp.isCombatMode) return vol;
             foreach (StarData s in GameMain.galaxy.stars)
                 foreach (EnemyDFHiveSystem ruche in Ruches(s))
                 {
@@ -598,17 +598,17 @@ namespace JarvisDSP
                         DFTinderComponent g = ruche.tinders.buffer[i];
                         if (g.id != i || g.direction == 0) continue;
                         // The linked enemy must still occupy its own pool slot.
-                        if (g.enemyId <= 0 || cdf.enemyPool[g.enemyId].id != g.enemyId) continue;
+                        if (g.enemyId <= 0 || sp.enemyPool[g.enemyId].id != g.enemyId) continue;
                         Graine x = new Graine();
                         // Only target ids above 1000000 are looked up as hives; seeds whose hive
                         // is not found are dropped.
-                        x.Vers = g.targetHiveAstroId > 1000000 ? cdf.GetHiveByAstroId(g.targetHiveAstroId) : null;
+                        x.Vers = g.targetHiveAstroId > 1000000 ? sp.GetHiveByAstroId(g.targetHiveAstroId) : null;
                         if (x.Vers == null) continue;
                         x.Ennemi = g.enemyId; x.Cible = g.targetHiveAstroId; x.Etape = g.stage;
-                        x.Vitesse = cdf.enemyPool[g.enemyId].vel;
+                        x.Vitesse = sp.enemyPool[g.enemyId].vel;
                         // Converts the enemy position from its astro frame into universe
                         // coordinates, comparable with player and hive positions.
-                        cdf.TransformFromAstro(cdf.enemyPool[g.enemyId].astroId, out x.Pos, cdf.enemyPool[g.enemyId].pos);
+                        sp.TransformFromAstro(sp.enemyPool[g.enemyId].astroId, out x.Pos, sp.enemyPool[g.enemyId].pos);
                         // Seeds heading for a system that is not visible are kept only while the
                         // player is in a star system and the seed is within 2400000 units of that
                         // star, one light-year on Distance's scale.
