@@ -476,18 +476,18 @@ namespace JarvisDSP
 
         static string ListeLieux()
         {
-            // miens holds the astroIds of planets that have entities; am holds star indices that
+            // miens holds the astroIds of planets that have entities; connus holds star indices that
             // matter: systems with a factory, the current star, and stars where the star or one of
             // its planets has a custom name.
             HashSet<int> miens = new HashSet<int>(Usines("").Where(f => f.entityCount > 0).Select(f => f.planet.astroId));
-            HashSet<int> am = new HashSet<int>(Usines("").Select(f => f.planet.star.index));
-            if (GameMain.localStar != null) am.Add(GameMain.localStar.index);
+            HashSet<int> connus = new HashSet<int>(Usines("").Select(f => f.planet.star.index));
+            if (GameMain.localStar != null) connus.Add(GameMain.localStar.index);
             foreach (StarData a in GameMain.galaxy.stars)
-                if (a != null && (!string.IsNullOrEmpty(a.overrideName) || a.planets.Any(p => p != null && !string.IsNullOrEmpty(p.overrideName)))) am.Add(a.index);
+                if (a != null && (!string.IsNullOrEmpty(a.overrideName) || a.planets.Any(p => p != null && !string.IsNullOrEmpty(p.overrideName)))) connus.Add(a.index);
             // Lines for planets with entities start with "**", and places whose astroId / 100 - 1
-            // is in am start with "*". For example 305 gives 3 - 1 = 2. Distinct drops repeated
+            // is in connus start with "*". For example 305 gives 3 - 1 = 2. Distinct drops repeated
             // lines once the prefix is added.
-            return "LIEUX\n" + string.Join("\n", Lieux().Select(x => (miens.Contains(x.Key) ? "**" : am.Contains(x.Key / 100 - 1) ? "*" : "") + x.Value).Distinct().ToArray());
+            return "LIEUX\n" + string.Join("\n", Lieux().Select(x => (miens.Contains(x.Key) ? "**" : connus.Contains(x.Key / 100 - 1) ? "*" : "") + x.Value).Distinct().ToArray());
         }
 
         static string NomRuche(EnemyDFHiveSystem h)
