@@ -315,7 +315,7 @@ namespace JarvisDSP
             if (id == 0) return "RESSOURCE\n" + refus;
             // These are all vein types mined for the item. The array is empty when the item comes
             // only from gas or an ocean.
-            VeinProto[] vertes = LDB.veins.dataArray.Where(v => v != null && v.MiningItem == id).ToArray();
+            VeinProto[] veines = LDB.veins.dataArray.Where(v => v != null && v.MiningItem == id).ToArray();
             VectorLF3 moi = GameMain.mainPlayer.uPosition;
             // Toutes les planètes connues du joueur, classées de la plus proche.
             List<PlanetData> connues = GameMain.galaxy.stars.Where(s => s != null)
@@ -342,7 +342,7 @@ namespace JarvisDSP
                 if (p.waterItemId == id)
                     { trouvees.Add(new KeyValuePair<PlanetData, string>(p, T("océan"))); continue; }
                 // Les veines se comptent sur les planètes relevées ; une géante gazeuse n'en a pas.
-                if (vertes.Length == 0 || p.type == EPlanetType.Gas) continue;
+                if (veines.Length == 0 || p.type == EPlanetType.Gas) continue;
                 // An unscanned planet has no vein data yet, so it is set aside instead of being
                 // counted as empty.
                 if (!p.scanned) { sansRelevé.Add(p); continue; }
@@ -351,7 +351,7 @@ namespace JarvisDSP
                 // Group 0 is skipped. Each later group whose type matches one of the vein types
                 // adds its count.
                 for (int i = 1; groupes != null && i < groupes.Length; i++)
-                    if (vertes.Any(v => v.ID == (int)groupes[i].type)) gisements += groupes[i].count;
+                    if (veines.Any(v => v.ID == (int)groupes[i].type)) gisements += groupes[i].count;
                 // A scanned planet with no matching veins is left out.
                 if (gisements > 0)
                     trouvees.Add(new KeyValuePair<PlanetData, string>(p, T("{0} veines", gisements)));
