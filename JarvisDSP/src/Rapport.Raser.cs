@@ -327,23 +327,23 @@ namespace JarvisDSP
             // An item id with no proto is printed as its number.
             for (int i = 0; (i < liste.Count) && (i < 8); i++) { var objet = LDB.items.Select(liste[i].Key); bilan += "\n  - " + ((objet != null) ? objet.name : liste[i].Key.ToString()) + " : " + N(liste[i].Value); }
             // Les entrepôts de la planète et leurs cases libres.
-            int entrepots4 = 0, cases4 = 0, libres4 = 0;
-            var fact4 = planète.factory;
-            for (int i = 1; i < fact4.entityCursor; i++)
+            int entrepots = 0, cases = 0, libres = 0;
+            var f = planète.factory;
+            for (int i = 1; i < f.entityCursor; i++)
             {
                 // Only live entities that have storage are looked at, and among them only the two
                 // Entrepot protos.
-                if (!(fact4.entityPool[i].id == i) || (fact4.entityPool[i].storageId <= 0)) continue;
-                int p = fact4.entityPool[i].protoId;
+                if (!(f.entityPool[i].id == i) || (f.entityPool[i].storageId <= 0)) continue;
+                int p = f.entityPool[i].protoId;
                 if ((p != Entrepot) && (p != EntrepotMk1)) continue;
-                var store4 = fact4.factoryStorage.storagePool[fact4.entityPool[i].storageId];
-                if ((store4 == null)) continue;
-                entrepots4++;
-                cases4 += store4.size;
+                var store = f.factoryStorage.storagePool[f.entityPool[i].storageId];
+                if ((store == null)) continue;
+                entrepots++;
+                cases += store.size;
                 // A grid slot counts as free when its itemId is 0.
-                for (int s = 0; s < store4.size; s++) if (store4.grids[s].itemId == 0) libres4++;
+                for (int s = 0; s < store.size; s++) if (store.grids[s].itemId == 0) libres++;
             }
-            bilan += "\n" + T("Entrepôts sur {0} : {1}, {2} cases libres sur {3}.", planète.displayName, entrepots4, N(libres4), N(cases4));
+            bilan += "\n" + T("Entrepôts sur {0} : {1}, {2} cases libres sur {3}.", planète.displayName, entrepots, N(libres), N(cases));
             return bilan;
         }
 
