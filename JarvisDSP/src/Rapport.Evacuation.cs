@@ -203,13 +203,13 @@ namespace JarvisDSP
             }
 
             // Puis des stations temporaires.
-            ItemProto station0 = LDB.items.Select(StationInter);
+            ItemProto modeleStation = LDB.items.Select(StationInter);
             // Each slot's capacity is the prototype's maximum plus the researched extra remote
             // storage. cases is the slot count, kept at least 1 so a station always has a usable
             // slot.
-            int capacite = station0.prefabDesc.stationMaxItemCount +
+            int capacite = modeleStation.prefabDesc.stationMaxItemCount +
                 GameMain.history.remoteStationExtraStorage;
-            int cases = Math.Max(1, station0.prefabDesc.stationMaxItemKinds);
+            int cases = Math.Max(1, modeleStation.prefabDesc.stationMaxItemKinds);
             List<KeyValuePair<int, long>> tri = new List<KeyValuePair<int, long>>(aEvacuer);
             // Demanded items come first, and within each group larger remaining counts come first.
             // For example, an undemanded 9000 sorts after a demanded 200.
@@ -247,7 +247,7 @@ namespace JarvisDSP
                     {
                         if (plusDeStation)
                             break;
-                        int nouvelle = postes.Poser(station0);
+                        int nouvelle = postes.Poser(modeleStation);
                         if (nouvelle <= 0)
                         {
                             plusDeStation = true;
