@@ -118,10 +118,10 @@ namespace JarvisDSP
                         // fluid.
                         t = f.factoryStorage.tankPool; t[actuel].fluidId = fluide;
                     }
-                    int apres = Math.Min(n, t[actuel].fluidCapacity - t[actuel].fluidCount);
-                    int part = n > 0 ? (int)((long)inc * apres / n) : 0;
-                    t[actuel].fluidCount += apres; t[actuel].fluidInc += part;
-                    n -= apres; inc -= part;
+                    int verse = Math.Min(n, t[actuel].fluidCapacity - t[actuel].fluidCount);
+                    int part = n > 0 ? (int)((long)inc * verse / n) : 0;
+                    t[actuel].fluidCount += verse; t[actuel].fluidInc += part;
+                    n -= verse; inc -= part;
                 }
             }
 
