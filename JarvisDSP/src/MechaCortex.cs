@@ -213,15 +213,15 @@ namespace JarvisDSP
                     // part matched or none of its entries used slot de.
                     if (changes == 0) return "REFUS : aucune partie « " + a["zone"] + " » (noms de la liste de /mecha, sans (G)/(D)).";
                 }
-                string id = a.ContainsKey("nom") && a["nom"].Trim() != "" ? a["nom"].Trim() : editor.mechaAppearance.displayName + " peint";
-                foreach (char c in Path.GetInvalidFileNameChars()) id = id.Replace(c, ' ');
-                string f = Path.Combine(GameConfig.mechaFolder, id + ".mecha");
+                string nom = a.ContainsKey("nom") && a["nom"].Trim() != "" ? a["nom"].Trim() : editor.mechaAppearance.displayName + " peint";
+                foreach (char c in Path.GetInvalidFileNameChars()) nom = nom.Replace(c, ' ');
+                string f = Path.Combine(GameConfig.mechaFolder, nom + ".mecha");
                 if (File.Exists(f))
-                    return "REFUS : le plan « " + id + " » existe déjà (autre nom=).";
-                cp.overrideName = id;
+                    return "REFUS : le plan « " + nom + " » existe déjà (autre nom=).";
+                cp.overrideName = nom;
                 Directory.CreateDirectory(GameConfig.mechaFolder);
                 if (!cp.SaveToFile(f)) return "ÉCHEC de l'enregistrement : " + f;
-                return "CRÉÉ : plan peint « " + id + " ». À charger dans l'éditeur (/mecha?charger=" + id + ").";
+                return "CRÉÉ : plan peint « " + nom + " ». À charger dans l'éditeur (/mecha?charger=" + nom + ").";
             }
 
             if (a.ContainsKey("etapes"))
@@ -609,11 +609,11 @@ namespace JarvisDSP
             if (c == null || c.customArmor == null) { raison = "copie impossible"; return null; }
             var e = Ordre(c, os, mats, m);
             var garder = new HashSet<int>(e.Take(k).Select(t => t.Index));
-            var digits = c.customArmor.materials;
+            var emplacements = c.customArmor.materials;
             // busy marks every slot used by some cube; aAmeliorer marks slots also used by a cube
             // on a bone that is not upgraded. Both are filled before any slot is changed.
-            var busy = new bool[digits.Length];
-            var aAmeliorer = new bool[digits.Length];
+            var busy = new bool[emplacements.Length];
+            var aAmeliorer = new bool[emplacements.Length];
             for (int i = 0; i < c.customArmor.boneArmors.Length; i++)
             {
                 var x = c.customArmor.boneArmors[i];
@@ -628,23 +628,23 @@ namespace JarvisDSP
                 for (int t = 0; t < x.matIds.Length; t++)
                 {
                     int em = x.matIds[t];
-                    if (em < 0 || em >= digits.Length || digits[em] == null || digits[em].protoId == m) continue;
+                    if (em < 0 || em >= emplacements.Length || emplacements[em] == null || emplacements[em].protoId == m) continue;
                     // A slot used only by upgraded bones simply changes material in place, keeping
                     // its colours.
-                    if (!aAmeliorer[em]) { digits[em].protoId = m; digits[em].itemId = mats[m].itemId; continue; }
+                    if (!aAmeliorer[em]) { emplacements[em].protoId = m; emplacements[em].itemId = mats[m].itemId; continue; }
                     // A slot shared with a bone that stays unchanged must be split: the upgraded
                     // bones get a slot with material m, chosen once per old slot and reused
                     // through nouveau.
                     if (!nouveau.TryGetValue(em, out int cible))
                     {
                         cible = -1;
-                        for (int j = 0; j < digits.Length && cible < 0; j++)
-                            if (digits[j] != null && digits[j].protoId == m && Couleurs(digits[j]) == Couleurs(digits[em])) cible = j;
-                        for (int j = 0; j < digits.Length && cible < 0; j++)
-                            if (!busy[j] && digits[j] != null) cible = j;
+                        for (int j = 0; j < emplacements.Length && cible < 0; j++)
+                            if (emplacements[j] != null && emplacements[j].protoId == m && Couleurs(emplacements[j]) == Couleurs(emplacements[em])) cible = j;
+                        for (int j = 0; j < emplacements.Length && cible < 0; j++)
+                            if (!busy[j] && emplacements[j] != null) cible = j;
                         if (cible < 0) { raison = "les 8 emplacements (matériau + couleur) sont pris : réduire le nombre de couleurs du plan"; return null; }
-                        busy[cible] = true; digits[cible].protoId = m; digits[cible].itemId = mats[m].itemId;
-                        if (digits[em].colors != null) digits[cible].colors = (Color32[])digits[em].colors.Clone();
+                        busy[cible] = true; emplacements[cible].protoId = m; emplacements[cible].itemId = mats[m].itemId;
+                        if (emplacements[em].colors != null) emplacements[cible].colors = (Color32[])emplacements[em].colors.Clone();
                         nouveau[em] = cible;
                     }
                     x.matIds[t] = cible;
