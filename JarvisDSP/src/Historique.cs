@@ -254,13 +254,13 @@ namespace JarvisDSP
             // that as "not recorded".
             double[] v; return r.V.TryGetValue(k, out v) && v.Length >= n ? v : null;
         }
-        static bool base1(string k) { return k.StartsWith("ruche;") || k.StartsWith("base;"); }
+        static bool RucheOuBase(string k) { return k.StartsWith("ruche;") || k.StartsWith("base;"); }
 
-        // índice 0 niveau, 1 menace 0-1, 2 vagues lancées, 3 unités en ligne.
+        // indice 0 niveau, 1 menace 0-1, 2 vagues lancées, 3 unités en ligne.
         static string Menace(Releve x, Releve y)
         {
             var b = new StringBuilder(); int inchange = 0;
-            foreach (var k in y.V.Keys.Where(base1))
+            foreach (var k in y.V.Keys.Where(RucheOuBase))
             {
                 var v1 = Val(y, k, 4); var v0 = Val(x, k, 4);
                 if (v1 == null) continue;
@@ -275,12 +275,12 @@ namespace JarvisDSP
                 // launched between the two snapshots.
                 b.Append(v1[2] > v0[2] ? Rapport.T(", {0} vague(s) lancée(s)", v1[2] - v0[2]) : "").Append('\n');
             }
-            foreach (var k in x.V.Keys.Where(k => base1(k) && !y.V.ContainsKey(k))) b.Append("- ").Append(Rapport.T("{0} ({1}) : disparue", k.Split(';')[2], k.Split(';')[1])).Append('\n');
+            foreach (var k in x.V.Keys.Where(k => RucheOuBase(k) && !y.V.ContainsKey(k))) b.Append("- ").Append(Rapport.T("{0} ({1}) : disparue", k.Split(';')[2], k.Split(';')[1])).Append('\n');
             if (inchange > 0) b.Append("- ").Append(Rapport.T("{0} ruches ou bases sans changement", inchange)).Append('\n');
             return b.Length == 0 ? "- " + Rapport.T("Nuée des ombres : rien à signaler") + "\n" : b.ToString();
         }
 
-        // índice 0 demande W, 1 capacité W, 2 satisfaction 0-1.
+        // indice 0 demande W, 1 capacité W, 2 satisfaction 0-1.
         static string Energie(List<Releve> l)
         {
             var b = new StringBuilder();
@@ -325,29 +325,29 @@ namespace JarvisDSP
             var mid = l[l.Count / 2];
             var o0 = Objets(l[0]); var o1 = Objets(mid); var o2 = Objets(l[l.Count - 1]);
             double m1 = Math.Max(1, (mid.Tick - l[0].Tick) / 3600.0), m2 = Math.Max(1, (l[l.Count - 1].Tick - mid.Tick) / 3600.0);
-            var ciblees = new List<Bilan>();
+            var bilans = new List<Bilan>();
             foreach (var kv in o2)
             {
                 // An item missing at the start counts from zero. If it is missing at the middle,
                 // the start values are reused, so its first-half rate is 0.
                 double[] v0, v1 = kv.Value; if (!o0.TryGetValue(kv.Key, out v0)) v0 = new double[5];
                 double[] vm; if (!o1.TryGetValue(kv.Key, out vm)) vm = v0;
-                ciblees.Add(new Bilan { Nom = kv.Key, P = (v1[0] - v0[0]) / minutes, C = (v1[1] - v0[1]) / minutes,
+                bilans.Add(new Bilan { Nom = kv.Key, P = (v1[0] - v0[0]) / minutes, C = (v1[1] - v0[1]) / minutes,
                     P1 = (vm[0] - v0[0]) / m1, P2 = (v1[0] - vm[0]) / m2, S1 = v0[4], S2 = v1[4] });
             }
             var b = new StringBuilder();
             // Flags stock that started at 100 or more and fell by over 10 %, largest relative drop
             // first. For example, 1000 to 850 gives 0.85.
-            foreach (var x in ciblees.Where(o => o.S1 >= 100 && o.S2 < o.S1 * 0.9).OrderBy(o => o.S2 / o.S1).Take(max))
+            foreach (var x in bilans.Where(o => o.S1 >= 100 && o.S2 < o.S1 * 0.9).OrderBy(o => o.S2 / o.S1).Take(max))
                 b.Append("- ").Append(Rapport.T("Stock en baisse, {0} : {1} (prod {2}/min, conso {3}/min)", x.Nom, Fleche(x.S1, x.S2, Rapport.N), Rapport.N(x.P), Rapport.N(x.C))).Append('\n');
             // Needs three snapshots, because with two the middle is the last one and the
             // second-half rate would always be 0. Flags a second-half rate under 70 % of a
             // first-half rate of at least 10 per minute.
-            if (l.Count >= 3) foreach (var x in ciblees.Where(o => o.P1 >= 10 && o.P2 < o.P1 * 0.7).OrderByDescending(o => o.P1 - o.P2).Take(max))
+            if (l.Count >= 3) foreach (var x in bilans.Where(o => o.P1 >= 10 && o.P2 < o.P1 * 0.7).OrderByDescending(o => o.P1 - o.P2).Take(max))
                 b.Append("- ").Append(Rapport.T("Production en baisse, {0} : {1} par minute", x.Nom, Fleche(x.P1, x.P2, Rapport.N))).Append('\n');
             // Rising means a second-half rate of at least 10 per minute that is over 1.4 times the
             // first half, for example 20 to 30.
-            if (l.Count >= 3) foreach (var x in ciblees.Where(o => o.P2 >= 10 && o.P2 > o.P1 * 1.4).OrderByDescending(o => o.P2 - o.P1).Take(max))
+            if (l.Count >= 3) foreach (var x in bilans.Where(o => o.P2 >= 10 && o.P2 > o.P1 * 1.4).OrderByDescending(o => o.P2 - o.P1).Take(max))
                 b.Append("- ").Append(Rapport.T("Production en hausse, {0} : {1} par minute", x.Nom, Fleche(x.P1, x.P2, Rapport.N))).Append('\n');
             return b.Length == 0 ? "- " + Rapport.T("Production : pas de changement marquant") + "\n" : b.ToString();
         }
