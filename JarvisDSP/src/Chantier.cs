@@ -259,7 +259,7 @@ namespace JarvisDSP
 
         internal static int AstreAttente { get { return astre; } }
 
-        internal static string Partie2() { return Partie(); }
+        internal static string PartieActuelle() { return Partie(); }
 
         private static string Fichier()
         {
@@ -540,10 +540,10 @@ namespace JarvisDSP
         {
             // Starts at 0.5 and takes the farthest x or z edge over all colliders; a collider at
             // pos.x 1 with ext.x 2 gives 3. Height is ignored.
-            float r_ = 0.5f;
+            float r = 0.5f;
             foreach (ColliderData c in d.buildColliders != null && d.buildColliders.Length > 0 ? d.buildColliders : new ColliderData[] { d.buildCollider })
-                r_ = Mathf.Max(r_, Mathf.Max(Mathf.Abs(c.pos.x) + c.ext.x, Mathf.Abs(c.pos.z) + c.ext.z));
-            return r_;
+                r = Mathf.Max(r, Mathf.Max(Mathf.Abs(c.pos.x) + c.ext.x, Mathf.Abs(c.pos.z) + c.ext.z));
+            return r;
         }
 
         private static long Cle(int x, int y, int z)
