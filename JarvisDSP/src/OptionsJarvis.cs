@@ -475,9 +475,9 @@ namespace JarvisDSP
                     if (chassisImage != null) { chassisImage.color = new Color(1, 1, 1, 0); chassisImage.raycastTarget = true; } // la zone où l'on clique
                     // If the item id is not found, or the pastille has no image, the icon copied
                     // from the template stays.
-                    ItemProto bte = LDB.items.Select(icones[i]);
+                    ItemProto objet = LDB.items.Select(icones[i]);
                     Image img = (image == null) ? null : image.GetComponent<Image>();
-                    if (bte != null && img != null) img.sprite = bte.iconSprite;
+                    if (objet != null && img != null) img.sprite = objet.iconSprite;
                     UIButton ub = b2.GetComponent<UIButton>();
                     // data carries the type index that BasculerType receives on click.
                     ub.data = i;
@@ -792,8 +792,8 @@ namespace JarvisDSP
                     UIButton b = boutonsTypes[i];
                     b.highlighted = on;
                     // Icône pâlie quand le type est coupé.
-                    Transform chassis = b.transform.Find("image");
-                    Image icone = (chassis == null) ? null : chassis.GetComponent<Image>();
+                    Transform image = b.transform.Find("image");
+                    Image icone = (image == null) ? null : image.GetComponent<Image>();
                     if (icone != null) icone.color = new Color(1, 1, 1, on ? 1f : 0.25f);
                     b.tips.tipTitle = NomType(i);
                     b.tips.tipText = on ? Rapport.T("Annonces dites. Clic : les couper.") : Rapport.T("Annonces coupées. Clic : les remettre.");
